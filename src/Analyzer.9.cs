@@ -1,0 +1,50 @@
+using static MelriVel.Utils;
+using System.Text.Json;
+using new_ver_integration;
+using new_ver_integration.Models;
+using new_ver_integration.Services;
+using static new_ver_integration.Utils;
+using ILGPU.Runtime;
+using new_ver_integration.Services.Analysis;
+using new_ver_integration.ML;
+using new_ver_integration.ML.Agents;
+
+namespace MelriVel
+{
+    public partial class Analyzer
+    {
+        /// <summary>
+        /// Tells a full trading round apart from a round that only monitors exits.
+        /// </summary>
+        internal enum AnalyzerRoundKind
+        {
+            Trading,
+            MonitorExitOnly
+        }
+
+        /// <summary>
+        /// Overall result of one analyzer round; a round that was skipped is kept separate from one
+        /// that failed.
+        /// </summary>
+        internal enum AnalyzerRoundOutcome
+        {
+            Completed,
+            Skipped,
+            Failed
+        }
+
+        public enum StatusType { StartingUp, NoSettingsError, NoWatchedSymbolsError, NoBotsError, GettingSymbols, AnalyizingConditions, Idle, MarketClosed }
+        /// <summary>
+        /// Reports which kind of disk or network activity is in progress, with NoIO when there is
+        /// none.
+        /// </summary>
+        public enum CommStatusType { NoIO, DiskReading, DiskWriting, NetReading, NetWriting }
+
+        private enum TradingRoundResult { Skipped, Completed, LimitReached }
+        /// <summary>
+        /// Monitor rounds can end in more ways than trading rounds, such as having no eligible
+        /// holdings, the market being closed, or being cancelled.
+        /// </summary>
+        private enum MonitorRoundResult { Completed, NoEligibleHoldings, MarketClosed, Cancelled, Skipped, Failed }
+    }
+}
