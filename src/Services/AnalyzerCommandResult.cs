@@ -93,3 +93,11 @@ public sealed class AnalyzerCommandResult<T>
         };
     }
 }
+
+public enum AnalyzerCommandOutcome
+{
+    Success,
+    Conflict,
+    ValidationError,
+    ServiceUnavailable,
+}
