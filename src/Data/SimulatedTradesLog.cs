@@ -277,7 +277,7 @@ namespace MelriVel.Data
 			// time the indexes and mappings are applied.
 			MelriVelage.EnsureColumnExists(TABLE_NAME, "MarketRegime", "TEXT", "''", connectionString);
 
-			_ = MelriVelage.EnityStoreCallBackResult( TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), col =>
+			_ = MelriVelage.EnityStoreCallBackResult<SimulatedTradesLog>( TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), col =>
 			{
 				col.Init();
 				// Both indexes back the per-session and per-symbol queries below.
@@ -302,7 +302,7 @@ namespace MelriVel.Data
 		/// </summary>
 		public static List<SimulatedTradesLog> GetAllForSession( string sessionId, string connectionString )
 		{
-			return MelriVelage.EnityStoreCallBackListResult( TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), col =>
+			return MelriVelage.EnityStoreCallBackListResult<SimulatedTradesLog>( TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), col =>
 				col.Query("WHERE SessionId = @SessionId ORDER BY Timestamp ASC",
 					new Dictionary<string, object> { { "SessionId", sessionId } },
 					rdr => col.FromDataReader(rdr)) );
@@ -607,7 +607,7 @@ namespace MelriVel.Data
 		/// </summary>
 		public static void Clear( string connectionString )
 		{
-			_ = MelriVelage.EnityStoreCallBackListResult( TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), col =>
+			_ = MelriVelage.EnityStoreCallBackListResult<SimulatedTradesLog>( TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), col =>
 			{
 				col.DeleteAll();
 				return new List<SimulatedTradesLog>();

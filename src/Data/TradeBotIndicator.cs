@@ -48,7 +48,7 @@ public class TradeBotIndicator
       throw new Exception("Invalid Ticker Data");
     }
     // Returns the int result of the insert rather than a success flag, unlike Save.
-    return MelriVelage.EnityInsert<TradeBotIndicator>(ind, TABLE_NAME, connectionName, MelriVelage.GetDefaultPolicy(), true);
+    return (int)MelriVelage.EnityInsert<TradeBotIndicator>(ind, TABLE_NAME, connectionName, MelriVelage.GetDefaultPolicy(), true);
   }
   public static bool Save(TradeBotIndicator ind, string connectionName)
   {

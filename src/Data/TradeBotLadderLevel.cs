@@ -37,7 +37,7 @@ namespace MelriVel.Data
 
         public static void Init(string connectionString)
         {
-            MelriVelage.EnityStoreCallBackResult(
+            MelriVelage.EnityStoreCallBackResult<TradeBotLadderLevel>(
                 TABLE_NAME,
                 connectionString,
                 MelriVelage.GetDefaultPolicy(),
@@ -70,7 +70,7 @@ namespace MelriVel.Data
         /// </summary>
         public static List<TradeBotLadderLevel> GetPendingForBot(long botId, string connectionString)
         {
-            return MelriVelage.EnityStoreCallBackListResult(
+            return MelriVelage.EnityStoreCallBackListResult<TradeBotLadderLevel>(
                 TABLE_NAME,
                 connectionString,
                 MelriVelage.GetDefaultPolicy(),
@@ -92,7 +92,7 @@ namespace MelriVel.Data
         /// </summary>
         public static List<TradeBotLadderLevel> GetAll(string connectionString)
         {
-            return MelriVelage.EnityStoreCallBackListResult(
+            return MelriVelage.EnityStoreCallBackListResult<TradeBotLadderLevel>(
                 TABLE_NAME,
                 connectionString,
                 MelriVelage.GetDefaultPolicy(),
@@ -104,7 +104,7 @@ namespace MelriVel.Data
 
         public static List<TradeBotLadderLevel> GetPendingForBotSide(long botId, string side, string connectionString)
         {
-            return MelriVelage.EnityStoreCallBackListResult(
+            return MelriVelage.EnityStoreCallBackListResult<TradeBotLadderLevel>(
                 TABLE_NAME,
                 connectionString,
                 MelriVelage.GetDefaultPolicy(),
@@ -133,7 +133,7 @@ namespace MelriVel.Data
 
         public static void Clear(string connectionString)
         {
-            MelriVelage.EnityStoreCallBackListResult(
+            MelriVelage.EnityStoreCallBackListResult<TradeBotLadderLevel>(
                 TABLE_NAME,
                 connectionString,
                 MelriVelage.GetDefaultPolicy(),

@@ -39,7 +39,7 @@ namespace MelriVel.Data
 
         public static void Init(string connectionName)
         {
-            MelriVelage.EnityStoreCallBackResult(
+            MelriVelage.EnityStoreCallBackResult<TradeBotWeight>(
                 TABLE_NAME,
                 connectionName,
                 MelriVelage.GetDefaultPolicy(),
@@ -107,7 +107,7 @@ namespace MelriVel.Data
         {
             // Rows are deleted one at a time inside a single store callback. The method returns
             // true whether or not any row existed or was deleted.
-            MelriVelage.EnityStoreCallBackResult(
+            MelriVelage.EnityStoreCallBackResult<TradeBotWeight>(
                 TABLE_NAME,
                 connectionName,
                 MelriVelage.GetDefaultPolicy(),

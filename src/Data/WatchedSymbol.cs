@@ -24,7 +24,7 @@ namespace MelriVel.Data
 
         public static void Init(string connectionName)
         {
-            MelriVelage.EnityStoreCallBackResult(
+            MelriVelage.EnityStoreCallBackResult<WatchedSymbol>(
                 TABLE_NAME,
                 connectionName,
                 MelriVelage.GetDefaultPolicy(),
@@ -63,7 +63,7 @@ namespace MelriVel.Data
                 throw new Exception("Invalid Symbol");
             }
 
-            var results = MelriVelage.EnityStoreCallBackResult(
+            var results = MelriVelage.EnityStoreCallBackResult<WatchedSymbol>(
                 TABLE_NAME,
                 connectionName,
                 MelriVelage.GetDefaultPolicy(),
@@ -122,7 +122,7 @@ namespace MelriVel.Data
 
         public static void RemoveAll(string connectionName)
         {
-            MelriVelage.EnityStoreCallBackResult(
+            MelriVelage.EnityStoreCallBackResult<WatchedSymbol>(
                 TABLE_NAME,
                 connectionName,
                 MelriVelage.GetDefaultPolicy(),
@@ -137,7 +137,7 @@ namespace MelriVel.Data
         /// </summary>
         public static void RemoveAllForMarket(string market, string connectionName)
         {
-            MelriVelage.EnityStoreCallBackResult(
+            MelriVelage.EnityStoreCallBackResult<WatchedSymbol>(
                 TABLE_NAME,
                 connectionName,
                 MelriVelage.GetDefaultPolicy(),

@@ -77,10 +77,9 @@ namespace MelriVel.Data.Binance
         {
             var results = new List<SymbolHistory>();
 
-            // Without a path, files are read from wwwroot\hist next to the executing assembly. The
-            // backslash separator is written into the string as a literal.
+            // Without a path, files are read from wwwroot/hist next to the executing assembly.
             string histFile = Path.Combine(string.IsNullOrEmpty(path) ? 
-                Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "wwwroot\\hist\\") : path, FileName);
+                Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "wwwroot", "hist") : path, FileName);
 
             if (!string.IsNullOrEmpty(histFile) && File.Exists(histFile))
             {

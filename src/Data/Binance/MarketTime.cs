@@ -7,7 +7,7 @@ namespace MelriVel.Data.Binance
 
     public class PriceChangeInfoResponse
     {
-        public PriceChangeInfo[] PriceChanges { get; set; } = new PriceChangeInfo[0];
+        public SymbolHistory[] PriceChanges { get; set; } = new SymbolHistory[0];
     }
 
     public class CurrentPricesResponse
