@@ -415,7 +415,7 @@ namespace MelriVel.Bots
                 ret.Action = ACTION_SELL;
                 ret.Profit = (bot.GetStakedPurchaseQty() * lastPrice) - bot.GetStakedPurchaseCost();
                 ret.PurchasePrice = bot.StakedPrice;
-                ret.SellReason = (long)ViewModels.eSellReason.RemovedFromWatchList;
+                ret.SellReason = (long)TradeBotHistory.eSellReason.Delisted;
                 if (diagFunc.IsEnabled(LogLevel.Debug))
                 {
                     diagFunc.LogDebug(this.Name + " is selling " + bot.StakedSymbol + " because it's no longer on the watch list.");
@@ -522,7 +522,7 @@ namespace MelriVel.Bots
                     ret.Profit = currentValue;
                     ret.PurchasePrice = buyPrice;
                     ret.HoldRounds = recentHoldCount;
-                    ret.SellReason = (long)ViewModels.eSellReason.CatastrophicStop;
+                    ret.SellReason = (long)TradeBotHistory.eSellReason.CatastrophicStop;
                     ret.PredictionAccuracy = purchaseValueReference;
                     return ret;
                 }
@@ -564,7 +564,7 @@ namespace MelriVel.Bots
                             ret.Profit = currentValue;
                             ret.PurchasePrice = buyPrice;
                             ret.HoldRounds = recentHoldCount;
-                            ret.SellReason = (long)ViewModels.eSellReason.PreserveGains;
+                            ret.SellReason = (long)TradeBotHistory.eSellReason.PreserveGains;
                             ret.PredictionAccuracy = purchaseValueReference;
                             return ret;
                         }
@@ -587,7 +587,7 @@ namespace MelriVel.Bots
                     ret.Profit = currentValue;
                     ret.PurchasePrice = buyPrice;
                     ret.HoldRounds = recentHoldCount;
-                    ret.SellReason = (long)ViewModels.eSellReason.PredictedValueDrop;
+                    ret.SellReason = (long)TradeBotHistory.eSellReason.PredictionDrop;
                     ret.PredictionAccuracy = purchaseValueReference;
                     return ret;
                 }
@@ -608,7 +608,7 @@ namespace MelriVel.Bots
                     ret.Profit = currentValue;
                     ret.PurchasePrice = buyPrice;
                     ret.HoldRounds = recentHoldCount;
-                    ret.SellReason = (long)ViewModels.eSellReason.Stagnation;
+                    ret.SellReason = (long)TradeBotHistory.eSellReason.Stagnation;
                     ret.PredictionAccuracy = purchaseValueReference;
                     return ret;
                 }
@@ -632,7 +632,7 @@ namespace MelriVel.Bots
                     ret.Profit = currentValue;
                     ret.PurchasePrice = buyPrice;
                     ret.HoldRounds = recentHoldCount;
-                    ret.SellReason = (long)ViewModels.eSellReason.Stagnation;
+                    ret.SellReason = (long)TradeBotHistory.eSellReason.Stagnation;
                     ret.PredictionAccuracy = purchaseValueReference;
                     return ret;
                 }
@@ -663,7 +663,7 @@ namespace MelriVel.Bots
                         ret.Profit = currentValue;
                         ret.PurchasePrice = buyPrice;
                         ret.HoldRounds = recentHoldCount;
-                        ret.SellReason = (long)ViewModels.eSellReason.TrailingStop;
+                        ret.SellReason = (long)TradeBotHistory.eSellReason.TrailingStop;
                         ret.PredictionAccuracy = purchaseValueReference;
                         return ret;
                     }
@@ -820,7 +820,7 @@ namespace MelriVel.Bots
                             var recentSell = past.TakeLast((int)bot.MinDecisionRounds).Where(h => h.Action == ACTION_SELL && h.Symbol == ticker.Symbol).LastOrDefault();
                             if (recentSell != null)
                             {
-                                if (recentSell.SellReason == (long)ViewModels.eSellReason.Stagnation)
+                                if (recentSell.SellReason == (long)TradeBotHistory.eSellReason.Stagnation)
                                 {
                                     // Stagnation sells get a time-decaying penalty: rebuying a stuck
                                     // symbol immediately after selling it for stagnation gets a heavy
@@ -1170,7 +1170,7 @@ namespace MelriVel.Bots
             // are counted.
             int lookback = (int)bot.MinDecisionRounds * 8;
             var recentStagnationSells = past
-                .Where(h => h.Action == ACTION_SELL && h.SellReason == (long)ViewModels.eSellReason.Stagnation && h.Symbol == symbol)
+                .Where(h => h.Action == ACTION_SELL && h.SellReason == (long)TradeBotHistory.eSellReason.Stagnation && h.Symbol == symbol)
                 .TakeLast(lookback)
                 .ToList();
 

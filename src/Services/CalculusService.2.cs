@@ -37,8 +37,8 @@ namespace MelriVel.Services
             var smoothedDMNegativeBuffer = accel.Allocate1D<float>(prices.Length);
             smoothedDMNegativeBuffer.MemSetToZero();
 
-            WilderSmoothParallel(accel, directionalMovementPositive, smoothedDMPositiveBuffer, windowSize);
-            WilderSmoothParallel(accel, directionalMovementNegative, smoothedDMNegativeBuffer, windowSize);
+            WilderSmoothParallel(accel, directionalMovementPositive, smoothedDMPositiveBuffer, windowSize, 1f);
+            WilderSmoothParallel(accel, directionalMovementNegative, smoothedDMNegativeBuffer, windowSize, 1f);
 
             var directionalIndexBuffer = accel.Allocate1D<float>(prices.Length);
 

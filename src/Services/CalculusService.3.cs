@@ -1,7 +1,4 @@
-using MelriVel.Contracts;
 using MelriVel.Data;
-using MelriVel.Helpers;
-using MelriVel.Models;
 using ILGPU;
 using ILGPU.Runtime;
 using Microsoft.ML;
