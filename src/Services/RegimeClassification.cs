@@ -20,7 +20,7 @@ namespace MelriVel.Services
         public static RegimeSymbolUniverse Empty { get; } = new RegimeSymbolUniverse(new List<string>());
 
         public static RegimeSymbolUniverse FromWatched(IEnumerable<WatchedSymbol> watched)
-            => new RegimeSymbolUniverse(watched.Select(w => w.Symbol).Where(s => !string.IsNullOrEmpty(s)).Distinct(StringComparer.Ordinal).ToList());
+            => new RegimeSymbolUniverse(watched.Select(w => w.Symbol).Distinct(StringComparer.Ordinal).ToList());
 
         public IReadOnlyList<string> Symbols { get; }
 
@@ -29,7 +29,7 @@ namespace MelriVel.Services
         public bool IsEmpty => Symbols.Count == 0;
 
         /// <summary>The symbol's row in the batch, or -1 when it is not on the roster.</summary>
-        public int IndexOf(string symbol) => symbol != null && index.TryGetValue(symbol, out int i) ? i : -1;
+        public int IndexOf(string symbol) => index.TryGetValue(symbol, out int i) ? i : -1;
     }
 
     /// <summary>The regime of each symbol of a batch, row for row with Symbols.</summary>
