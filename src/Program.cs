@@ -1,4 +1,8 @@
+using System.Security.Cryptography;
+using MelriVel.Data;
 using MelriVel.Logging;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.IdentityModel.Tokens;
 
 namespace MelriVel;
 
@@ -12,19 +16,30 @@ public class MelriVelHost
     public string DbSessionConnection { get; }
     public string DbAlertsConnection { get; }
 
-    private readonly ILogger logger;
+    public ILogger Logger { get; set; } = Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
 
-    public MelriVelHost(IConfiguration configuration, ILogger logger)
+    public MelriVelHost(IConfiguration configuration)
     {
         DbConnection = configuration.GetConnectionString("Main") ?? "Data Source=melrivel.db";
         DbSessionConnection = configuration.GetConnectionString("Session") ?? "Data Source=melrivel_session.db";
         DbAlertsConnection = configuration.GetConnectionString("Alerts") ?? "Data Source=melrivel_alerts.db";
-        this.logger = logger;
     }
 
-    public void ConsoleLogError(string message) => logger.LogError("{Message}", message);
+    public void ConsoleLogError(string message) => Logger.LogError("{Message}", message);
 
-    public void ConsoleLogWarning(string message) => logger.LogWarning("{Message}", message);
+    public void ConsoleLogWarning(string message) => Logger.LogWarning("{Message}", message);
+
+    /// <summary>The key that signs and checks bearer tokens: made on first start and kept in the main DB.</summary>
+    public byte[] GetOrCreateJwtSigningKey()
+    {
+        var stored = MelriVelJwtSigningKey.Get(DbConnection);
+        if (stored == null || string.IsNullOrWhiteSpace(stored.KeyMaterial))
+        {
+            MelriVelJwtSigningKey.Save(Convert.ToBase64String(RandomNumberGenerator.GetBytes(64)), DbConnection);
+            stored = MelriVelJwtSigningKey.Get(DbConnection)!;
+        }
+        return Convert.FromBase64String(stored.KeyMaterial);
+    }
 }
 
 public static partial class Program
@@ -44,8 +59,21 @@ public static partial class Program
         builder.Logging.AddColorConsoleLogger();
         builder.Services.AddControllers();
 
+        melriVel = new MelriVelHost(builder.Configuration);
+        var signingKey = melriVel.GetOrCreateJwtSigningKey();
+        builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
+            .AddJwtBearer(o => o.TokenValidationParameters = new TokenValidationParameters
+            {
+                IssuerSigningKey = new SymmetricSecurityKey(signingKey),
+                ValidateIssuer = false,
+                ValidateAudience = false,
+            });
+        builder.Services.AddAuthorization();
+
         var app = builder.Build();
-        melriVel = new MelriVelHost(app.Configuration, app.Logger);
+        melriVel.Logger = app.Logger;
+        app.UseAuthentication();
+        app.UseAuthorization();
         app.MapControllers();
         app.Lifetime.ApplicationStarted.Register(() =>
             app.Logger.LogInformation("MelriVel started on {Urls}", string.Join(", ", app.Urls)));
