@@ -60,7 +60,9 @@ namespace MelriVel.Services
         public bool IsPaper => paper;
 
         /// <summary>Base URL for trading/account endpoints (orders, positions, account, clock, calendar).</summary>
-        protected string TradingBaseUrl => paper ? PAPER_TRADING_BASE_URL : LIVE_TRADING_BASE_URL;
+        protected string TradingBaseUrl => paper
+            ? Environment.GetEnvironmentVariable("MELRIVEL_ALPACA_PAPER_URL") ?? PAPER_TRADING_BASE_URL
+            : Environment.GetEnvironmentVariable("MELRIVEL_ALPACA_TRADING_URL") ?? LIVE_TRADING_BASE_URL;
 
         // ----- MarketConnection declarations --------------------------------
 
@@ -320,7 +322,7 @@ namespace MelriVel.Services
             do
             {
                 ct.ThrowIfCancellationRequested();
-                string url = $"{DATA_BASE_URL}/v2/stocks/bars?symbols={Uri.EscapeDataString(symbol)}" +
+                string url = $"{Environment.GetEnvironmentVariable("MELRIVEL_ALPACA_DATA_URL") ?? DATA_BASE_URL}/v2/stocks/bars?symbols={Uri.EscapeDataString(symbol)}" +
                              $"&timeframe={timeframe}&start={startUtc:yyyy-MM-ddTHH:mm:ssZ}&end={endUtc:yyyy-MM-ddTHH:mm:ssZ}" +
                              $"&limit=10000&feed=iex&adjustment=split";
                 if (!string.IsNullOrEmpty(pageToken))
@@ -741,7 +743,7 @@ namespace MelriVel.Services
                 if (account == null) return new Dictionary<string, decimal>();
 
                 // An unparseable equity or cash value leaves 0 rather than failing the poll.
-                decimal.TryParse(account.Equity, out var equity);
+                decimal.TryParse(account.Equity, NumberStyles.Any, CultureInfo.InvariantCulture, out var equity);
                 // The snapshot is replaced only after a successful account read. The failure paths
                 // below leave the previous one in place.
                 pdtSnapshot = new PdtAccountSnapshot
@@ -752,7 +754,7 @@ namespace MelriVel.Services
                     FetchedAtUtc = DateTime.UtcNow,
                 };
 
-                decimal.TryParse(account.Cash, out var cash);
+                decimal.TryParse(account.Cash, NumberStyles.Any, CultureInfo.InvariantCulture, out var cash);
                 return new Dictionary<string, decimal> { ["USD"] = cash };
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }

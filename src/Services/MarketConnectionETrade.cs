@@ -97,12 +97,17 @@ namespace MelriVel.Services
             return (token, s);
         }
 
+        /// <summary>Renews the session first when it has idled (ETradeAuthService), as every signed call is about to use it.</summary>
+        private Task RenewIfIdleAsync(MelriVelSettings s)
+            => new ETradeAuthService(s, dbConnectionString, GetHttpClient()).RenewIfIdleAsync();
+
         /// <summary>Signed GET against an E*TRADE REST path (query params are signed too).</summary>
         private async Task<string> SignedGetAsync(
             string url, Dictionary<string, string>? query, MelriVelSettings? callSettings = null,
             CancellationToken ct = default)
         {
             var (token, s) = RequireAuth(callSettings);
+            await RenewIfIdleAsync(s);
             // Query values are escaped here for the URL. The unescaped dictionary goes to the
             // signer, which does its own encoding for the signature base string.
             var fullUrl = query == null || query.Count == 0
@@ -135,6 +140,7 @@ namespace MelriVel.Services
             // Takes no cancellation token, so a preview or place request, once started, runs until
             // it completes or hits the 30-second client timeout.
             var (token, s) = RequireAuth(callSettings);
+            await RenewIfIdleAsync(s);
             // Body params are NOT signature params for JSON payloads — sign base string only.
             var header = OAuth1Signer.BuildAuthorizationHeader(
                 "POST", url, null, s.MarketAPI, s.MarketAPISec,
@@ -410,7 +416,7 @@ namespace MelriVel.Services
                 // here is the wire format.
                 string orderPayload = JsonSerializer.Serialize(new
                 {
-                    orderRequest = new
+                    PreviewOrderRequest = new
                     {
                         orderType = "EQ",
                         clientOrderId = clientRef,
@@ -456,8 +462,8 @@ namespace MelriVel.Services
                 // The preview id is spliced in as raw text just before the "orderType" key, inside
                 // orderRequest. The number from ExtractPreviewId is inserted unquoted.
                 var placePayload = orderPayload
-                    .Replace("\"PreviewOrderRequest\"", "\"PlaceOrderRequest\"")
-                    .Insert(orderPayload.IndexOf("\"orderType\""), "\"PreviewIds\":[{\"previewId\":" + previewId + "}],");
+                    .Replace("\"PreviewOrderRequest\"", "\"PlaceOrderRequest\"");
+                placePayload = placePayload.Insert(placePayload.IndexOf("\"orderType\""), "\"PreviewIds\":[{\"previewId\":" + previewId + "}],");
                 // A failure at place is not caught locally. It reaches the outer catch and comes
                 // back as a failed receipt with the exception message.
                 var placeBody = await SignedPostJsonAsync(accountBase + "/place.json", placePayload, settings);
@@ -518,10 +524,10 @@ namespace MelriVel.Services
                 Symbol = symbol,
                 OrderSide = side.ToString(),
                 OrderType = "Market",
-                OrigQty = shares.ToString(),
+                OrigQty = LiveOrderReconciliation.Format(shares),
                 ExecutedQty = "0",            // filled state not knowable from the place response
                 CummulativeQuoteQty = "0",    // filled value not knowable from the place response
-                Price = price.ToString(),     // estimated total / shares, or the call price
+                Price = LiveOrderReconciliation.Format(price),     // estimated total / shares, or the call price
                 Status = string.IsNullOrEmpty(orderId) ? "UNKNOWN" : "PLACED"
             };
         }

@@ -66,7 +66,7 @@ namespace MelriVel.Services.ETrade
             }
         }
 
-        public static string BaseUrl => UseSandbox ? SANDBOX_BASE_URL : PRODUCTION_BASE_URL;
+        public static string BaseUrl => Environment.GetEnvironmentVariable("MELRIVEL_ETRADE_URL") ?? (UseSandbox ? SANDBOX_BASE_URL : PRODUCTION_BASE_URL);
 
         /// <summary>Steps 1-2: obtain a request token and the URL the user must visit to approve access.</summary>
         public async Task<(string AuthorizeUrl, string RequestToken)> StartAuthorizationAsync()
