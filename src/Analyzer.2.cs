@@ -15,7 +15,6 @@ using MelriVel.Services;
 using Microsoft.Extensions.Logging;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
-using MelriVel.Struct;
 using MelriVel.Bots;
 using MelriVel.Services.Backtest;
 

@@ -6,6 +6,7 @@ using MelriVel.Data.Interfaces;
 using MelriVel.Services;
 using MelriVel.Services.Backtest;
 using MelriVel.ViewModels;
+using StrategyMode = MelriVel.Data.TradeBot.eStrategyMode;
 using ILGPU;
 using ILGPU.Runtime;
 using Microsoft.Data.Sqlite;
@@ -57,13 +58,13 @@ namespace MelriVel
                 logger.LogDebug($"Previous round for {tradeBot.Name}...");
 
                 //Used to check the ratios, i.e. 3/4 times i'm correct, 50% of the time etc...
-                if (tradeBot.CurrentState == (long)MelriVelSettings.TradingMode.Simulating)
+                if (tradeBot.CurrentState == (long)TradeBot.eBotState.SimulateOnly)
                 {
                     // Round and win counters are kept apart for simulated and live trading; any
                     // other state updates neither.
                     tradeBot.TotalSimulatedRounds += 1;   
                 }
-                else if (tradeBot.CurrentState == (long)MelriVelSettings.TradingMode.Trading)
+                else if (tradeBot.CurrentState == (long)TradeBot.eBotState.Live)
                 {
                     tradeBot.TotalRounds += 1;
                 }
@@ -90,11 +91,11 @@ namespace MelriVel
                     if (prevMove.FutureValue > prevMove.ActualValue)
                     {
                         //win counter
-                        if (tradeBot.CurrentState == (long)MelriVelSettings.TradingMode.Simulating)
+                        if (tradeBot.CurrentState == (long)TradeBot.eBotState.SimulateOnly)
                         {
                             tradeBot.TotalSimulatedWins += 1;
                         }
-                        else if (tradeBot.CurrentState == (long)MelriVelSettings.TradingMode.Trading)
+                        else if (tradeBot.CurrentState == (long)TradeBot.eBotState.Live)
                         {
                             tradeBot.TotalWins += 1;
                         }
@@ -169,8 +170,8 @@ namespace MelriVel
                 var futureValues = await symbolService.LookupSymbolHistoryAsync(tradeBot.StakedSymbol, dbConnection);
                 var prevPredictions = predictionService.FindAllForBot(tradeBot.StakedSymbol, tradeBot.Id, dbSessionConnection);
                 // Pass the full signal universe so the holding is judged against it.
-                move = bot.ToDaMoon(context, accelerator, symbols, moves, futureValues, prevPredictions, logService);
-                if (move.Action == (long)ActionType.HODL && plan.RanksCandidates)
+                move = bot.ToJalmeVel(context, accelerator, symbols, moves, futureValues, prevPredictions, logService);
+                if (move.Action == (long)TradeBotHistory.eAction.Hodl && plan.RanksCandidates)
                 {
                     predictionWorkCounters.RecordCandidateRankingCall();
                     //i'm holding onto something, and i might sell it, but what am i buying
@@ -180,10 +181,10 @@ namespace MelriVel
                     if (switchMove != null
                         && !string.IsNullOrEmpty(switchMove.Symbol)
                         && switchMove.Symbol != move.Symbol
-                        && switchMove.Action == (long)ActionType.OPEN)
+                        && switchMove.Action == (long)TradeBotHistory.eAction.Purchase)
                     {
                         // Release the staked symbol and enter the new candidate this same round.
-                        move.Action = (long)ActionType.SWITCH;
+                        move.Action = (long)TradeBotHistory.eAction.Swap;
                         move.SymbolAlt = switchMove.Symbol;
                     }
                 }
@@ -198,7 +199,7 @@ namespace MelriVel
                 // No candidate ranking is planned for this round: record an idle move.
                 move = new TradeBotHistory {
                     TradeBotId = tradeBot.Id,
-                    Action = (long)ActionType.NONE,
+                    Action = (long)TradeBotHistory.eAction.Watching,
                     AssetValue = tradeBot.GetCurrentQty()
                 };
             }
@@ -470,11 +471,11 @@ namespace MelriVel
 
             // Clones run in Backtesting during a backtest, otherwise in the state the parent had
             // before it is switched to Rebalance below.
-            var mode = isBacktest ? (long)TradingMode.Backtesting : parent.CurrentState;
+            var mode = isBacktest ? (long)TradeBot.eBotState.SimulateOnly : parent.CurrentState;
 
             // The parent itself is parked in Rebalance state and saved before its clones are
             // created.
-            parent.CurrentState = (long)TradingMode.Rebalance;
+            parent.CurrentState = (long)TradeBot.eBotState.Paused;
             TradeBot.Save(parent, dbConnectionString);
 
             // Cache the per-symbol target weights of the parent.

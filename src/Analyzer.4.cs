@@ -1,14 +1,10 @@
 namespace MelriVel
 {
     using MelriVel.Bots;
-    using MelriVel.Common;
     using MelriVel.Data;
     using MelriVel.Data.Interfaces;
-    using MelriVel.Models;
-    using MelriVel.Models.TrainingProphet;
     using MelriVel.Services;
     using MelriVel.Services.Backtest;
-    using MelriVel.Client.TelegramBot;
     using Microsoft.Extensions.Logging;
     using Newtonsoft.Json;
     using System;
@@ -24,7 +20,6 @@ namespace MelriVel
     using System.Net.NetworkInformation;
     using System.Text.Json;
     using System.Threading.Tasks;
-    using SocketIOClient;
     using System.Security.Cryptography;
     using System.Security.Cryptography.X509Certificates;
     using Newtonsoft.Json.Linq;
@@ -242,7 +237,7 @@ namespace MelriVel
             // Portfolio value covers every staked or live bot in allBots, not only the rebalance
             // clones. A value of zero or less yields no plans at all.
             decimal portfolioValue = RebalanceStrategy.ComputePortfolioValue(
-                allBots.Where(b => b.CurrentState == TradeBotState.Staked || b.CurrentState == TradeBotState.Live).ToList(),
+                allBots.Where(b => b.CurrentState == (long)TradeBot.eBotState.SimulateOnly || b.CurrentState == (long)TradeBot.eBotState.Live).ToList(),
                 sym => ResolveCurrentPrice(symHistory, sym));
             if (portfolioValue <= 0M) return plans;
             var (feeBps, slipBps) = ResolveLadderCostBps();
@@ -340,7 +335,7 @@ namespace MelriVel
                     Quantity = qty,
                     StakedQtyBefore = stakedQtyBefore,
                     Side = side,
-                    IsLive = clone.CurrentState == TradeBotState.Live,
+                    IsLive = clone.CurrentState == (long)TradeBot.eBotState.Live,
                     BotOrderIndex = botOrderIndex++,
                     FeeBps = feeBps,
                     SlippageBps = slipBps

@@ -11,7 +11,6 @@ using MelriVel.Services;
 using MelriVel.ViewModels;
 using Microsoft.ML;
 using Microsoft.ML.Data;
-using SocketIOClient;
 using Newtonsoft.Json;
 
 
@@ -19,7 +18,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using MelriVel.Bots;
 using Microsoft.ML.TimeSeries;
-using MelriVel.Utils;
 using System.Runtime;
 using MelriVel.Services.Backtest;
 
@@ -27,84 +25,6 @@ namespace MelriVel
 {
     public partial class Analyzer
     {
-        protected volatile StatusType currentStatus;
-        protected ILogger logger;
-        protected string dbConnectionString;
-        protected string dbSessionConnectionString;
-        protected volatile MelriVel.Data.MelriVelSettings settings;
-
-        /// <summary>
-        /// The session round counter. It is stamped as Round on the close-out history row and used
-        /// as the end point for HoldRounds.
-        /// </summary>
-        protected long iteration;
-
-        // The clock/action/history bounds for the current run window. Captured
-        // at session start (live: real UTC now; backtest: the replay-start
-        // frame) and used for every bot evaluation and history read in the
-        // session. Null before the session initialises its window.
-        protected volatile MelriVel.Services.AnalyzerRunWindow sessionRunWindow;
-
-        // Retained only as a mode-dependent compatibility alias. Bounded
-        // prediction work now uses IPredictionInputPolicy, which can request
-        // the complete available session for conv_ae_v2.
-        protected volatile int sessionSeedCandles;
-
-        // Predictor warm-up plan computed once at session start (live: backward
-        // OHLC window + shared query union; backtest: forward replay-frame
-        // query horizon). The per-candle window math and any live round-trip
-        // (DateTimeOffset.UtcNow, refresh-set union, GetForwardTimeWindow fetch)
-        // are retired from the per-candle path — per-candle reads are
-        // history-only past (porting-guide §6.3). Null until the session sizes
-        // its context; snapshotted per analysis round so a mid-session context
-        // resize cannot skew a computed round.
-        protected volatile MelriVel.Services.AnalyzerWarmupPlan currentWarmupPlan;
-
-        protected MelriVel.Services.SymbolHistoryCache symbolCache;
-
-        // Set for the duration of an all-TradeBot backtest chip -- the engine
-        // entry sets it before initialising the session and clears it in the
-        // finally block (Getting-Started-Backtest.md §3.1). Null in live mode.
-        protected volatile BacktestRunContext backtestRunContext;
-
-        // Maximum time StopSession waits for an in-flight analyzeBot chip to
-        // exit AnalyizingConditions before proceeding regardless (an error is
-        // logged when the deadline lapses).
-        protected TimeSpan stopSessionWindDownTimeout;
-
-        // The minute-level regime tag for the candle round currently being
-        // analysed. Set once per round from the warm window's regime label
-        // (see RegimeLabelerShim) and stamped onto every TradeBotHistory row
-        // the round writes -- the per-regime bot win-rate charts read it. The
-        // session window settles while a chip is still on the way back, so the
-        // round reads the regime it actually traded against.
-        protected MelriVel.Data.MarketRegime currentRoundRegime;
-
-        // Session-fixed watch list (porting-guide §6.3): loaded once when the
-        // window initialises (live: JSON watch list; backtest: cache index).
-        // Replaced as a whole whenever the session restarts.
-        protected volatile MelriVel.Services.RegimeSymbolUniverse regimeUniverse;
-
-        protected readonly MelriVel.Services.PredictionWorkCounters predictionWorkCounters;
-        protected readonly MelriVel.Services.PredictionWarmupStore predictionWarmupStore;
-        // Dedups the per-bot history-window fallback notice (porting-guide §6.3):
-        // a bot with no stored start gets its fallback logged once per session,
-        // not once per (bot, round).
-        private readonly System.Collections.Concurrent.ConcurrentDictionary<long, byte> historyWindowFallbackLogged;
-        protected readonly MelriVel.Services.RunStartupReporter startupReporter;
-
-        /// <summary>
-        /// Case-insensitive, so symbols differing only in case share one entry. StopSession
-        /// replaces the whole set rather than clearing it.
-        /// </summary>
-        private ConcurrentDictionary<string, byte> missingHistorySymbols =
-            new ConcurrentDictionary<string, byte>(System.StringComparer.OrdinalIgnoreCase);
-
-        /// <summary>
-        /// Chosen per stop: the SQLite singleton in live mode, or the backtest run context's store.
-        /// </summary>
-        protected MelriVel.Bots.ILadderLevelStore activeLadderStore;
-
         public virtual async System.Threading.Tasks.Task<bool> StopSession(bool stopAndKill, CancellationToken cancellationToken = default)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -448,156 +368,5 @@ namespace MelriVel
         }
 
         public void ShutdownAcceleratorResources() => ReleaseAcceleratorRuntime();
-
-        // Writes the session to the compact archive tables and removes it from the
-        // session database. Shared by StopSession (verbatim) and the start-side retire of
-        // a session that spanned a window frame change (Start(preserveSession: false)) —
-        // so progress is always banked before discard across a window change, and the
-        // session DB ends up holding exactly one window's rows.
-        protected async Task ArchiveSession(List<TradeBot> tradeBots)
-        {
-            // Copy the session TradeBotHistory rows to the shared DB BEFORE the bot
-            // rows. AppendHistory/ExecuteBuy/ExecuteSell Save bot rows to the shared
-            // DB themselves, so once those copy the FK the history rows below satisfy
-            // hold. Per-bot ExecutionIndex order backfills ExecutionSequence for
-            // pre-D11b history.
-            CopySessionHistoryToSharedDb();
-            // Predictions are copied right after history and before any bot state is archived or
-            // deleted.
-            CopySessionPredictionsToSharedDb();
-
-            // The first pass resets SessionIteration and activeSessionStart for every session
-            // state row and saves them to the shared DB. This happens before any row is archived.
-            foreach (var tradeBot in tradeBots)
-            {
-                var tbResult = TradeBot.gatAllTradeBotState(tradeBot.Id, this.dbSessionConnectionString);
-                foreach (var tb in tbResult)
-                {
-                    tb.SessionIteration = 0;
-                    tb.activeSessionStart = new DateTime();
-                    TradeBot.Save(tb, this.dbConnectionString);
-                }
-            }
-
-            // For each bot, its state is archived before its session rows are deleted. If
-            // archiving throws, that bot's session rows stay in place.
-            foreach (var tradeBot in tradeBots)
-            {
-                var tbResult = TradeBot.gatAllTradeBotState(tradeBot.Id, this.dbSessionConnectionString);
-                foreach (var tb in tbResult)
-                {
-                    TradeBot.ArchiveBotState(tb, this.dbConnectionString);
-                }
-                TradeBot.DeleteBotState(tradeBot.Id, this.dbSessionConnectionString);
-            }
-        }
-
-        /// <summary>
-        /// An empty performance list throws. Callers must pass at least one row.
-        /// </summary>
-        public async Task<AlgorythmAnalysisResultViewModel> GetAlgorythmAnalysis(RequestAlgorythmAnalysisViewModel req, List<SymbolHistory> performance)
-        {
-            if (performance.Count > 0)
-            {
-                int nWindowSize = 32;
-                return await Task.Run(async () =>
-                {
-                    MLContext context;
-
-                    MelriVel.Server.Request req = new MelriVel.Server.Request()
-                    {
-                        Asset = new MelriVel.Core.Asset(tradeInventory: false),
-                        BatchPredictions = true,
-                        BatchEnd = true,
-                        MessageId = -1
-                    };
-
-                    // History is fetched with MessageId -1 and is used only to look up forecasts
-                    // by event time.
-                    var recentHistory = await GetSymbolHistory(req.MessageId, req.Asset.Ticker, req.Asset.Exchange, -1, req.MarketIsOpened);
-
-                    float[] actualForecastValues = new float[40];
-                    float[] estimatedForecastValues = new float[40];
-                    float[] singularSpectrumForecast = new float[40];
-
-                    var actualForecastValuesV2 = new float[40];
-                    var estimatedForecastValuesV2 = new float[40];
-
-                    List<ForecastValue> forecasts = new List<ForecastValue>();
-
-                    context = new MLContext();
-
-                    // i runs from 20 to 39 and reads performance[i + 20], so rows 40 to 59. For
-                    // example, with 50 rows only i = 20 to 29 are scored. Array slots 0 to 19
-                    // always stay 0, and all 40 slots enter each MAPE score.
-                    var offset = 20;
-                    for (long i = offset; i < offset + 20; ++i)
-                    {
-                        if ((i + offset) >= performance.Count)
-                            break;
-
-                        var step = Convert.ToDouble(performance[(int)i + offset].closingPriceDiff);
-                        // A NaN difference is stored as 0 rather than carried into the score.
-                        var singularPred = float.IsNaN((float)step) ? 0.0F : (float)step;
-                        singularSpectrumForecast[i] = singularPred;
-
-                        {
-                            var prediction = MelriVelPredictionEngineCollection.PredictOHLCv2(tickerId: 0, modelVersion: "LATEST");
-                            var actualValues = await GetOHLCvv2((int)(i + req.Asset.ticksPerCandle * nWindowSize), req.Asset.Ticker, req.Asset.Exchange);
-                            // When there is no prediction, the whole iteration is skipped. The V1
-                            // actual and estimated slots for that i stay 0 as well.
-                            if (prediction == null)
-                                continue;
-
-                            estimatedForecastValuesV2[i] = (float)prediction.ClosePrice;
-                            actualForecastValuesV2[i] = (float)actualValues.Last().ClosePrice;
-                        }
-
-                        var actual = 0.0F;
-                        var estimated = 0.0F;
-                        if (i != 0)
-                        {
-                            var rowNum = (int)i + offset;
-
-                            datasetRow row1 = new datasetRow(f: performance, n: rowNum);
-                            actual = (float)row1.futureLabels[0];
-
-                            ForecastEngineRow row2 = FindForecast(recentHistory, row1.eventTime, req.Asset.minimumQty);
-                            estimated = (float)row2.ClosingPrice;
-                            forecasts.Add(new ForecastValue(row2.Ticker, req.Asset.Product, row1.closingPriceDiff, row2.ClosingPrice, row1.eventTime));
-                        }
-
-                        actualForecastValues[i] = actual;
-                        estimatedForecastValues[i] = estimated;
-                    }
-
-                    // The score is 1 minus MAPE, rounded to 3 places. For example, a MAPE of 0.125
-                    // gives 0.875.
-                    double averageError = Math.Round(1 - Evaluation.mape(actualForecastValues, estimatedForecastValues), 3);
-
-                    double averageErrorV2 = Math.Round(1 - Evaluation.mape(actualForecastValuesV2, estimatedForecastValuesV2), 3);
-
-                    // The SSA score compares the singular-spectrum values against the V2 actual
-                    // values, not the V1 actual values.
-                    double averageSSAErrorV2 = Math.Round(1 - Evaluation.mape(actualForecastValuesV2, singularSpectrumForecast), 3);
-
-                    string actions = string.Empty;
-
-                    return new AlgorythmAnalysisResultViewModel()
-                    {
-                        averageError = averageError,
-                        forecasts = forecasts,
-
-                        averageErrorConvAE = averageErrorV2,
-                        averageSSAMethodError = averageSSAErrorV2,
-                        actions = actions
-                    };
-                });
-            }
-            else
-            {
-                throw new System.Exception("Error");
-            }
-        }
     }
 }

@@ -7,10 +7,8 @@ using System.Threading.Tasks;
 
 using MelriVel.Bots;
 using MelriVel.Data;
-using MelriVel.Servers.WebServices;
 using MelriVel.Services;
 using MelriVel.Services.Backtest;
-using MelriVel.Services.Data;
 using MelriVel.ViewModels;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;

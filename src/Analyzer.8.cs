@@ -2,11 +2,9 @@ using System.Globalization;
 using MelriVel.Data;
 using MelriVel.Services;
 using MelriVel.Services.Backtest;
-using MelriVel.Services.Telemetry;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using static MelriVel.SqlUtils;
 
 namespace MelriVel
 {
@@ -185,7 +183,7 @@ namespace MelriVel
                         // Rows belonging to the parent bot are included. Sorting by round makes
                         // the drawdown walk run in round order.
                         var botHistories = tradeBotHistories
-                            .Where(h => h.ClientOrderId == tradeBot.Id || h.ClientOrderId == tradeBot.ParentBotId)
+                            .Where(h => h.TradeBotId == tradeBot.Id || h.TradeBotId == tradeBot.ParentBotId)
                             .OrderBy(h => h.Round)
                             .ToList();
                         // Drawdown is the largest fall from the running peak as a fraction of that
@@ -302,18 +300,9 @@ namespace MelriVel
                             botIndicators = TradeBotIndicator.GetAllForBot(tradeBot.ParentBotId, dbConnectionString)
                                 .Select(i => new TradeBotIndicator
                                 {
-                                    RSI = i.RSI,
-                                    MACD = i.MACD,
-                                    MACDSignal = i.MACDSignal,
-                                    MACDHist = i.MACDHist,
-                                    StochK = i.StochK,
-                                    LastBuySignalAt = i.LastBuySignalAt,
-                                    LastSellSignalAt = i.LastSellSignalAt,
-                                    LastUpdated = i.LastUpdated,
-                                    ClientOrderId = tradeBot.Id, // Link to the child bot in the archive!
-                                    BuySignalCount = i.BuySignalCount,
-                                    SellSignalCount = i.SellSignalCount,
-                                    DivergenceScore = i.DivergenceScore
+                                    BotId = tradeBot.Id, // Link to the child bot in the archive!
+                                    IndicatorId = i.IndicatorId,
+                                    IndicatorFactor = i.IndicatorFactor
                                 }).ToList();
                         }
                         indicatorsToArchive.AddRange(botIndicators);

@@ -1,13 +1,5 @@
-using static MelriVel.Utils;
 using System.Text.Json;
-using new_ver_integration;
-using new_ver_integration.Models;
-using new_ver_integration.Services;
-using static new_ver_integration.Utils;
 using ILGPU.Runtime;
-using new_ver_integration.Services.Analysis;
-using new_ver_integration.ML;
-using new_ver_integration.ML.Agents;
 
 namespace MelriVel
 {

@@ -14,13 +14,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using MelriVel.Data;
 using MelriVel.Services;
+using MelriVel.Services.Backtest;
 using MelriVel.ViewModels;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Logging;
 using Microsoft.ML;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SocketIOClient;
 
 namespace MelriVel
 {
@@ -135,7 +135,7 @@ namespace MelriVel
         /// <summary>
         /// Trading unless a round sets another outcome.
         /// </summary>
-        internal AnalyzerRoundOutcome currentRoundOutcome = AnalyzerRoundOutcome.Trading;
+        internal AnalyzerRoundOutcome currentRoundOutcome = AnalyzerRoundOutcome.Completed;
 
         // Buy-and-hold benchmark safety caps (MaxReturnPct concern #3: replay
         // ranges must be bounded, not merely the last-100-trades curve window).
@@ -613,8 +613,8 @@ namespace MelriVel
                         Round = iteration,
                         OpenTime = DateTime.UtcNow.Ticks,
                         Action = isBuy
-                            ? TradeBotHistory.ActionType.Buy
-                            : TradeBotHistory.ActionType.Sell,
+                            ? (long)TradeBotHistory.eAction.Purchase
+                            : (long)TradeBotHistory.eAction.Sell,
                         TransactionAmount = snap.NewlyExecutedQty,
                         FillPrice = snap.NewlyExecutedQty > 0m
                             ? snap.NewlyExecutedQuote / snap.NewlyExecutedQty
@@ -625,7 +625,7 @@ namespace MelriVel
                     // SellReason is only set for stop-close-out intents; other recovered sells
                     // leave it unset.
                     if (!isBuy && txReceipt.IntentKind == "stop-close-out")
-                        history.SellReason = (long)TradeBotHistory.SellReasons.Recovered;
+                        history.SellReason = (long)TradeBotHistory.eSellReason.SessionStopped;
                     return new[]
                     {
                         LiveFillEffectService.Create("RecoveredFillHistory",

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Text.Json;
-using SocketIOClient;
-using SocketIOClient.Transport;
 using Newtonsoft.Json.Linq;
 using MelriVel.Data;
 using MelriVel.Data.Interfaces;
@@ -62,7 +60,7 @@ namespace MelriVel
 
             // Running bots update the real counters. Any other state updates only the simulated
             // counters, so paper results stay separate.
-            if (tradeBot.CurrentState == (long)TradeBot.eState.Running)
+            if (tradeBot.CurrentState == (long)TradeBot.eBotState.Live)
             {
                 tradeBot.TotalTrades += 1;
                 if (pnl > 0m)
@@ -188,7 +186,7 @@ namespace MelriVel
         {
             history.TradeBotId = tradeBot.Id;
             history.Symbol = symbolToBuy;
-            history.Action = (long)TradeBotHistory.eAction.Buy;
+            history.Action = (long)TradeBotHistory.eAction.Purchase;
             history.TransactionAmount = quantity;
             history.PurchasePrice = fillPrice;
             history.FillPrice = fillPrice;
@@ -237,7 +235,7 @@ namespace MelriVel
 
             // Older pending buy levels are cancelled first so a new ladder never stacks on top of
             // a stale one.
-            activeLadderStore.CancelPendingForBotSide(tradeBot.Id, nameof(TradeBotLadderLevel.eSide.Buy), dbSessionConnectionString);
+            activeLadderStore.CancelPendingForBotSide(tradeBot.Id, TradeBotLadderLevel.SIDE_BUY, dbSessionConnectionString);
 
             var specs = LadderEngine.LayBuyLevels(
                 entryPrice,
@@ -255,7 +253,7 @@ namespace MelriVel
                 Side = s.Side,
                 LevelPrice = s.LevelPrice,
                 Quantity = s.Quantity,
-                State = nameof(TradeBotLadderLevel.eState.Pending),
+                State = TradeBotLadderLevel.STATE_PENDING,
                 CreatedRound = iteration,
             }).ToList(), dbSessionConnectionString);
         }
@@ -269,7 +267,7 @@ namespace MelriVel
                     Side = spec.Side,
                     LevelPrice = spec.LevelPrice,
                     Quantity = spec.Quantity,
-                    State = nameof(TradeBotLadderLevel.eState.Pending),
+                    State = TradeBotLadderLevel.STATE_PENDING,
                     CreatedRound = iteration,
                 })
                 .ToList();
@@ -279,7 +277,7 @@ namespace MelriVel
         {
             // Pending sell levels are cancelled even when the checks below return early, so sell
             // levels never outlive the position they were built for.
-            activeLadderStore.CancelPendingForBotSide(tradeBot.Id, nameof(TradeBotLadderLevel.eSide.Sell), dbSessionConnectionString);
+            activeLadderStore.CancelPendingForBotSide(tradeBot.Id, TradeBotLadderLevel.SIDE_SELL, dbSessionConnectionString);
 
             // Sell levels need sells enabled, a staked quantity and a positive average price to
             // build on.
@@ -306,7 +304,7 @@ namespace MelriVel
                 Side = s.Side,
                 LevelPrice = s.LevelPrice,
                 Quantity = s.Quantity,
-                State = nameof(TradeBotLadderLevel.eState.Pending),
+                State = TradeBotLadderLevel.STATE_PENDING,
                 CreatedRound = iteration,
             }).ToList(), dbSessionConnectionString);
         }
@@ -325,10 +323,10 @@ namespace MelriVel
             // considered. Grid and neural bots are left to their own stepping.
             var ladderBots = tradeBots
                 .Where(t =>
-                (t.CurrentState == (long)TradeBot.eState.Running ||
-                        t.CurrentState == (long)TradeBot.eState.None) &&
+                (t.CurrentState == (long)TradeBot.eBotState.Live ||
+                        t.CurrentState == (long)TradeBot.eBotState.SimulateOnly) &&
                 t.StrategyMode != (long)TradeBot.eStrategyMode.Grid &&
-                t.StrategyMode != (long)TradeBot.eStrategyMode.Neural &&
+                t.StrategyMode != (long)TradeBot.eStrategyMode.Rebalance &&
                 (t.LadderBuyEnabled > 0 || t.LadderSellEnabled > 0) &&
                 !string.IsNullOrEmpty(t.StakedSymbol))
                 .ToList();
@@ -409,15 +407,15 @@ namespace MelriVel
                 // sells go lowest level first and buys highest level first, i.e. the levels
                 // nearest the price fill first.
                 var orderedFills = fills
-                    .Where(fill => fill.Level.Side == nameof(TradeBotLadderLevel.eSide.Sell))
+                    .Where(fill => fill.Level.Side == TradeBotLadderLevel.SIDE_SELL)
                     .OrderBy(fill => fill.Level.LevelPrice)
                     .Concat(fills
-                        .Where(fill => fill.Level.Side == nameof(TradeBotLadderLevel.eSide.Buy))
+                        .Where(fill => fill.Level.Side == TradeBotLadderLevel.SIDE_BUY)
                         .OrderByDescending(fill => fill.Level.LevelPrice));
 
                 foreach (var fill in orderedFills)
                 {
-                    if (fill.Level.Side == nameof(TradeBotLadderLevel.eSide.Buy))
+                    if (fill.Level.Side == TradeBotLadderLevel.SIDE_BUY)
                     {
                         if (ladderEntryBlocked)
                         {
@@ -460,11 +458,11 @@ namespace MelriVel
                         }
                     }
 
-                    var isLiveFill = tradeBot.CurrentState == (long)TradeBot.eState.Running;
+                    var isLiveFill = tradeBot.CurrentState == (long)TradeBot.eBotState.Live;
                     TradeBotHistory history = null;
-                    if (fill.Level.Side == nameof(TradeBotLadderLevel.eSide.Buy))
+                    if (fill.Level.Side == TradeBotLadderLevel.SIDE_BUY)
                     {
-                        if (tradeBot.CurrentState == (long)TradeBot.eState.Running)
+                        if (tradeBot.CurrentState == (long)TradeBot.eBotState.Live)
                         {
                             history = await ApplyLiveLadderBuyFill(
                                 mrkt,
@@ -487,16 +485,16 @@ namespace MelriVel
                                 lock (liveOrderDbLock)
                                 {
                                     historySvc.Save(history, dbSessionConnectionString);
-                                    fill.Level.State = nameof(TradeBotLadderLevel.eState.Filled);
+                                    fill.Level.State = TradeBotLadderLevel.STATE_FILLED;
                                     activeLadderStore.Save(fill.Level, dbSessionConnectionString);
                                 }
                             }
                             buyFilled = true;
                         }
                     }
-                    else if (fill.Level.Side == nameof(TradeBotLadderLevel.eSide.Sell))
+                    else if (fill.Level.Side == TradeBotLadderLevel.SIDE_SELL)
                     {
-                        if (tradeBot.CurrentState == (long)TradeBot.eState.Running)
+                        if (tradeBot.CurrentState == (long)TradeBot.eBotState.Live)
                         {
                             history = await ApplyLiveLadderSellFill(
                                 mrkt,
@@ -516,7 +514,7 @@ namespace MelriVel
                                 if (!isLiveFill)
                                 {
                                     historySvc.Save(history, dbSessionConnectionString);
-                                    fill.Level.State = nameof(TradeBotLadderLevel.eState.Filled);
+                                    fill.Level.State = TradeBotLadderLevel.STATE_FILLED;
                                     activeLadderStore.Save(fill.Level, dbSessionConnectionString);
                                 }
                             }
@@ -529,14 +527,14 @@ namespace MelriVel
                 {
                     // An idle bot with nothing staked and no buy this round has every pending
                     // level cancelled, so orphaned levels do not linger.
-                    if (!buyFilled && tradeBot.CurrentState != (long)TradeBot.eState.Running && tradeBot.GetStakedPurchaseQty() <= 0m)
+                    if (!buyFilled && tradeBot.CurrentState != (long)TradeBot.eBotState.Live && tradeBot.GetStakedPurchaseQty() <= 0m)
                     {
                         activeLadderStore.CancelPendingForBot(tradeBot.Id, dbSessionConnectionString);
                     }
 
                     // After a simulated buy the sell ladder is rebuilt around the new average
                     // price and quantity.
-                    if (buyFilled && tradeBot.CurrentState != (long)TradeBot.eState.Running && tradeBot.GetStakedPurchaseQty() > 0m)
+                    if (buyFilled && tradeBot.CurrentState != (long)TradeBot.eBotState.Live && tradeBot.GetStakedPurchaseQty() > 0m)
                     {
                         RefreshLadderSellLevels(tradeBot);
                     }

@@ -1,6 +1,9 @@
 using System.Security.Cryptography;
+using MelriVel.Controllers;
 using MelriVel.Data;
 using MelriVel.Logging;
+using MelriVel.Services;
+using MelriVel.ViewModels;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.IdentityModel.Tokens;
 
@@ -18,6 +21,15 @@ public class MelriVelHost
 
     public ILogger Logger { get; set; } = Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
 
+    /// <summary>The engine: backtests, sessions and their archives.</summary>
+    public Analyzer? AnalyzerEngine { get; private set; }
+
+    /// <summary>Runs the engine's lifecycle commands one at a time.</summary>
+    public SessionCoordinator? SessionCoordinator { get; private set; }
+
+    /// <summary>Set when the engine has new work (a started backtest); the round loop waits on it.</summary>
+    public AutoResetEvent AnalyzerWake { get; } = new(false);
+
     public MelriVelHost(IConfiguration configuration)
     {
         DbConnection = configuration.GetConnectionString("Main") ?? "Data Source=melrivel.db";
@@ -28,6 +40,16 @@ public class MelriVelHost
     public void ConsoleLogError(string message) => Logger.LogError("{Message}", message);
 
     public void ConsoleLogWarning(string message) => Logger.LogWarning("{Message}", message);
+
+    public void SignalAnalyzerWake() => AnalyzerWake.Set();
+
+    /// <summary>Makes the engine (which creates every table of the main and session DBs) and its coordinator.</summary>
+    public void StartAnalyzer(ILogger analyzerLogger)
+    {
+        AnalyzerEngine = new Analyzer(DbConnection, DbSessionConnection, new List<MelriVelOptionsViewModel>(),
+            new List<MelriVelOptionsViewModel>(), new List<MelriVelOptionsViewModel>(), analyzerLogger, MelriVelSettings.Get(DbConnection));
+        SessionCoordinator = new SessionCoordinator(AnalyzerEngine);
+    }
 
     /// <summary>The key that signs and checks bearer tokens: made on first start and kept in the main DB.</summary>
     public byte[] GetOrCreateJwtSigningKey()
@@ -57,7 +79,8 @@ public static partial class Program
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.ClearProviders();
         builder.Logging.AddColorConsoleLogger();
-        builder.Services.AddControllers();
+        // The controllers are found in this assembly also when another one (a test host) starts the program.
+        builder.Services.AddControllers(o => o.Filters.Add<CloudServiceExceptionFilter>()).AddApplicationPart(typeof(Program).Assembly);
 
         melriVel = new MelriVelHost(builder.Configuration);
         var signingKey = melriVel.GetOrCreateJwtSigningKey();
@@ -69,9 +92,13 @@ public static partial class Program
                 ValidateAudience = false,
             });
         builder.Services.AddAuthorization();
+        // The controllers carry [DisableCors], which needs the CORS middleware to be present.
+        builder.Services.AddCors();
 
         var app = builder.Build();
         melriVel.Logger = app.Logger;
+        melriVel.StartAnalyzer(app.Services.GetRequiredService<ILoggerFactory>().CreateLogger<Analyzer>());
+        app.UseCors();
         app.UseAuthentication();
         app.UseAuthorization();
         app.MapControllers();
