@@ -200,7 +200,7 @@ namespace MelriVel
         private void ReleaseAcceleratorRuntime()
         {
             AnalyzerAcceleratorRuntime.SafeDispose(acceleratorRuntime, logger);
-            acceleratorRuntime = null;
+            acceleratorRuntime = null!;
             Interlocked.Exchange(ref acceleratorRuntimeLogged, 0);
         }
 

@@ -231,7 +231,7 @@ namespace MelriVel
             OrderReceipt placed;
             try
             {
-                placed = await mrkt.CreateOrder(side, symbol, orderQty, price, percentDiff, settings,
+                placed = await mrkt.CreateOrder(side, symbol, orderQty, price, percentDiff, Settings,
                     new LiveOrderSubmissionRequest { IntentId = receipt.IntentId });
             }
             catch (Exception ex)
@@ -474,6 +474,8 @@ namespace MelriVel
             var candle = ResolveLatestCandle(symHistory, symbol);
             if (candle == null) return;
             var live = bot.CurrentState == (long)TradeBot.eBotState.Live;
+            // A grid starts on its whole budget (the session start leaves the bot unfunded).
+            if (firstRound && bot.GetCurrentQty() == 0m && bot.GetStakedPurchaseQty() <= 0m) bot.SetCurrentQty(bot.InitialQty);
             var (lower, upper) = gridResolvedRangeByBotId.GetOrAdd(bot.Id, _ => bot.GridRangeLowPrice > 0m && bot.GridRangeHighPrice > bot.GridRangeLowPrice
                 ? (bot.GridRangeLowPrice, bot.GridRangeHighPrice)
                 : (symHistory.Where(h => h.Symbol == symbol).Min(h => h.lowPrice), symHistory.Where(h => h.Symbol == symbol).Max(h => h.highPrice)));
@@ -548,7 +550,7 @@ namespace MelriVel
         /// <summary>Bots of the session's mode that hold a position.</summary>
         private static List<TradeBot> SelectMonitorBots(string? mode, IEnumerable<TradeBot> tradeBots)
         {
-            var state = IsTradingMode(mode, MelriVelSettings.TradingMode.Trading) ? (long)TradeBot.eBotState.Live : (long)TradeBot.eBotState.SimulateOnly;
+            var state = IsTradingMode(mode ?? string.Empty, MelriVelSettings.TradingMode.Trading) ? (long)TradeBot.eBotState.Live : (long)TradeBot.eBotState.SimulateOnly;
             return tradeBots.Where(b => b.CurrentState == state && b.GetStakedPurchaseQty() > 0m && !string.IsNullOrEmpty(b.StakedSymbol)).ToList();
         }
 

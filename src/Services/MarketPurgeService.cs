@@ -45,7 +45,7 @@ namespace MelriVel.Services
         }
 
         /// <summary>Saves the settings and a new pending purge in one transaction.</summary>
-        public void CommitSettingsAndWork(MelriVelSettings settings, string previousMarket, string targetMarket)
+        public void CommitSettingsAndWork(MelriVelSettings settings, string? previousMarket, string? targetMarket)
         {
             MarketPurgeWork.Init(connectionString);
             MelriVelage.RunInTransaction(connectionString, tx =>

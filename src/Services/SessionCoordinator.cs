@@ -71,8 +71,8 @@ public sealed class SessionCoordinator(Analyzer analyzer)
         }
         finally
         {
-            analyzer.LifecycleCommitBoundaryReached = null;
-            analyzer.SymbolRetrievalProgressReported = null;
+            analyzer.LifecycleCommitBoundaryReached = null!;
+            analyzer.SymbolRetrievalProgressReported = null!;
             record.UpdatedUtc = DateTime.UtcNow;
             gate.Release();
         }
