@@ -84,7 +84,7 @@ public static class SharedBotImporter
 		// Validate the whole sleeve up front so unsupported indicator ids are reported
 		// before anything is persisted.
 		var knownIndicatorIds = TradeBotIndicatorType.GetTypes()
-			.Select(type => type.IndicatorId)
+			.Select(type => (long)type.IndicatorId)
 			.ToHashSet();
 		var unknownIndicatorIds = definition.botDnaItems
 			.Select(item => item.indicatorId)
@@ -110,7 +110,7 @@ public static class SharedBotImporter
 		// Culture-agnostic imports always get a usable local INITIAL QTY even when JSON
 		// carried a visual format such as 1,000.5 or 1.000,5.
 		viewModel.initialQty = initialQty.ToString(System.Globalization.CultureInfo.CurrentCulture);
-		viewModel.botCurrentState = (long)TradeBot.eBotState.Empty;
+		viewModel.botCurrentState = (long)TradeBot.eBotState.Paused;
 
 		var tradeBot = new TradeBot();
 		tradeBot.Assign(viewModel);
@@ -118,7 +118,7 @@ public static class SharedBotImporter
 		// CurrentQty is deliberately not exported/imported, but initial allocation still
 		// needs the same startup semantics as a newly created user bot.
 		tradeBot.ResetToInitial();
-		tradeBot.CurrentState = (long)TradeBot.eBotState.Empty;
+		tradeBot.CurrentState = (long)TradeBot.eBotState.Paused;
 		tradeBot.ParentBotId = 0;
 		ResetCounters(tradeBot);
 		tradeBot.Name = ResolveAvailableName(definition.name, connectionString);
