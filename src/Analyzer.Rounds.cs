@@ -46,7 +46,11 @@ namespace MelriVel
                     return;
                 }
                 mlContext ??= new MLContext(ML_SEED);
-                var accelerator = EnsureAcceleratorRuntime().Accelerator;
+                var runtime = EnsureAcceleratorRuntime();
+                var accelerator = runtime.Accelerator;
+                // The round's one regime (majority over the universe), frozen for every gate of the round.
+                lastRegimeExecution = runtime.Regime.Evaluate(regimeUniverse, symHistory, run?.CurrentOpenTime > 0 ? run.CurrentOpenTime : null);
+                currentRoundRegime = (lastRegimeExecution.Result as RegimeVoteOutcome)?.Regime ?? MarketRegime.Sideways;
                 var predictionService = new BotTickerPredictionService();
                 predictionService.FixPastPredictionActualsBatch(symbols
                     .Select(s => ResolveLatestCandle(symHistory, s.Symbol)).Where(c => c != null)
@@ -136,6 +140,8 @@ namespace MelriVel
             if (!monitor)
             {
                 move.Action = action == TradeBotHistory.eAction.Hodl ? move.Action : (long)TradeBotHistory.eAction.Watching;
+                // A move on no symbol is recorded on what the bot holds (its idle symbol); the store refuses a row without one.
+                if (string.IsNullOrEmpty(move.Symbol)) move.Symbol = string.IsNullOrEmpty(bot.CurrentSymbol) ? mrkt.GetMarketIdleSymbol() : bot.CurrentSymbol;
                 historySvc.Save(move, dbSessionConnectionString);
             }
         }

@@ -51,6 +51,12 @@ public class MelriVelHost
         SessionCoordinator = new SessionCoordinator(AnalyzerEngine);
     }
 
+    /// <summary>Runs the engine's round loop until the host stops; a backtest whose feed is complete is
+    /// ended through the coordinator, like a stop without selling.</summary>
+    public Task RunAnalyzerLoopAsync(CancellationToken ct) => AnalyzerEngine == null ? Task.CompletedTask :
+        AnalyzerEngine.RunRoundLoopAsync(AnalyzerWake, ct, async token =>
+            (await SessionCoordinator!.StopSessionAsync(false, token, string.Empty)).Outcome == AnalyzerCommandOutcome.Success);
+
     /// <summary>The key that signs and checks bearer tokens: made on first start and kept in the main DB.</summary>
     public byte[] GetOrCreateJwtSigningKey()
     {
@@ -94,6 +100,7 @@ public static partial class Program
         builder.Services.AddAuthorization();
         // The controllers carry [DisableCors], which needs the CORS middleware to be present.
         builder.Services.AddCors();
+        builder.Services.AddHostedService<AnalyzerLoopService>();
 
         var app = builder.Build();
         melriVel.Logger = app.Logger;
@@ -106,4 +113,11 @@ public static partial class Program
             app.Logger.LogInformation("MelriVel started on {Urls}", string.Join(", ", app.Urls)));
         return app;
     }
+}
+
+/// <summary>Runs the analyzer's round loop on a background task from the host's start until it stops.</summary>
+public sealed class AnalyzerLoopService : BackgroundService
+{
+    protected override Task ExecuteAsync(CancellationToken stoppingToken) =>
+        Task.Run(() => Program.melriVel?.RunAnalyzerLoopAsync(stoppingToken) ?? Task.CompletedTask, CancellationToken.None);
 }

@@ -59,6 +59,24 @@ namespace MelriVel.Data
             return latest;
         }
 
+        /// <summary>Stores a round's candles: each symbol's rows from its first new open time on are replaced.</summary>
+        public static void SaveRoundCandles(IEnumerable<SymbolHistory> candles, string connectionName)
+        {
+            using var conn = MelriVelage.Open(connectionName);
+            using var tx = conn.BeginTransaction();
+            var col = new SqliteCollection<SymbolHistory>(conn, TABLE_NAME, tx);
+            col.Init();
+            foreach (var bySymbol in candles.Where(c => !string.IsNullOrEmpty(c.Symbol)).GroupBy(c => c.Symbol))
+            {
+                col.DeleteWhere("WHERE Symbol = @Symbol AND openTime >= @From",
+                    new Microsoft.Data.Sqlite.SqliteParameter("@Symbol", bySymbol.Key),
+                    new Microsoft.Data.Sqlite.SqliteParameter("@From", bySymbol.Min(c => c.openTime)));
+                foreach (var candle in bySymbol.GroupBy(c => c.openTime).Select(g => g.Last()))
+                    col.Insert(Duplicate(candle), keepId: false);
+            }
+            tx.Commit();
+        }
+
         /// <summary>A copy of every field but the Id.</summary>
         public static SymbolHistory Duplicate(SymbolHistory candle)
         {

@@ -198,3 +198,16 @@ public sealed record TradingBoundaryEvent(
 public sealed record WarmupFetchStats(
     int RequestedSymbols, int FetchIntervalMinutes, int RequestedFrequencyMinutes, bool TracksNativeCandles,
     int NativeCandlesReturned, int RequestedFrequencyCandles, int RetainedCandles, int SymbolsFailed, int SymbolsExcluded);
+
+/// <summary>Where a live round's candles come from (live convention: times in ticks).</summary>
+public interface IRoundMarketDataSource
+{
+    /// <summary>The candles of <paramref name="symbols"/> at the session frequency; the full window when <paramref name="bMaxPeriod"/>.</summary>
+    Task<List<SymbolHistory>> GetRoundDataAsync(int intervalMinutes, List<WatchedSymbol> symbols, bool bMaxPeriod);
+}
+
+public static class AnalyzerRunSymbolEligibility
+{
+    /// <summary>A live candle time (ticks) as a UTC time.</summary>
+    public static DateTime AsUtc(long ticks) => new(ticks, DateTimeKind.Utc);
+}

@@ -19,9 +19,10 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
         public WebApplication App = null!;
         public HttpClient Http = null!;
 
-        public static async Task<RunningApp> StartAsync()
+        public static async Task<RunningApp> StartAsync(Action<string>? seedMain = null)
         {
             var run = new RunningApp();
+            seedMain?.Invoke(run.Db.Connection("main"));
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
@@ -79,18 +80,20 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
     }
 
     [Fact]
-    public async Task StartLoadsTheStandInHistoryThenABusyStartIsRefusedAndStopArchivesTheSession()
+    public async Task StartLoadsTheStandInHistoryThenABusyStartIsRefusedAndStopAndKillSellsTheHoldingsAndArchives()
     {
         await using var run = await RunningApp.StartAsync();
         string main = run.Db.Connection("main"), session = run.Db.Connection("session");
         MelriVelSettings.Save(new MelriVelSettings { Market = "binance", CurrentTradingMode = "Stopped" }, main);
         var bot = new TradeBot { Name = "walker", InitialQty = 1000m, InitialSymbol = "USDT", MinDecisionRounds = 3, FrequencyRounds = 10 };
+        var grid = new TradeBot { Name = "grid", InitialQty = 1000m, InitialSymbol = "USDT", StrategyMode = (long)TradeBot.eStrategyMode.Grid, GridLines = 30, GridSymbol = "BTCUSDT" };
         TradeBot.Save(bot, main);
+        TradeBot.Save(grid, main);
         TradeBotIndicator.Save(new TradeBotIndicator { BotId = bot.Id, IndicatorId = 5, IndicatorFactor = "1000" }, main);
         foreach (var symbol in new[] { "BTCUSDT", "ETHUSDT" })
             WatchedSymbol.Save(new WatchedSymbol { Symbol = symbol, Factor = "1", Market = "binance" }, main);
-        var end = DateTime.UtcNow.Date.AddDays(-1);
-        var request = new { frequencyMinutes = 60, startTimeUtc = end.AddDays(-2), endTimeUtc = end, botIds = new[] { (int)bot.Id },
+        var end = new DateTime(2025, 3, 11, 0, 0, 0, DateTimeKind.Utc); // the stand-in's walk is fixed for a fixed window
+        var request = new { frequencyMinutes = 60, startTimeUtc = end.AddDays(-8), endTimeUtc = end, botIds = new[] { (int)bot.Id, (int)grid.Id },
             botAmounts = new[] { new { botId = bot.Id, initialQty = 500m } } };
 
         var (status, body) = await run.PostAsync("/api/v1/backtest/start", request);
@@ -98,22 +101,83 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
         Assert.Equal("Committed", body.GetProperty("state").GetString());
         Assert.Equal("Backtesting", MelriVelSettings.Get(main).CurrentTradingMode);
         Assert.Equal(["BTCUSDT", "ETHUSDT"], BacktestRunCandle.GetSymbols(session).Order());
-        // 48 hourly rounds to replay after the warm-up the DMI indicator needs (14 + 3 candles).
+        // 192 hourly rounds to replay after the warm-up the DMI indicator needs (14 + 3 candles).
         var feedTimes = BacktestRunCandle.GetTimeline(session);
-        Assert.Equal(48, feedTimes.Count(t => t >= new DateTimeOffset(end.AddDays(-2)).ToUnixTimeMilliseconds()));
-        Assert.True(feedTimes.Length - 48 >= 17);
+        Assert.Equal(192, feedTimes.Count(t => t >= new DateTimeOffset(end.AddDays(-8)).ToUnixTimeMilliseconds()));
+        Assert.True(feedTimes.Length - 192 >= 17);
         Assert.Equal(500m, TradeBot.GetById(bot.Id, main).InitialQty);
 
         (status, body) = await run.PostAsync("/api/v1/backtest/start", request);
         Assert.Equal(HttpStatusCode.Conflict, status);
         Assert.Equal("BACKTEST_SESSION_BUSY", body.GetProperty("code").GetString());
 
+        // Stop once the grid holds a position the rounds bought.
+        for (var t = DateTime.UtcNow; TradeBot.GetById(grid.Id, main).GetStakedPurchaseQty() <= 0m; await Task.Delay(20))
+            Assert.True(DateTime.UtcNow - t < TimeSpan.FromMinutes(1) && MelriVelSettings.Get(main).CurrentTradingMode == "Backtesting");
         (status, _) = await run.PostAsync("/api/v1/backtest/stop", new { StopAndKill = true });
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal("Stopped", MelriVelSettings.Get(main).CurrentTradingMode);
         var archived = Program.melriVel!.AnalyzerEngine!.GetSessionData(Program.melriVel.AnalyzerEngine.LastArchivedSessionFile);
-        var info = Assert.Single(archived.sessionInfo);
-        Assert.Equal((bot.Id, 1L, 60L, 500m), (info.BotId, info.IsBacktest, info.FrequencyMinutes, info.InitialFunds));
+        var info = archived.sessionInfo.Single(i => i.BotId == bot.Id);
+        Assert.Equal((1L, 60L, 500m), (info.IsBacktest, info.FrequencyMinutes, info.InitialFunds));
+        Assert.Contains(archived.tradeBotHistory, h => h.TradeBotId == grid.Id && h.SellReason == (long)TradeBotHistory.eSellReason.SessionStopped);
+        Assert.Equal((0m, 0L), (TradeBot.GetById(grid.Id, main).GetStakedPurchaseQty(), TradeBot.GetById(grid.Id, main).CurrentState));
         Assert.Empty(BacktestRunCandle.GetSymbols(session));
+    }
+
+    /// <summary>Waits for the round loop to archive the session (mode back to Stopped).</summary>
+    static async Task<string> ArchiveAsync(string main)
+    {
+        for (var t = DateTime.UtcNow; DateTime.UtcNow - t < TimeSpan.FromMinutes(3); await Task.Delay(200))
+            if (MelriVelSettings.Get(main).CurrentTradingMode == "Stopped" && Program.melriVel!.AnalyzerEngine!.LastArchivedSessionFile is { Length: > 0 } file)
+                return file;
+        throw new TimeoutException("The backtest did not reach its archive.");
+    }
+
+    [Fact]
+    public async Task AStartedBacktestRunsToItsArchiveWithTheGridBotsTrades()
+    {
+        await using var run = await RunningApp.StartAsync();
+        string main = run.Db.Connection("main");
+        MelriVelSettings.Save(new MelriVelSettings { Market = "binance", CurrentTradingMode = "Stopped" }, main);
+        WatchedSymbol.Save(new WatchedSymbol { Symbol = "BTCUSDT", Factor = "1", Market = "binance" }, main);
+        var walker = new TradeBot { Name = "walker", InitialQty = 1000m, InitialSymbol = "USDT", MinDecisionRounds = 3, FrequencyRounds = 10 };
+        var grid = new TradeBot { Name = "grid", InitialQty = 1000m, InitialSymbol = "USDT", StrategyMode = (long)TradeBot.eStrategyMode.Grid, GridLines = 30, GridSymbol = "BTCUSDT" };
+        TradeBot.Save(walker, main);
+        TradeBot.Save(grid, main);
+        TradeBotIndicator.Save(new TradeBotIndicator { BotId = walker.Id, IndicatorId = 5, IndicatorFactor = "1000" }, main);
+        var end = new DateTime(2025, 3, 6, 0, 0, 0, DateTimeKind.Utc);
+        var (status, _) = await run.PostAsync("/api/v1/backtest/start", new { frequencyMinutes = 60, startTimeUtc = end.AddDays(-3), endTimeUtc = end,
+            botIds = new[] { (int)walker.Id, (int)grid.Id } });
+        Assert.Equal(HttpStatusCode.OK, status);
+
+        var archived = Program.melriVel!.AnalyzerEngine!.GetSessionData(await ArchiveAsync(main));
+        Assert.Equal(2, archived.sessionInfo.Count);
+        var trades = archived.tradeBotHistory.Where(h => h.TradeBotId == grid.Id).Select(h => (TradeBotHistory.eAction)h.Action).ToList();
+        Assert.Contains(TradeBotHistory.eAction.Purchase, trades);
+        Assert.Contains(TradeBotHistory.eAction.Sell, trades);
+        Assert.Contains(archived.tradeBotHistory, h => h.TradeBotId == walker.Id);
+        Assert.Equal(Analyzer.StatusType.Idle, Program.melriVel.AnalyzerEngine.CurrentStatus);
+    }
+
+    [Fact]
+    public async Task AProgramStartedInTradingSimulatedRunsARoundAgainstTheStandIn()
+    {
+        long botId = 0;
+        await using var run = await RunningApp.StartAsync(main =>
+        {
+            TradeBot.Init(main);
+            TradeBotIndicator.Init(main);
+            WatchedSymbol.Init(main);
+            MelriVelSettings.Save(new MelriVelSettings { Market = "binance", CurrentTradingMode = "TradingSimulated", CurrentTradingInterval = 60 }, main);
+            WatchedSymbol.Save(new WatchedSymbol { Symbol = "BTCUSDT", Factor = "1", Market = "binance" }, main);
+            var bot = new TradeBot { Name = "walker", InitialQty = 1000m, InitialSymbol = "USDT", MinDecisionRounds = 3, FrequencyRounds = 10, CurrentState = 1 };
+            TradeBot.Save(bot, main);
+            TradeBotIndicator.Save(new TradeBotIndicator { BotId = bot.Id, IndicatorId = 5, IndicatorFactor = "1000" }, main);
+            botId = bot.Id;
+        });
+        for (var t = DateTime.UtcNow; TradeBotHistory.GetAllForBot(botId, run.Db.Connection("session")).Count == 0; await Task.Delay(200))
+            Assert.True(DateTime.UtcNow - t < TimeSpan.FromMinutes(1), "no decision recorded");
+        Assert.True(SymbolHistory.FindLatestByCode("BTCUSDT", 1000, run.Db.Connection("main")).Count > 100);
     }
 }
