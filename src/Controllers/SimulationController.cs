@@ -358,12 +358,12 @@ public class SimulationController : Controller
             {
                 UserTitle = "More price history is needed",
                 Diagnosis = "Insufficient price history",
-                UserMessage = $"This simulation needs at least {SimulationEngineService.MinimumHistoryCount} candles before it can check the strategy safely.",
+                UserMessage = $"This simulation needs at least {SimulationEngineService.MINIMUM_LOOKBACK_CANDLES} candles before it can check the strategy safely.",
                 UserAction = "Try a symbol with deeper history, such as BTCUSDT or ETHUSDT, and run the check again.",
                 ChecklistKey = "lookback",
                 NextSteps = new List<string>
                 {
-                    $"Use a symbol or dataset with at least {SimulationEngineService.MinimumHistoryCount} candles.",
+                    $"Use a symbol or dataset with at least {SimulationEngineService.MINIMUM_LOOKBACK_CANDLES} candles.",
                     "Retry the simulation after selecting a deeper history source."
                 }
             },
@@ -555,7 +555,7 @@ public class SimulationController : Controller
             };
         }
 
-        if (analyzer.CurrentStatus == Analyzer.StatusType.Initializing ||
+        if (analyzer.CurrentStatus == Analyzer.StatusType.StartingUp ||
             analyzer.CurrentStatus == Analyzer.StatusType.NoSettingsError ||
             hasMissingCredentials)
         {
@@ -840,7 +840,7 @@ public class SimulationController : Controller
         {
             SYSTEM_INITIALIZING_CODE => "MelriVel is starting up. Try validation again in a moment.",
             SYMBOL_REQUIRED_CODE => "Select a symbol before running validation.",
-            "INSUFFICIENT_DATA_LOOKBACK" => $"Data check failed: at least {SimulationEngineService.MinimumHistoryCount} candles are required before the starter simulation can run.",
+            "INSUFFICIENT_DATA_LOOKBACK" => $"Data check failed: at least {SimulationEngineService.MINIMUM_LOOKBACK_CANDLES} candles are required before the starter simulation can run.",
             DATA_INTEGRITY_EXCEPTION_CODE => string.Equals(failureCode, DATA_VALIDATION_FAILURE_CODE, StringComparison.Ordinal)
                 ? "Data check failed: MelriVel found missing, zero-value, or inconsistent candles in the selected history."
                 : "Data check failed: MelriVel found a data integrity issue in the selected history.",
@@ -871,10 +871,10 @@ public class SimulationController : Controller
 
     internal static void ValidateLookbackPreCondition(int candleCount, string symbol)
     {
-        if (candleCount < SimulationEngineService.MinimumHistoryCount)
+        if (candleCount < SimulationEngineService.MINIMUM_LOOKBACK_CANDLES)
         {
             throw new DataIntegrityException(
-                $"Symbol '{symbol}' returned {candleCount} candles after filtering, which is below the minimum of {SimulationEngineService.MinimumHistoryCount}.",
+                $"Symbol '{symbol}' returned {candleCount} candles after filtering, which is below the minimum of {SimulationEngineService.MINIMUM_LOOKBACK_CANDLES}.",
                 "INSUFFICIENT_DATA_LOOKBACK");
         }
     }
@@ -992,7 +992,7 @@ public class SimulationController : Controller
             var filteredHistory = SelectScenarioHistory(allHistory, symbol, durationCandles);
 
             ValidateFilteredOhlcvHistory(filteredHistory);
-            ValidateLookbackPreCondition(filteredHistory.Count, symbol); // Keep aligned with SimulationEngineService.MinimumHistoryCount.
+            ValidateLookbackPreCondition(filteredHistory.Count, symbol); // Keep aligned with SimulationEngineService.MINIMUM_LOOKBACK_CANDLES.
 
             return Json(new
             {
@@ -1141,7 +1141,7 @@ public class SimulationController : Controller
             {
                 return CreateFailureResult(
                     MISSING_MARKET_REGIME_CODE,
-                    "MarketRegime is required for non-wizard simulation runs. Valid values: Bullish, Bearish, Sideways, Volatile.",
+                    "MarketRegime is required for non-wizard simulation runs. Valid values: Sideways, Bull, Bear.",
                     StatusCodes.Status400BadRequest,
                     includeValidationFields: false);
             }

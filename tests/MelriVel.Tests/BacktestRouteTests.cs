@@ -9,11 +9,12 @@ using Microsoft.AspNetCore.Builder;
 namespace MelriVel.Tests;
 
 /// <summary>The backtest routes on the started program (a bearer token from the sign-in stand-in), history from the market stand-in.</summary>
+[Collection("RunningApp")]
 public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
 {
     public BacktestRouteTests(MarketStandInFixture _) { }
 
-    sealed class RunningApp : IAsyncDisposable
+    internal sealed class RunningApp : IAsyncDisposable
     {
         public readonly TestDatabase Db = new();
         public WebApplication App = null!;

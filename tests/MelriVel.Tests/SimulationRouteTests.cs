@@ -1,0 +1,109 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using MelriVel.Data;
+using RunningApp = MelriVel.Tests.BacktestRouteTests.RunningApp;
+
+namespace MelriVel.Tests;
+
+/// <summary>The simulation and deployment routes on the started program: scenario candles from the shipped CSVs, the health check against the market stand-in.</summary>
+[Collection("RunningApp")]
+public class SimulationRouteTests : IClassFixture<MarketStandInFixture>
+{
+    public SimulationRouteTests(MarketStandInFixture _) { }
+
+    static async Task<(HttpStatusCode Status, JsonElement Body)> GetAsync(HttpClient http, string route)
+    {
+        using var response = await http.GetAsync(route);
+        return (response.StatusCode, await response.Content.ReadFromJsonAsync<JsonElement>());
+    }
+
+    /// <summary>Saves an SMA bot and runs the BTC sample for it; returns the bot and the session.</summary>
+    static async Task<(TradeBot Bot, string SessionId)> SimulateSavedBotAsync(RunningApp run)
+    {
+        var main = run.Db.Connection("main");
+        var bot = new TradeBot { Name = "sma", InitialQty = 1000m, InitialSymbol = "USDT", MinDecisionRounds = 3, FrequencyRounds = 10 };
+        TradeBot.Save(bot, main);
+        TradeBotIndicator.Save(new TradeBotIndicator { BotId = bot.Id, IndicatorId = TradeBotIndicatorType.InTy_SimpleMovingAverage, IndicatorFactor = "1000" }, main);
+        var (status, body) = await run.PostAsync("/api/v1/simulate/run-sample", new { symbol = "BTCUSDT", durationCandles = 120, botId = bot.Id,
+            botConfigHash = TradeBot.ComputeConfigHash(TradeBot.GetById(bot.Id, main), ConfigHashSourceContext.Simulation), marketRegime = "Bull" });
+        Assert.True(status == HttpStatusCode.OK, body.ToString());
+        return (bot, body.GetProperty("sessionId").GetString()!);
+    }
+
+    [Fact]
+    public async Task ValidateDataPassesForAShippedSymbolAndFailsForAnUnknownOne()
+    {
+        await using var run = await RunningApp.StartAsync();
+        var (status, body) = await GetAsync(run.Http, "/api/v1/simulate/validate-data?symbol=SOLUSDT&durationCandles=60");
+        Assert.Equal((HttpStatusCode.OK, "PASS"), (status, body.GetProperty("status").GetString()));
+
+        (status, body) = await GetAsync(run.Http, "/api/v1/simulate/validate-data?symbol=FOOUSDT&durationCandles=60");
+        Assert.Equal((HttpStatusCode.BadRequest, "FAIL"), (status, body.GetProperty("status").GetString()));
+        Assert.Equal("INSUFFICIENT_DATA_LOOKBACK", body.GetProperty("failureCode").GetString());
+    }
+
+    [Fact]
+    public async Task RunSampleLogsTheTradesOfItsSessionAndRefusesTooFewCandles()
+    {
+        await using var run = await RunningApp.StartAsync();
+        var (status, body) = await run.PostAsync("/api/v1/simulate/run-sample", new { symbol = "ETHUSDT", durationCandles = 120, isWizardRun = true });
+        Assert.Equal(HttpStatusCode.OK, status);
+        var logs = SimulatedTradesLog.GetAllForSession(body.GetProperty("sessionId").GetString()!, run.Db.Connection("session"));
+        var trades = logs.Count(l => l.Action != (long)SimulatedTradesLog.eAction.Hold);
+        Assert.True(trades > 0);
+        Assert.Equal(trades, body.GetProperty("totalTrades").GetInt32());
+        Assert.Equal(decimal.Round(logs.Sum(l => l.PnlAmount), 8), body.GetProperty("totalPnl").GetDecimal());
+        Assert.Equal("Sideways", body.GetProperty("marketRegime").GetString(), ignoreCase: true);
+
+        (status, body) = await run.PostAsync("/api/v1/simulate/run-sample", new { symbol = "ETHUSDT", durationCandles = 30, marketRegime = "Bear" });
+        Assert.Equal((HttpStatusCode.BadRequest, "INSUFFICIENT_DATA_LOOKBACK"), (status, body.GetProperty("code").GetString()));
+    }
+
+    [Fact]
+    public async Task TrackFunnelStepRecordsAStepWithoutATokenAndRefusesAMissingStep()
+    {
+        await using var run = await RunningApp.StartAsync();
+        using var anonymous = new HttpClient { BaseAddress = run.Http.BaseAddress };
+        using var response = await anonymous.PostAsJsonAsync("/api/v1/track-funnel-step",
+            new { sessionId = "s-1", funnel_stage = "READINESS_VIEW", funnel_step = "CTA_CLICKED", is_success = true });
+        var body = await response.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(("TRACKED", true), (body.GetProperty("status").GetString(), body.GetProperty("is_new_session").GetBoolean()));
+        Assert.Single(EngineeringBiFunnelDailyRecord.GetBySessionId("s-1", run.Db.Connection("session")));
+
+        using var refused = await anonymous.PostAsJsonAsync("/api/v1/track-funnel-step", new { sessionId = "s-1", funnel_stage = "READINESS_VIEW" });
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+    }
+
+    [Fact]
+    public async Task SignalBreakdownSumsTheSessionAndRecommendsUnusedIndicatorsFromAnAnalysisOfTheBot()
+    {
+        await using var run = await RunningApp.StartAsync();
+        var (bot, sessionId) = await SimulateSavedBotAsync(run);
+        var (status, body) = await GetAsync(run.Http, $"/api/v1/simulation/signal-breakdown/{sessionId}?botId={bot.Id}&durationCandles=12");
+        Assert.Equal(HttpStatusCode.OK, status);
+        var logs = SimulatedTradesLog.GetAllForSession(sessionId, run.Db.Connection("session"));
+        Assert.Equal(logs.Where(l => l.Action == (long)SimulatedTradesLog.eAction.Sell).Sum(l => l.PnlAmount),
+            body.GetProperty("signalBreakdown").EnumerateArray().Sum(r => r.GetProperty("pnlAmount").GetDecimal()));
+        var recommended = body.GetProperty("recommendedIndicators").EnumerateArray().Select(r => r.GetProperty("indicatorId").GetInt32()).ToList();
+        Assert.True(recommended.Count is >= 1 and <= 3, body.ToString());
+        Assert.DoesNotContain(TradeBotIndicatorType.InTy_SimpleMovingAverage, recommended);
+
+        (status, body) = await GetAsync(run.Http, "/api/v1/simulation/signal-breakdown/no-such-session");
+        Assert.Equal((HttpStatusCode.NotFound, "SESSION_NOT_FOUND"), (status, body.GetProperty("code").GetString()));
+    }
+
+    [Fact]
+    public async Task SignalContributionDetailListsTheBuysAndSellsOfTheSession()
+    {
+        await using var run = await RunningApp.StartAsync();
+        var (_, sessionId) = await SimulateSavedBotAsync(run);
+        var (status, body) = await GetAsync(run.Http, $"/api/v1/simulation/signal-contribution-detail/{sessionId}");
+        Assert.Equal(HttpStatusCode.OK, status);
+        var logs = SimulatedTradesLog.GetAllForSession(sessionId, run.Db.Connection("session"));
+        Assert.Equal(logs.Count(l => l.Action != (long)SimulatedTradesLog.eAction.Hold), body.GetProperty("trades").GetArrayLength());
+
+        (status, body) = await GetAsync(run.Http, "/api/v1/simulation/signal-contribution-detail/no-such-session");
+        Assert.Equal((HttpStatusCode.NotFound, "SESSION_NOT_FOUND"), (status, body.GetProperty("code").GetString()));
+    }
+}
