@@ -31,6 +31,17 @@ public class SimulationRouteTests : IClassFixture<MarketStandInFixture>
         return (bot, body.GetProperty("sessionId").GetString()!);
     }
 
+    /// <summary>Starts a one-day backtest of the bot on the stand-in market; the analyzer then reports Idle (a healthy connection).</summary>
+    static async Task StartBacktestAsync(RunningApp run, TradeBot bot)
+    {
+        var main = run.Db.Connection("main");
+        MelriVelSettings.Save(new MelriVelSettings { Market = "binance", CurrentTradingMode = "Stopped" }, main);
+        WatchedSymbol.Save(new WatchedSymbol { Symbol = "BTCUSDT", Factor = "1", Market = "binance" }, main);
+        var end = DateTime.UtcNow.Date.AddDays(-1);
+        var (status, _) = await run.PostAsync("/api/v1/backtest/start", new { frequencyMinutes = 60, startTimeUtc = end.AddDays(-1), endTimeUtc = end, botIds = new[] { (int)bot.Id } });
+        Assert.Equal(HttpStatusCode.OK, status);
+    }
+
     [Fact]
     public async Task ValidateDataPassesForAShippedSymbolAndFailsForAnUnknownOne()
     {
@@ -105,5 +116,60 @@ public class SimulationRouteTests : IClassFixture<MarketStandInFixture>
 
         (status, body) = await GetAsync(run.Http, "/api/v1/simulation/signal-contribution-detail/no-such-session");
         Assert.Equal((HttpStatusCode.NotFound, "SESSION_NOT_FOUND"), (status, body.GetProperty("code").GetString()));
+    }
+
+    [Fact]
+    public async Task BetaCheckPassesASimulatedLowRiskBotOnAHealthyAnalyzerAndMissesAnUnknownSession()
+    {
+        await using var run = await RunningApp.StartAsync();
+        var (bot, sessionId) = await SimulateSavedBotAsync(run);
+        await StartBacktestAsync(run, bot);
+        var (status, body) = await GetAsync(run.Http, $"/api/v1/deployment/beta-check/{sessionId}");
+        Assert.True(status == HttpStatusCode.OK && body.GetProperty("isBetaEligible").GetBoolean(), body.ToString());
+
+        (status, body) = await GetAsync(run.Http, "/api/v1/deployment/beta-check/no-such-session");
+        Assert.Equal((HttpStatusCode.NotFound, false), (status, body.GetProperty("isBetaEligible").GetBoolean()));
+    }
+
+    [Fact]
+    public async Task ConfirmLiveChecksTheHashIssuesATokenAndReportsIt()
+    {
+        await using var run = await RunningApp.StartAsync();
+        var (bot, sessionId) = await SimulateSavedBotAsync(run);
+        await StartBacktestAsync(run, bot);
+        var hash = TradeBot.ComputeConfigHash(TradeBot.GetById(bot.Id, run.Db.Connection("main")), ConfigHashSourceContext.LiveBot);
+        object Request(string scope, string configHash) => new { botId = bot.Id, sessionId, scope, simulationBotConfigHash = configHash };
+
+        var (status, body) = await run.PostAsync("/api/v1/deployment/confirm-live", Request("HASH_ONLY", "0" + hash));
+        Assert.Equal((HttpStatusCode.BadRequest, "CREDENTIAL_MISMATCH"), (status, body.GetProperty("code").GetString()));
+        (status, body) = await run.PostAsync("/api/v1/deployment/confirm-live", Request("HASH_ONLY", hash));
+        Assert.Equal((HttpStatusCode.OK, "HASH_VERIFIED"), (status, body.GetProperty("status").GetString()));
+        (status, body) = await run.PostAsync("/api/v1/deployment/confirm-live", Request("TOKEN_ONLY", hash));
+        Assert.Equal((HttpStatusCode.ServiceUnavailable, "TOKEN_EXPIRED"), (status, body.GetProperty("status").GetString()));
+
+        (status, body) = await run.PostAsync("/api/v1/deployment/confirm-live", Request("FULL", hash));
+        Assert.True(status == HttpStatusCode.OK && body.GetProperty("status").GetString() == "DEPLOYMENT_READY", body.ToString());
+        var token = body.GetProperty("activationToken").GetString();
+        (status, body) = await run.PostAsync("/api/v1/deployment/confirm-live", Request("TOKEN_ONLY", hash));
+        Assert.Equal(("TOKEN_VALID", token), (body.GetProperty("status").GetString(), body.GetProperty("activationToken").GetString()));
+    }
+
+    [Fact]
+    public async Task PreLiveHealthCheckReachesTheStandInMarketOnlyWithTheIssuedToken()
+    {
+        await using var run = await RunningApp.StartAsync();
+        var (bot, sessionId) = await SimulateSavedBotAsync(run);
+        await StartBacktestAsync(run, bot);
+        var hash = TradeBot.ComputeConfigHash(TradeBot.GetById(bot.Id, run.Db.Connection("main")), ConfigHashSourceContext.LiveBot);
+        var (_, body) = await run.PostAsync("/api/v1/deployment/confirm-live", new { botId = bot.Id, sessionId, simulationBotConfigHash = hash });
+        var token = body.GetProperty("activationToken").GetString()!;
+
+        var (status, refused) = await run.PostAsync("/api/v1/deployment/pre-live-health-check", new { activationToken = token + "x", sessionId, botId = bot.Id });
+        Assert.Equal((HttpStatusCode.BadRequest, "HEALTH_CHECK_TOKEN_INVALID"), (status, refused.GetProperty("code").GetString()));
+
+        (status, body) = await run.PostAsync("/api/v1/deployment/pre-live-health-check", new { activationToken = token, sessionId, botId = bot.Id });
+        Assert.True(status == HttpStatusCode.OK && body.GetProperty("status").GetString() == "OK", body.ToString());
+        Assert.Equal(["MarketTime", "TradingSymbols"], body.GetProperty("checks").EnumerateArray()
+            .Where(c => c.GetProperty("passed").GetBoolean()).Select(c => c.GetProperty("name").GetString()));
     }
 }
