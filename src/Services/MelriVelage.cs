@@ -218,10 +218,6 @@ public static class MelriVelage
     internal static object? FromDb(object value, Type type)
     {
         var target = Nullable.GetUnderlyingType(type) ?? type;
-        if (value is DBNull)
-        {
-            return type.IsValueType && Nullable.GetUnderlyingType(type) == null ? Activator.CreateInstance(type) : null;
-        }
         if (target.IsEnum)
         {
             return Enum.ToObject(target, Convert.ToInt64(value, CultureInfo.InvariantCulture));

@@ -42,7 +42,8 @@ public sealed class SqliteCollection<T> where T : new()
         var byName = MelriVelage.GetFieldProperties<T>().ToDictionary(x => x.Name, StringComparer.OrdinalIgnoreCase);
         for (int i = 0; i < reader.FieldCount; i++)
         {
-            if (byName.TryGetValue(reader.GetName(i), out var property))
+            // A NULL column keeps the entity's own default.
+            if (byName.TryGetValue(reader.GetName(i), out var property) && !reader.IsDBNull(i))
             {
                 property.SetValue(item, MelriVelage.FromDb(reader.GetValue(i), property.PropertyType));
             }
