@@ -162,6 +162,15 @@ namespace MelriVel
                 if (live) await ReconcileOutstandingLiveOrdersAsync(ct);
                 if (sessionStartedAt == DateTime.MinValue) sessionStartedAt = DateTime.Now;
                 if (regimeUniverse.IsEmpty) regimeUniverse = RegimeSymbolUniverse.FromWatched(watched);
+                if (await IsMarketClosedNowAsync(mrkt))
+                {
+                    // No trading round while the market is closed: a monitor round (exits of held positions
+                    // only, on the stored candles) runs instead and reports the closed market.
+                    var monitor = await RunMonitorRoundAsync(bots, ct);
+                    logger.LogInformation("Monitor round {Round}: {Result} ({Reason}).", iteration, monitor.Result, monitor.Reason);
+                    currentStatus = StatusType.MarketClosed;
+                    return TradingRoundResult.Skipped;
+                }
                 liveRoundData ??= CreateLiveRoundData(mrkt, bots, intervalMinutes);
                 // Held symbols that left the watch list still need their candles for exits.
                 var fetch = watched.Concat(BuildMonitorSymbols(SelectMonitorBots(settings?.CurrentTradingMode, bots), market)
@@ -176,13 +185,6 @@ namespace MelriVel
                 lastSymbolRefresh = DateTime.Now;
                 ClearCaches();
                 iteration++;
-                if (await IsMarketClosedNowAsync(mrkt))
-                {
-                    var monitor = await RunMonitorRoundAsync(bots, ct);
-                    logger.LogInformation("Monitor round {Round}: {Result} ({Reason}).", iteration, monitor.Result, monitor.Reason);
-                    currentStatus = StatusType.MarketClosed;
-                    return TradingRoundResult.Skipped;
-                }
                 currentRoundOutcome = AnalyzerRoundOutcome.Completed;
                 await RunPredictionsForRound(bots, watched, !tradingBoundaryLogged, AnalyzerRoundKind.Trading);
                 EnterTradingBoundary(null);
