@@ -10,7 +10,12 @@ namespace MelriVel.Tests;
 /// <summary>Runs the market stand-in (stubs/MarketStandIn) in this process on a free loopback port and points every connection at it.</summary>
 public sealed class MarketStandInFixture
 {
-    public MarketStandInFixture()
+    // One stand-in for the whole run: the connections read its URL from process-wide environment variables.
+    static readonly Lazy<bool> Started = new(Start);
+
+    public MarketStandInFixture() => _ = Started.Value;
+
+    static bool Start()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -24,7 +29,7 @@ public sealed class MarketStandInFixture
         using var http = new HttpClient();
         for (int i = 0; ; i++)
         {
-            try { http.GetStringAsync(url + "/api/v3/time").GetAwaiter().GetResult(); return; }
+            try { http.GetStringAsync(url + "/api/v3/time").GetAwaiter().GetResult(); return true; }
             catch (HttpRequestException) when (i < 100) { Thread.Sleep(100); }
         }
     }
