@@ -11,8 +11,6 @@ namespace MelriVel.Data;
 public class TradeBotIndicator
 {
   protected const string TABLE_NAME = "TradeBotIndicators";
-  /// <summary>The call of one indicator, numbered as BotTickerPredictionSignal (Neutral 0, Buy 1, Sell 2).</summary>
-  public enum TradeAction { HOLD, BUY_STAKE, SELL_STAKE }
   public long Id { get; set; }
   public long BotId { get; set; } = 0;
   public long IndicatorId { get; set; } = 0;

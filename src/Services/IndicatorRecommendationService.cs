@@ -65,7 +65,7 @@ namespace MelriVel.Services
                         "Recommended Next Step is empty for botless sessions. Open a bot draft first if you want MelriVel to queue indicator ideas for re-simulation.");
                 }
 
-                if (!sessionRecords.Any(record => record.Action == (long)TradeAction.BUY_STAKE || record.Action == (long)TradeAction.SELL_STAKE))
+                if (!sessionRecords.Any(record => record.Action == (long)SimulatedTradesLog.eAction.Buy || record.Action == (long)SimulatedTradesLog.eAction.Sell))
                 {
                     return CreateEmptyResult(
                         "Recommended Next Step is empty because this session recorded zero executed trades in the tested window.");
@@ -246,7 +246,7 @@ namespace MelriVel.Services
 
                 var signal = ResolveSignal(signalCapture[index]);
                 var predictedMagnitude = ResolvePredictedMagnitude(signalCapture[index]);
-                if (signal == (long)TradeBotIndicator.TradeAction.HOLD || predictedMagnitude <= 0)
+                if (signal == (long)BotTickerPredictionSignal.Neutral || predictedMagnitude <= 0)
                 {
                     continue;
                 }
@@ -266,8 +266,8 @@ namespace MelriVel.Services
                 var actualReturn = (sessionWindow[priceIndex].lastPrice - currentPrice) / currentPrice;
 
                 var isAligned =
-                    (signal == (long)TradeBotIndicator.TradeAction.BUY_STAKE && actualReturn > 0) ||
-                    (signal == (long)TradeBotIndicator.TradeAction.SELL_STAKE && actualReturn < 0);
+                    (signal == (long)BotTickerPredictionSignal.Buy && actualReturn > 0) ||
+                    (signal == (long)BotTickerPredictionSignal.Sell && actualReturn < 0);
 
                 if (isAligned)
                 {
@@ -411,7 +411,7 @@ namespace MelriVel.Services
             botCopy.Id = sourceBot.Id > 0 ? sourceBot.Id : 1;
             // Starting in SELL_STAKE with zero quantity puts the copy in an unstaked state holding
             // only the start symbol.
-            botCopy.CurrentState = (long)TradeAction.SELL_STAKE;
+            botCopy.CurrentState = (long)SimulatedTradesLog.eAction.Sell;
             botCopy.CurrentQty = 0;
             botCopy.CurrentSymbol = string.IsNullOrWhiteSpace(botCopy.InitialSymbol) ? "USDT" : botCopy.InitialSymbol;
             botCopy.WatchingSymbols = string.Empty;
