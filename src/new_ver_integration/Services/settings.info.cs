@@ -1,6 +1,4 @@
-using new_ver_integration.Models;
 using new_ver_integration.Services;
-using new_ver_integration.ML;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.ML.Data;
