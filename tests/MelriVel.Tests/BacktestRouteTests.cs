@@ -32,6 +32,8 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
                 "--ConnectionStrings:Main=" + run.Db.Connection("main"), "--ConnectionStrings:Session=" + run.Db.Connection("session"),
                 "--ConnectionStrings:Alerts=" + run.Db.Connection("alerts")]);
             await run.App.StartAsync();
+            // The round loop leaves StartingUp once it runs.
+            for (var i = 0; i < 200 && Program.melriVel!.AnalyzerEngine!.CurrentStatus == Analyzer.StatusType.StartingUp; i++) await Task.Delay(25);
             run.Http = new HttpClient { BaseAddress = new Uri(url) };
             run.Http.DefaultRequestHeaders.Authorization =
                 new AuthenticationHeaderValue("Bearer", SignInToken.Issue(run.Db.Connection("main"), "tester", TimeSpan.FromMinutes(10)));

@@ -31,17 +31,6 @@ public class SimulationRouteTests : IClassFixture<MarketStandInFixture>
         return (bot, body.GetProperty("sessionId").GetString()!);
     }
 
-    /// <summary>Starts a one-day backtest of the bot on the stand-in market; the analyzer then reports Idle (a healthy connection).</summary>
-    static async Task StartBacktestAsync(RunningApp run, TradeBot bot)
-    {
-        var main = run.Db.Connection("main");
-        MelriVelSettings.Save(new MelriVelSettings { Market = "binance", CurrentTradingMode = "Stopped" }, main);
-        WatchedSymbol.Save(new WatchedSymbol { Symbol = "BTCUSDT", Factor = "1", Market = "binance" }, main);
-        var end = DateTime.UtcNow.Date.AddDays(-1);
-        var (status, _) = await run.PostAsync("/api/v1/backtest/start", new { frequencyMinutes = 60, startTimeUtc = end.AddDays(-1), endTimeUtc = end, botIds = new[] { (int)bot.Id } });
-        Assert.Equal(HttpStatusCode.OK, status);
-    }
-
     [Fact]
     public async Task ValidateDataPassesForAShippedSymbolAndFailsForAnUnknownOne()
     {
@@ -123,7 +112,6 @@ public class SimulationRouteTests : IClassFixture<MarketStandInFixture>
     {
         await using var run = await RunningApp.StartAsync();
         var (bot, sessionId) = await SimulateSavedBotAsync(run);
-        await StartBacktestAsync(run, bot);
         var (status, body) = await GetAsync(run.Http, $"/api/v1/deployment/beta-check/{sessionId}");
         Assert.True(status == HttpStatusCode.OK && body.GetProperty("isBetaEligible").GetBoolean(), body.ToString());
 
@@ -136,7 +124,6 @@ public class SimulationRouteTests : IClassFixture<MarketStandInFixture>
     {
         await using var run = await RunningApp.StartAsync();
         var (bot, sessionId) = await SimulateSavedBotAsync(run);
-        await StartBacktestAsync(run, bot);
         var hash = TradeBot.ComputeConfigHash(TradeBot.GetById(bot.Id, run.Db.Connection("main")), ConfigHashSourceContext.LiveBot);
         object Request(string scope, string configHash) => new { botId = bot.Id, sessionId, scope, simulationBotConfigHash = configHash };
 
@@ -159,7 +146,6 @@ public class SimulationRouteTests : IClassFixture<MarketStandInFixture>
     {
         await using var run = await RunningApp.StartAsync();
         var (bot, sessionId) = await SimulateSavedBotAsync(run);
-        await StartBacktestAsync(run, bot);
         var hash = TradeBot.ComputeConfigHash(TradeBot.GetById(bot.Id, run.Db.Connection("main")), ConfigHashSourceContext.LiveBot);
         var (_, body) = await run.PostAsync("/api/v1/deployment/confirm-live", new { botId = bot.Id, sessionId, simulationBotConfigHash = hash });
         var token = body.GetProperty("activationToken").GetString()!;
