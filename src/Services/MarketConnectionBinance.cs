@@ -7,6 +7,7 @@ namespace MelriVel.Services
         protected override string ExchangeNameId => "BinanceUS";
         protected override string IdleSymbol => "USDT";
         protected override string[] QuoteAssetFilters => ["USDT"];
+        protected override string? DefaultBaseUrl => EXCHANGE_BASE_URL;
 
         public MarketConnectionBinance(ILogger logger) : base(Markets.BinanceUS, logger)
         {

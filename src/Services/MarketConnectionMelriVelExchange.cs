@@ -37,8 +37,13 @@ namespace MelriVel.Services
         {
         }
 
-        /// <summary>The REST base URL; MELRIVEL_EXCHANGE_URL overrides the constant.</summary>
-        protected static string BaseUrl => Environment.GetEnvironmentVariable("MELRIVEL_EXCHANGE_URL") ?? EXCHANGE_BASE_URL;
+        /// <summary>The venue's own REST host; only Binance.US serves this API at a known host (EXCHANGE_BASE_URL).</summary>
+        protected virtual string? DefaultBaseUrl => null;
+
+        /// <summary>The REST base URL: MELRIVEL_EXCHANGE_URL, else the venue's default. A venue without
+        /// one refuses to send its keys anywhere.</summary>
+        protected string BaseUrl => Environment.GetEnvironmentVariable("MELRIVEL_EXCHANGE_URL") ?? DefaultBaseUrl
+            ?? throw new InvalidOperationException($"{ExchangeNameId}: set MELRIVEL_EXCHANGE_URL to the venue's API host.");
 
         /// <summary>The API secret as used for signing.</summary>
         protected virtual string NormalizeApiSecret(string secret) => (secret ?? string.Empty).Trim();

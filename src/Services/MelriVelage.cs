@@ -111,7 +111,11 @@ public static class MelriVelage
             .Where(p => p.Name != "Id")
             .Select(p => $"\"{p.Name}\" {SqlType(p.PropertyType)}");
         Execute(conn, tx, $"CREATE TABLE IF NOT EXISTS \"{tableName}\" (Id INTEGER PRIMARY KEY AUTOINCREMENT{string.Concat(columns.Select(c => ", " + c))})");
-        knownTables[key] = true;
+        // A table made inside a transaction is only known once that commits, so it is not cached.
+        if (tx == null)
+        {
+            knownTables[key] = true;
+        }
     }
 
     /// <summary>The public read/write properties of scalar type that make the entity's columns.</summary>
@@ -212,6 +216,8 @@ public static class MelriVelage
         null => DBNull.Value,
         Enum e => Convert.ToInt64(e, CultureInfo.InvariantCulture),
         bool b => b ? 1L : 0L,
+        // Round-trip text keeps the kind (UTC stays UTC).
+        DateTime d => d.ToString("O", CultureInfo.InvariantCulture),
         _ => value,
     };
 

@@ -36,10 +36,12 @@ public sealed class SqliteCollection<T> where T : new()
         return rows;
     }
 
+    private static readonly Dictionary<string, System.Reflection.PropertyInfo> byName =
+        MelriVelage.GetFieldProperties<T>().ToDictionary(x => x.Name, StringComparer.OrdinalIgnoreCase);
+
     public T FromDataReader(SqliteDataReader reader)
     {
         var item = new T();
-        var byName = MelriVelage.GetFieldProperties<T>().ToDictionary(x => x.Name, StringComparer.OrdinalIgnoreCase);
         for (int i = 0; i < reader.FieldCount; i++)
         {
             // A NULL column keeps the entity's own default.

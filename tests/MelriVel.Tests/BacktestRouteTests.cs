@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using MelriVel.Data;
 using Microsoft.AspNetCore.Builder;
@@ -24,17 +23,13 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
         {
             var run = new RunningApp();
             seedMain?.Invoke(run.Db.Connection("main"));
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
-            run.App = Program.Build(["--urls", url, "--Logging:LogLevel:Default=Warning",
+            run.App = Program.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning",
                 "--ConnectionStrings:Main=" + run.Db.Connection("main"), "--ConnectionStrings:Session=" + run.Db.Connection("session"),
                 "--ConnectionStrings:Alerts=" + run.Db.Connection("alerts")]);
             await run.App.StartAsync();
             // The round loop leaves StartingUp once it runs.
             for (var i = 0; i < 200 && Program.melriVel!.AnalyzerEngine!.CurrentStatus == Analyzer.StatusType.StartingUp; i++) await Task.Delay(25);
-            run.Http = new HttpClient { BaseAddress = new Uri(url) };
+            run.Http = new HttpClient { BaseAddress = new Uri(run.App.Urls.First()) };
             run.Http.DefaultRequestHeaders.Authorization =
                 new AuthenticationHeaderValue("Bearer", SignInToken.Issue(run.Db.Connection("main"), "tester", TimeSpan.FromMinutes(10)));
             return run;
