@@ -187,14 +187,19 @@ namespace MelriVel
         private void LogWarmupWindow(AnalyzerRunMode mode, WarmupWindowPlan window) =>
             logger.LogInformation(WarmupTelemetry.WindowPlanned(mode, window));
 
-        /// <summary>The accelerator the bots' indicators run on, made on first use.</summary>
+        private readonly object acceleratorRuntimeLock = new();
+
+        /// <summary>The accelerator the bots' indicators run on, made on first use (once, whoever asks first).</summary>
         protected AnalyzerAcceleratorRuntime EnsureAcceleratorRuntime()
         {
-            if (acceleratorRuntime == null || acceleratorRuntime.IsDisposed)
-                acceleratorRuntime = AnalyzerAcceleratorRuntime.Create(settings?.PreferredMathProcessor ?? string.Empty, logger);
-            if (Interlocked.Exchange(ref acceleratorRuntimeLogged, 1) == 0)
-                logger.LogInformation("Analyzer accelerator: {Device}", acceleratorRuntime.Describe());
-            return acceleratorRuntime;
+            lock (acceleratorRuntimeLock)
+            {
+                if (acceleratorRuntime == null || acceleratorRuntime.IsDisposed)
+                    acceleratorRuntime = AnalyzerAcceleratorRuntime.Create(settings?.PreferredMathProcessor ?? string.Empty, logger);
+                if (Interlocked.Exchange(ref acceleratorRuntimeLogged, 1) == 0)
+                    logger.LogInformation("Analyzer accelerator: {Device}", acceleratorRuntime.Describe());
+                return acceleratorRuntime;
+            }
         }
 
         private void ReleaseAcceleratorRuntime()

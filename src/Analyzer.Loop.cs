@@ -107,10 +107,10 @@ namespace MelriVel
                 if (!run.Feed.TryNext(out var openTime, out _)) return;
                 iteration++;
                 run.CurrentOpenTime = openTime;
-                ClearCaches();
+                symbolCache.ClearCaches();
                 var firstRound = run.IsFreshStart;
-                var watched = WatchedSymbol.GetAllForMarket(settings?.Market ?? string.Empty, dbConnectionString)
-                    .Where(w => run.Feed.Symbols.Contains(w.Symbol, StringComparer.OrdinalIgnoreCase)).ToList();
+                // The run's own symbols (resolved at its start): the watch list may have changed since.
+                var watched = run.Feed.Symbols.Select(s => new WatchedSymbol { Symbol = s, Factor = "1" }).ToList();
                 var bots = run.SessionStore.GetBots().Where(b => b.CurrentState == (long)TradeBot.eBotState.SimulateOnly
                     || b.CurrentState == (long)TradeBot.eBotState.Live).ToList();
                 await RunPredictionsForRound(bots, watched, firstRound, AnalyzerRoundKind.Trading);
@@ -183,7 +183,10 @@ namespace MelriVel
                 SymbolHistory.SaveRoundCandles(candles, dbConnectionString);
                 currentComms = CommStatusType.NoIO;
                 lastSymbolRefresh = DateTime.Now;
-                ClearCaches();
+                symbolCache.ClearCaches();
+                // A restarted process goes on from the session history's last round.
+                if (!tradingBoundaryLogged)
+                    iteration = Math.Max(iteration, bots.SelectMany(b => TradeBotHistory.GetLatestForBot(b.Id, 1, dbSessionConnectionString)).Select(h => h.Round).DefaultIfEmpty(0L).Max());
                 iteration++;
                 currentRoundOutcome = AnalyzerRoundOutcome.Completed;
                 await RunPredictionsForRound(bots, watched, !tradingBoundaryLogged, AnalyzerRoundKind.Trading);

@@ -1,4 +1,4 @@
-using System.Runtime.CompilerServices;
+using System.Collections.Concurrent;
 using MelriVel.Bots;
 using MelriVel.Data;
 using MelriVel.Data.Interfaces;
@@ -16,19 +16,19 @@ namespace MelriVel
     /// </summary>
     public partial class Analyzer
     {
-        // One decision engine per bot instance, so its model caches live across rounds.
-        private readonly ConditionalWeakTable<TradeBot, TradeBotBase> botEngines = new();
+        // One decision engine per bot, so its model caches live across rounds (it reads the round's bot instance).
+        private readonly ConcurrentDictionary<long, TradeBotBase> botEngines = new();
 
         /// <summary>
         /// Runs one round over <paramref name="tradeBots"/>: prediction bots decide and act, then (in
         /// trading rounds) ladder levels fill, grid and rebalance bots step and the benchmark is
-        /// captured. A monitor round only judges held positions. Sets <see cref="currentRoundOutcome"/>.
+        /// captured. A monitor round only judges held positions. Sets <see cref="currentRoundOutcome"/>;
+        /// the callers own the status (it stays busy until they finish the round).
         /// </summary>
         internal async Task RunPredictionsForRound(List<TradeBot> tradeBots, List<WatchedSymbol> symbols, bool firstRound, AnalyzerRoundKind kind)
         {
             var monitor = kind == AnalyzerRoundKind.MonitorExitOnly;
             currentRoundIsMonitor = monitor;
-            currentStatus = StatusType.AnalyizingConditions;
             try
             {
                 var run = backtestRunContext;
@@ -59,13 +59,23 @@ namespace MelriVel
                 foreach (var tradeBot in tradeBots.Where(b => b.StrategyMode == (long)TradeBot.eStrategyMode.Prediction).OrderBy(b => b.Id))
                 {
                     if (stopRequested) break;
-                    var engine = botEngines.GetValue(tradeBot, b => new TradeBotBase(b));
-                    var move = await GetNextMove(mlContext, accelerator, tradeBot, engine, idleSymbol,
-                        TradeBotIndicator.GetAllForBot(tradeBot.Id, dbConnectionString), symbols, symHistory, tradeBots,
-                        historySvc, botSvc, predictionService, symbolCache, dbConnectionString, dbSessionConnectionString, logger, monitor,
-                        exclusiveEntryExclusions: ExclusiveSymbolsHeldByOthers(tradeBots, tradeBot));
-                    await ExecuteMoveAsync(mrkt, tradeBot, move, symHistory, historySvc, monitor);
-                    botSvc.Save(tradeBot, dbConnectionString);
+                    try
+                    {
+                        var engine = botEngines.GetOrAdd(tradeBot.Id, _ => new TradeBotBase(tradeBot));
+                        engine.bot = tradeBot;
+                        var move = await GetNextMove(mlContext, accelerator, tradeBot, engine, idleSymbol,
+                            TradeBotIndicator.GetAllForBot(tradeBot.Id, dbConnectionString), symbols, symHistory, tradeBots,
+                            historySvc, botSvc, predictionService, symbolCache, dbConnectionString, dbSessionConnectionString, logger, monitor,
+                            exclusiveEntryExclusions: ExclusiveSymbolsHeldByOthers(tradeBots, tradeBot));
+                        await ExecuteMoveAsync(mrkt, tradeBot, move, symHistory, historySvc, monitor);
+                        botSvc.Save(tradeBot, dbConnectionString);
+                    }
+                    catch (Exception ex)
+                    {
+                        // One bot's failure fails the round but not the other bots or the round's later steps.
+                        currentRoundOutcome = AnalyzerRoundOutcome.Failed;
+                        logger.LogError(ex, "Round {Round}: {Bot} failed: {Message}", iteration, tradeBot.Name, ex.Message);
+                    }
                 }
                 if (!monitor && !stopRequested)
                 {
@@ -86,7 +96,6 @@ namespace MelriVel
             finally
             {
                 currentRoundIsMonitor = false;
-                currentStatus = StatusType.Idle;
             }
         }
 
@@ -109,25 +118,23 @@ namespace MelriVel
             if ((action == TradeBotHistory.eAction.Sell || action == TradeBotHistory.eAction.Swap) && bot.GetStakedPurchaseQty() > 0m)
             {
                 var symbol = bot.StakedSymbol;
-                var cost = bot.GetStakedPurchaseCost();
                 var buyRound = historySvc.GetAllForBot(bot.Id, dbSessionConnectionString)
                     .Where(h => h.Action == (long)TradeBotHistory.eAction.Purchase).Select(h => h.Round).DefaultIfEmpty(iteration).Max();
                 if (live) await ExecuteSell(mrkt, symHistory, bot, historySvc, LiveOrderIntents.PredictionSell);
                 else
                 {
-                    var fill = ExecuteSimulatedSell(mrkt, symHistory, bot);
-                    historySvc.Save(new TradeBotHistory
+                    var sell = new TradeBotHistory
                     {
-                        TradeBotId = bot.Id, Round = iteration, OpenTime = ResolveMoveOpenTime(symHistory), Symbol = symbol,
-                        Action = (long)TradeBotHistory.eAction.Sell, TransactionAmount = fill.NetProceeds, FillPrice = fill.FillPrice,
-                        FeePaid = fill.FeePaid, Profit = fill.NetProceeds - cost, PurchasePrice = move.PurchasePrice,
+                        Round = iteration, OpenTime = ResolveMoveOpenTime(symHistory), Symbol = symbol,
                         ActualValue = ResolveCurrentPrice(symHistory, symbol), SellReason = move.SellReason,
-                        HoldRounds = Math.Max(0L, iteration - buyRound), AssetValue = bot.GetCurrentQty(),
-                        MarketRegime = move.MarketRegime, Note = move.Note
-                    }, dbSessionConnectionString);
+                        HoldRounds = Math.Max(0L, iteration - buyRound), MarketRegime = move.MarketRegime, Note = move.Note
+                    };
+                    ExecuteSimulatedSell(mrkt, symHistory, bot, sell);
+                    historySvc.Save(sell, dbSessionConnectionString);
                 }
                 activeLadderStore.CancelPendingForBot(bot.Id, dbSessionConnectionString);
-                if (action == TradeBotHistory.eAction.Swap && !monitor && !RegimeBlocksNewEntries(bot))
+                // A swap buys only once the sell (live: booked) left nothing staked.
+                if (action == TradeBotHistory.eAction.Swap && !monitor && !RegimeBlocksNewEntries(bot) && bot.GetStakedPurchaseQty() <= 0m)
                     await ExecuteBuyAsync(mrkt, bot, move.SymbolAlt, move, symHistory, historySvc);
                 return;
             }
@@ -175,8 +182,9 @@ namespace MelriVel
             RefreshLadderSellLevels(bot);
         }
 
-        /// <summary>Sells the bot's whole position at the replayed (or latest) price with the run's costs.</summary>
-        protected BacktestSellFill ExecuteSimulatedSell(MarketConnection mrkt, List<SymbolHistory> history, TradeBot bot)
+        /// <summary>Sells the bot's whole position at the replayed (or latest) price with the run's costs;
+        /// <paramref name="row"/> (when given) becomes the sell's history row.</summary>
+        protected BacktestSellFill ExecuteSimulatedSell(MarketConnection mrkt, List<SymbolHistory> history, TradeBot bot, TradeBotHistory? row = null)
         {
             var symbol = bot.StakedSymbol;
             var run = GetActiveBacktestRunContext();
@@ -185,14 +193,7 @@ namespace MelriVel
                 : 0m;
             if (price <= 0m) price = ResolveCurrentPrice(history ?? new List<SymbolHistory>(), symbol);
             if (price <= 0m) price = bot.StakedPrice;
-            var (feeBps, slippageBps) = ResolveLadderCostBps();
-            var quantity = bot.GetStakedPurchaseQty();
-            var fill = BacktestExecutionCostModel.ResolveSellFill(price, quantity, feeBps, slippageBps);
-            var pnl = fill.NetProceeds - ApplyAverageCostLadderSell(bot, quantity, fill.NetProceeds);
-            bot.TotalSimulatedTrades += 1;
-            if (pnl > 0m) bot.TotalSimulatedWinningTrades += 1;
-            bot.TotalSimulatedFundsGained += pnl;
-            return fill;
+            return ApplySimulatedLadderSellFill(bot, row ?? new TradeBotHistory(), price, bot.GetStakedPurchaseQty());
         }
 
         /// <summary>Sells the bot's whole position with a live market order and records the sell.</summary>
@@ -222,11 +223,14 @@ namespace MelriVel
         protected async Task<LiveOrderExecutionResult> ExecuteLiveOrderAndResolveAsync(MarketConnection mrkt, MarketConnection.OrderSide side,
             string symbol, decimal quantity, decimal price, float percentDiff, TradeBot bot, string intentKind, string intentKey)
         {
-            var orderQty = side == MarketConnection.OrderSide.Buy ? (price > 0m ? quantity / price : 0m) : quantity;
+            // A buy's funds cover the quote and the fee the ledger takes on top of it.
+            var orderQty = side == MarketConnection.OrderSide.Buy
+                ? (price > 0m ? quantity / (1m + exchangeFees.GetValueOrDefault(symbol, 0.001m)) / price : 0m) : quantity;
+            var intentId = $"{intentKind}:{bot.Id}:{intentKey}:{Guid.NewGuid():N}";
             var receipt = new OrderReceipt
             {
                 Symbol = symbol, OrderSide = side.ToString(), OrderType = "MARKET", BotId = bot.Id, Market = settings?.Market ?? string.Empty,
-                IntentId = $"{intentKind}:{bot.Id}:{intentKey}:{Guid.NewGuid():N}"[..Math.Min(64, intentKind.Length + 60)],
+                IntentId = intentId.Length > 64 ? intentId[..64] : intentId,
                 IntentKind = intentKind, Status = "PENDING_SUBMIT", OrigQty = LiveOrderReconciliation.Format(orderQty),
                 ExecutedQty = "0", CummulativeQuoteQty = "0", OrderDateTime = DateTime.UtcNow
             };

@@ -11,6 +11,8 @@ namespace MelriVel
     /// <summary>The simulation side of the engine: scenario candles and one-off analyses of a bot.</summary>
     public partial class Analyzer
     {
+        private readonly object scenarioCacheLock = new();
+
         /// <summary>
         /// The candles of a simulation scenario ("default" is ETH, the others the lower-case coin),
         /// read from the shipped CSVs (wwwroot/hist) on first use and kept in scenarioCache. An unknown
@@ -18,7 +20,7 @@ namespace MelriVel
         /// </summary>
         public Task<List<SymbolHistory>> GetScenario(string scenario)
         {
-            lock (scenarioCache)
+            lock (scenarioCacheLock)
             {
                 if (!scenarioCache.TryGetValue(scenario, out var history))
                 {

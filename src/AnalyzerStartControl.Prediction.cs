@@ -649,6 +649,7 @@ public partial class Analyzer
         tradingBoundaryLogged = false;
         rebalanceLastTradeRoundByBotId.Clear();
         gridResolvedRangeByBotId.Clear();
+        botEngines.Clear();
         lastEquitySnapshotByBotId.Clear();
         historyWindowFallbackLogged.Clear();
         mlContext = null;

@@ -31,7 +31,7 @@ namespace MelriVel.Bots
         // Cached CalculusService, reused across PerformPredictions calls.
         private CalculusService? cachedCalculusService;
 
-        protected TradeBot bot { get; set; }
+        protected internal TradeBot bot { get; set; }
         public long ID { get { return bot.Id; } }
         public string Name { get { return bot.Name; } }
 

@@ -71,6 +71,7 @@ namespace MelriVel.Services
                         receipt.ReconciliationComplete = LiveOrderReconciliation.ShouldCompleteAfterApply(snap);
                         tx.Upsert(bot, TradeBot.TableName);
                         tx.Upsert(receipt, OrderReceipt.TableName);
+                        LiveOrderIntentRepository.ReleaseClaimIfComplete(tx, receipt);
                         var drafts = effectBuilder?.Invoke(bot, receipt, snap) ?? Array.Empty<LiveFillEffectDraft>();
                         for (int i = 0; i < drafts.Count; i++)
                             tx.TryInsert(new LiveFillEffect
@@ -200,15 +201,21 @@ namespace MelriVel.Services
             MelriVelage.RunInTransaction(connectionString, tx =>
             {
                 tx.Upsert(receipt, OrderReceipt.TableName);
-                if (!receipt.ReconciliationComplete) return;
-                foreach (var claim in tx.Query<LiveOrderIntentClaim>(LiveOrderIntentClaim.TableName, "WHERE ReceiptId = @Id AND Active = 1",
-                             new Dictionary<string, object> { { "Id", receipt.Id } }))
-                {
-                    claim.Active = false;
-                    claim.ReleasedUtcTicks = DateTime.UtcNow.Ticks;
-                    tx.Upsert(claim, LiveOrderIntentClaim.TableName);
-                }
+                ReleaseClaimIfComplete(tx, receipt);
             });
+        }
+
+        /// <summary>A complete receipt releases its claim (Active cleared), so the slot takes the next order.</summary>
+        public static void ReleaseClaimIfComplete(MelriVelage.MelriVelageTransaction tx, OrderReceipt receipt)
+        {
+            if (!receipt.ReconciliationComplete) return;
+            foreach (var claim in tx.Query<LiveOrderIntentClaim>(LiveOrderIntentClaim.TableName, "WHERE ReceiptId = @Id AND Active = 1",
+                         new Dictionary<string, object> { { "Id", receipt.Id } }))
+            {
+                claim.Active = false;
+                claim.ReleasedUtcTicks = DateTime.UtcNow.Ticks;
+                tx.Upsert(claim, LiveOrderIntentClaim.TableName);
+            }
         }
     }
 }

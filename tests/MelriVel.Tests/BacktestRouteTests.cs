@@ -139,6 +139,7 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
         string main = run.Db.Connection("main");
         MelriVelSettings.Save(new MelriVelSettings { Market = "binance", CurrentTradingMode = "Stopped" }, main);
         WatchedSymbol.Save(new WatchedSymbol { Symbol = "BTCUSDT", Factor = "1", Market = "binance" }, main);
+        WatchedSymbol.Save(new WatchedSymbol { Symbol = "BTCUSDT", Factor = "1", Market = "" }, main); // also a shared row
         var walker = new TradeBot { Name = "walker", InitialQty = 1000m, InitialSymbol = "USDT", MinDecisionRounds = 3, FrequencyRounds = 10 };
         var grid = new TradeBot { Name = "grid", InitialQty = 1000m, InitialSymbol = "USDT", StrategyMode = (long)TradeBot.eStrategyMode.Grid, GridLines = 30, GridSymbol = "BTCUSDT" };
         TradeBot.Save(walker, main);
@@ -177,5 +178,36 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
         for (var t = DateTime.UtcNow; TradeBotHistory.GetAllForBot(botId, run.Db.Connection("session")).Count == 0; await Task.Delay(200))
             Assert.True(DateTime.UtcNow - t < TimeSpan.FromMinutes(1), "no decision recorded");
         Assert.True(SymbolHistory.FindLatestByCode("BTCUSDT", 1000, run.Db.Connection("main")).Count > 100);
+    }
+    [Fact]
+    public async Task TradingRoundsWithLiveOrdersBookARebalanceBuyAndReleaseItsSlot()
+    {
+        long cloneId = 0;
+        await using var run = await RunningApp.StartAsync(main =>
+        {
+            TradeBot.Init(main);
+            TradeBotWeight.Init(main);
+            WatchedSymbol.Init(main);
+            MelriVelSettings.Save(new MelriVelSettings { Market = "binance", CurrentTradingMode = "Trading", CurrentTradingInterval = 1,
+                MarketAPI = "key", MarketAPISec = "secret" }, main);
+            WatchedSymbol.Save(new WatchedSymbol { Symbol = "BTCUSDT", Factor = "1", Market = "binance" }, main);
+            var parent = new TradeBot { Name = "parent", InitialQty = 1000m, InitialSymbol = "USDT", StrategyMode = (long)TradeBot.eStrategyMode.Rebalance };
+            TradeBot.Save(parent, main);
+            // 99.95 % of the funds: with the fee on top the buy overspends unless the order is sized for it.
+            TradeBotWeight.Save(new TradeBotWeight { BotId = parent.Id, Symbol = "BTCUSDT", WeightBps = 9995 }, main);
+            var clone = new TradeBot { Name = "clone", InitialQty = 1000m, CurrentQty = 1000m, InitialSymbol = "USDT", CurrentState = 90,
+                StrategyMode = (long)TradeBot.eStrategyMode.Rebalance, ParentBotId = parent.Id, PinnedSymbol = "BTCUSDT" };
+            TradeBot.Save(clone, main);
+            cloneId = clone.Id;
+        });
+        string main = run.Db.Connection("main");
+        for (var t = DateTime.UtcNow; !OrderReceipt.GetAll(main).Any(r => r.BotId == cloneId && r.ReconciliationComplete); await Task.Delay(200))
+            Assert.True(DateTime.UtcNow - t < TimeSpan.FromMinutes(1), "no booked live order");
+        var receipt = OrderReceipt.GetAll(main).Single(r => r.BotId == cloneId);
+        Assert.Equal(("FILLED", true), (receipt.Status, receipt.AppliedToBot));
+        Assert.False(LiveOrderIntentClaim.GetByIntent(receipt.IntentId, main).Active);
+        var bot = TradeBot.GetById(cloneId, main);
+        Assert.Equal("BTCUSDT", bot.StakedSymbol);
+        Assert.True(bot.GetStakedPurchaseQty() > 0m && bot.GetCurrentQty() >= 0m);
     }
 }
