@@ -53,9 +53,20 @@ public class MelriVelHost
 
     /// <summary>Runs the engine's round loop until the host stops; a backtest whose feed is complete is
     /// ended through the coordinator, like a stop without selling.</summary>
-    public Task RunAnalyzerLoopAsync(CancellationToken ct) => AnalyzerEngine == null ? Task.CompletedTask :
-        AnalyzerEngine.RunRoundLoopAsync(AnalyzerWake, ct, async token =>
-            (await SessionCoordinator!.StopSessionAsync(false, token, string.Empty)).Outcome == AnalyzerCommandOutcome.Success);
+    public async Task RunAnalyzerLoopAsync(CancellationToken ct)
+    {
+        if (AnalyzerEngine == null) return;
+        try
+        {
+            await AnalyzerEngine.RunRoundLoopAsync(AnalyzerWake, ct, async token =>
+                (await SessionCoordinator!.StopSessionAsync(false, token, string.Empty)).Outcome == AnalyzerCommandOutcome.Success);
+        }
+        finally
+        {
+            // The host is stopping: the engine's accelerator goes with it.
+            AnalyzerEngine.ShutdownAcceleratorResources();
+        }
+    }
 
     /// <summary>The key that signs and checks bearer tokens: made on first start and kept in the main DB.</summary>
     public byte[] GetOrCreateJwtSigningKey()
