@@ -106,7 +106,7 @@ namespace MelriVel
                     botService.Save(tradeBot, dbConnection);
                 }
             }
-            else if (moves.Count ==  0 && tradeBot.GetCurrentQty() == 0)
+            else if (moves.Count ==  0 && tradeBot.GetCurrentQty() == 0 && tradeBot.GetStakedPurchaseQty() <= 0)
             {
                 tradeBot.SetCurrentQty(tradeBot.InitialQty);
                 tradeBot.CurrentSymbol = mrktIdleSymbol; //default back to safe haven

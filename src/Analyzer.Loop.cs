@@ -159,7 +159,12 @@ namespace MelriVel
             if (!TryBeginRound()) return TradingRoundResult.Skipped;
             try
             {
-                if (live) await ReconcileOutstandingLiveOrdersAsync(ct);
+                if (live)
+                {
+                    await ReconcileOutstandingLiveOrdersAsync(ct);
+                    // The round trades the bots as reconciliation left them.
+                    bots = TradeBot.GetAll(dbConnectionString).Where(b => b.CurrentState == state).ToList();
+                }
                 if (sessionStartedAt == DateTime.MinValue) sessionStartedAt = DateTime.Now;
                 if (regimeUniverse.IsEmpty) regimeUniverse = RegimeSymbolUniverse.FromWatched(watched);
                 if (await IsMarketClosedNowAsync(mrkt))

@@ -223,9 +223,10 @@ namespace MelriVel
         protected async Task<LiveOrderExecutionResult> ExecuteLiveOrderAndResolveAsync(MarketConnection mrkt, MarketConnection.OrderSide side,
             string symbol, decimal quantity, decimal price, float percentDiff, TradeBot bot, string intentKind, string intentKey)
         {
-            // A buy's funds cover the quote and the fee the ledger takes on top of it.
+            // A buy's funds cover the quote at a fill up to percentDiff percent above the round's price,
+            // and the fee the ledger takes on top of it.
             var orderQty = side == MarketConnection.OrderSide.Buy
-                ? (price > 0m ? quantity / (1m + exchangeFees.GetValueOrDefault(symbol, 0.001m)) / price : 0m) : quantity;
+                ? (price > 0m ? quantity / (1m + exchangeFees.GetValueOrDefault(symbol, 0.001m)) / (price * (1m + (decimal)percentDiff / 100m)) : 0m) : quantity;
             var intentId = $"{intentKind}:{bot.Id}:{intentKey}:{Guid.NewGuid():N}";
             var receipt = new OrderReceipt
             {

@@ -3,6 +3,8 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using MelriVel.Data;
+using MelriVel.Services;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.AspNetCore.Builder;
 
 namespace MelriVel.Tests;
@@ -193,19 +195,29 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
             WatchedSymbol.Save(new WatchedSymbol { Symbol = "BTCUSDT", Factor = "1", Market = "binance" }, main);
             var parent = new TradeBot { Name = "parent", InitialQty = 1000m, InitialSymbol = "USDT", StrategyMode = (long)TradeBot.eStrategyMode.Rebalance };
             TradeBot.Save(parent, main);
-            // 99.95 % of the funds: with the fee on top the buy overspends unless the order is sized for it.
+            // 99.95 % of the funds: the buy overspends unless the order is sized for the fee and a fill above the round's price.
             TradeBotWeight.Save(new TradeBotWeight { BotId = parent.Id, Symbol = "BTCUSDT", WeightBps = 9995 }, main);
             var clone = new TradeBot { Name = "clone", InitialQty = 1000m, CurrentQty = 1000m, InitialSymbol = "USDT", CurrentState = 90,
-                StrategyMode = (long)TradeBot.eStrategyMode.Rebalance, ParentBotId = parent.Id, PinnedSymbol = "BTCUSDT" };
+                StrategyMode = (long)TradeBot.eStrategyMode.Rebalance, ParentBotId = parent.Id, PinnedSymbol = "BTCUSDT", RebalanceMinRounds = 0 };
             TradeBot.Save(clone, main);
             cloneId = clone.Id;
+            // A previous process bought part and stopped before booking it: the round books it by reconciliation first,
+            // then buys the rest with what that booking left.
+            var lost = new MarketConnectionBinance(NullLogger.Instance).CreateOrder(MarketConnection.OrderSide.Buy, "BTCUSDT", 0.008m, 0m, 0f,
+                new MelriVelSettings { MarketAPI = "key", MarketAPISec = "secret" }).GetAwaiter().GetResult();
+            OrderReceipt.Init(main);
+            LiveOrderIntentClaim.Init(main);
+            LiveOrderIntentRepository.ReserveIntent(main, new OrderReceipt { Symbol = "BTCUSDT", OrderSide = "Buy", BotId = clone.Id,
+                Market = "binance", IntentId = "rebalance-buy:lost", IntentKind = "rebalance-buy", OrderId = lost.OrderId, Status = "NEW" });
         });
         string main = run.Db.Connection("main");
-        for (var t = DateTime.UtcNow; !OrderReceipt.GetAll(main).Any(r => r.BotId == cloneId && r.ReconciliationComplete); await Task.Delay(200))
-            Assert.True(DateTime.UtcNow - t < TimeSpan.FromMinutes(1), "no booked live order");
-        var receipt = OrderReceipt.GetAll(main).Single(r => r.BotId == cloneId);
-        Assert.Equal(("FILLED", true), (receipt.Status, receipt.AppliedToBot));
-        Assert.False(LiveOrderIntentClaim.GetByIntent(receipt.IntentId, main).Active);
+        for (var t = DateTime.UtcNow; OrderReceipt.GetAll(main).Count(r => r.BotId == cloneId && r.ReconciliationComplete) < 2; await Task.Delay(200))
+            Assert.True(DateTime.UtcNow - t < TimeSpan.FromMinutes(1), "the lost buy and the round's buy were not both booked");
+        foreach (var receipt in OrderReceipt.GetAll(main).Where(r => r.BotId == cloneId))
+        {
+            Assert.Equal(("FILLED", true), (receipt.Status, receipt.AppliedToBot));
+            Assert.False(LiveOrderIntentClaim.GetByIntent(receipt.IntentId, main).Active);
+        }
         var bot = TradeBot.GetById(cloneId, main);
         Assert.Equal("BTCUSDT", bot.StakedSymbol);
         Assert.True(bot.GetStakedPurchaseQty() > 0m && bot.GetCurrentQty() >= 0m);
