@@ -366,6 +366,31 @@ namespace MelriVel.Services
         /// <param name="candle"></param>
         /// <param name="frequencyMinutes"></param>
         /// <returns></returns>
+        /// <summary>One symbol's candles from startUtc to endUtc at intervalMinutes, in the time convention of
+        /// GetLatestMarketData.</summary>
+        protected async Task<List<SymbolHistory>> GetLatestCandlesInTicks(string symbol, DateTime startUtc, DateTime endUtc,
+            int intervalMinutes, int fetchMinutes)
+        {
+            var rows = await GetHistoricalMarketData(symbol, startUtc, endUtc, FormatIntervalToken(fetchMinutes));
+            if (fetchMinutes != intervalMinutes)
+            {
+                // Aggregation runs only when the requested interval is not native. The
+                // fetch interval is then a native one that the requested interval is built
+                // from.
+                rows = CandleAggregation.ToFrequency(rows, symbol, intervalMinutes, fetchMinutes);
+            }
+            foreach (var c in rows)
+            {
+                // GetLatestMarketData returns .NET ticks, while GetHistoricalMarketData returns
+                // Unix milliseconds. For example, 1700000000000 ms becomes
+                // 638356968000000000 ticks. Callers of the two methods must not mix the
+                // units.
+                c.openTime = DateTimeOffset.FromUnixTimeMilliseconds(c.openTime).UtcDateTime.Ticks;
+                c.closeTime = DateTimeOffset.FromUnixTimeMilliseconds(c.closeTime).UtcDateTime.Ticks;
+            }
+            return rows;
+        }
+
         private static SymbolHistory ToLiveTimeConvention(SymbolHistory candle, int frequencyMinutes)
         {
             // This assumes the aggregated candle's openTime is in Unix milliseconds. The candle is

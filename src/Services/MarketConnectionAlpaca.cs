@@ -429,25 +429,7 @@ namespace MelriVel.Services
                 var all = new List<SymbolHistory>();
                 foreach (var symbol in symbols)
                 {
-                    var rows = await GetHistoricalMarketData(
-                        symbol.Symbol, startUtc, endUtc, MarketConnection.FormatIntervalToken(fetchMinutes));
-                    if (fetchMinutes != intervalMinutes)
-                    {
-                        // Aggregation runs only when the requested interval is not native. The
-                        // fetch interval is then a native one that the requested interval is built
-                        // from.
-                        rows = CandleAggregation.ToFrequency(rows, symbol.Symbol, intervalMinutes, fetchMinutes);
-                    }
-                    foreach (var c in rows)
-                    {
-                        // This method returns .NET ticks, while GetHistoricalMarketData returns
-                        // Unix milliseconds. For example, 1700000000000 ms becomes
-                        // 638356968000000000 ticks. Callers of the two methods must not mix the
-                        // units.
-                        c.openTime = DateTimeOffset.FromUnixTimeMilliseconds(c.openTime).UtcDateTime.Ticks;
-                        c.closeTime = DateTimeOffset.FromUnixTimeMilliseconds(c.closeTime).UtcDateTime.Ticks;
-                    }
-                    all.AddRange(rows);
+                    all.AddRange(await GetLatestCandlesInTicks(symbol.Symbol, startUtc, endUtc, intervalMinutes, fetchMinutes));
                 }
                 return all;
             }

@@ -175,15 +175,7 @@ namespace MelriVel.Services
             {
                 try
                 {
-                    var rows = await GetHistoricalMarketData(symbol.Symbol, startUtc, endUtc, FormatIntervalToken(fetchMinutes));
-                    if (fetchMinutes != intervalMinutes)
-                        rows = CandleAggregation.ToFrequency(rows, symbol.Symbol, intervalMinutes, fetchMinutes);
-                    foreach (var c in rows)
-                    {
-                        c.openTime = DateTimeOffset.FromUnixTimeMilliseconds(c.openTime).UtcDateTime.Ticks;
-                        c.closeTime = DateTimeOffset.FromUnixTimeMilliseconds(c.closeTime).UtcDateTime.Ticks;
-                    }
-                    all.AddRange(rows);
+                    all.AddRange(await GetLatestCandlesInTicks(symbol.Symbol, startUtc, endUtc, intervalMinutes, fetchMinutes));
                 }
                 catch (Exception e)
                 {
