@@ -276,33 +276,6 @@ namespace MelriVel
             return new LiveOrderExecutionResult(receipt, outcome.NewlyExecutedQty, outcome.NewlyExecutedQuote, outcome.Applied, outcome.Fault);
         }
 
-        /// <summary>Moves a fill's newly executed quantity and quote between the bot's funds and its position.</summary>
-        private void ApplyLiveFillToLedger(TradeBot bot, OrderReceipt receipt, LiveOrderReconciliationSnapshot snap, string family)
-        {
-            var fee = snap.NewlyExecutedQuote * exchangeFees.GetValueOrDefault(receipt.Symbol, 0.001m);
-            if (family == LiveOrderIntents.BuyFamily)
-            {
-                bot.SetCurrentQty(bot.GetCurrentQty() - snap.NewlyExecutedQuote - fee);
-                bot.SetStakedPurchaseQty(bot.GetStakedPurchaseQty() + snap.NewlyExecutedQty);
-                bot.SetStakedPurchaseCost(bot.GetStakedPurchaseCost() + snap.NewlyExecutedQuote + fee);
-                bot.StakedSymbol = receipt.Symbol;
-                bot.StakedPrice = bot.GetStakedPurchaseQty() > 0m ? bot.GetStakedPurchaseCost() / bot.GetStakedPurchaseQty() : bot.StakedPrice;
-                return;
-            }
-            var prior = bot.GetStakedPurchaseQty();
-            var ownedCost = prior > 0m ? bot.GetStakedPurchaseCost() * Math.Min(1m, snap.NewlyExecutedQty / prior) : 0m;
-            var net = snap.NewlyExecutedQuote - fee;
-            bot.SetStakedPurchaseQty(Math.Max(0m, prior - snap.NewlyExecutedQty));
-            bot.SetStakedPurchaseCost(Math.Max(0m, bot.GetStakedPurchaseCost() - ownedCost));
-            bot.SetCurrentQty(bot.GetCurrentQty() + net);
-            LiveFillEconomics.BookSellRealization(bot, receipt, snap, net - ownedCost);
-            if (bot.GetStakedPurchaseQty() <= 0m)
-            {
-                bot.StakedSymbol = string.Empty;
-                bot.StakedPrice = 0m;
-            }
-        }
-
         // ---- History helpers ----
 
         private static SymbolHistory? ResolveLatestCandle(List<SymbolHistory> symHistory, string symbol) =>

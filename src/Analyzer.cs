@@ -556,52 +556,8 @@ namespace MelriVel
         {
             // Only the "buy" family takes the buy branch; every other family is booked as a sell.
             var family = LiveOrderIntents.FamilyOf(receipt.IntentKind);
-            // Symbols missing from the fee table fall back to a 0.1% rate.
-            var feeRate = exchangeFees.GetValueOrDefault(receipt.Symbol, 0.001m);
             var outcome = LiveFillCommit.Apply(dbConnectionString, receipt.BotId, receipt.Id,
-                (bot, txReceipt, snap) =>
-                {
-                    if (family == "buy")
-                    {
-                        // Buy example: gross 100 at rate 0.001 gives fee 0.1. Current qty drops by
-                        // 100.1 and staked cost rises by 100.1, so StakedPrice includes the fee.
-                        var gross = snap.NewlyExecutedQuote;
-                        var fee = gross * feeRate; // venue reports the gross notional
-                        bot.SetCurrentQty(bot.GetCurrentQty() - gross - fee);
-                        bot.SetStakedPurchaseQty(bot.GetStakedPurchaseQty() + snap.NewlyExecutedQty);
-                        bot.SetStakedPurchaseCost(bot.GetStakedPurchaseCost() + gross + fee);
-                        bot.StakedSymbol = receipt.Symbol;
-                        // Guards the division when the staked quantity is zero or negative.
-                        if (bot.GetStakedPurchaseQty() > 0)
-                            bot.StakedPrice = bot.GetStakedPurchaseCost() / bot.GetStakedPurchaseQty();
-                    }
-                    else
-                    {
-                        // Sell example: staked qty 2 at cost 200.2, and 0.5 fills for gross 60 at
-                        // rate 0.001. Fee is 0.06, net 59.94, owned cost 200.2 × 0.25 = 50.05,
-                        // realized 9.89. Staked becomes 1.5 at cost 150.15. With no staked qty the
-                        // owned cost is 0 and the whole net counts as realized.
-                        var gross = snap.NewlyExecutedQuote;
-                        var fee = gross * feeRate;
-                        var net = gross - fee;
-                        var priorQty = bot.GetStakedPurchaseQty();
-                        var ownedCost = priorQty > 0
-                            ? bot.GetStakedPurchaseCost() * (snap.NewlyExecutedQty / priorQty)
-                            : 0m;
-                        var realized = net - ownedCost;
-                        bot.SetStakedPurchaseQty(bot.GetStakedPurchaseQty() - snap.NewlyExecutedQty);
-                        bot.SetStakedPurchaseCost(bot.GetStakedPurchaseCost() - ownedCost);
-                        bot.SetCurrentQty(bot.GetCurrentQty() + net);
-                        LiveFillEconomics.BookSellRealization(bot, txReceipt, snap, realized);
-                        // Uses <= rather than == so a sell that overshoots the staked quantity
-                        // still clears the position fields.
-                        if (bot.GetStakedPurchaseQty() <= 0)
-                        {
-                            bot.StakedSymbol = string.Empty;
-                            bot.StakedPrice = 0m;
-                        }
-                    }
-                },
+                (bot, txReceipt, snap) => ApplyLiveFillToLedger(bot, txReceipt, snap, family),
                 liveOrderDbLock, logger,
                 (bot, txReceipt, snap) =>
                 {
@@ -641,6 +597,53 @@ namespace MelriVel
             }
             else if (outcome.HasFault)
                 RecordPersistenceFault($"recovered fill blocked [{outcome.Fault}] for order {receipt.OrderId} ({receipt.IntentId})");
+        }
+
+        /// <summary>Moves a fill's newly executed quantity and quote between the bot's funds and its position.</summary>
+        private void ApplyLiveFillToLedger(TradeBot bot, OrderReceipt receipt, LiveOrderReconciliationSnapshot snap, string family)
+        {
+            // Symbols missing from the fee table fall back to a 0.1% rate.
+            var feeRate = exchangeFees.GetValueOrDefault(receipt.Symbol, 0.001m);
+            if (family == "buy")
+            {
+                // Buy example: gross 100 at rate 0.001 gives fee 0.1. Current qty drops by
+                // 100.1 and staked cost rises by 100.1, so StakedPrice includes the fee.
+                var gross = snap.NewlyExecutedQuote;
+                var fee = gross * feeRate; // venue reports the gross notional
+                bot.SetCurrentQty(bot.GetCurrentQty() - gross - fee);
+                bot.SetStakedPurchaseQty(bot.GetStakedPurchaseQty() + snap.NewlyExecutedQty);
+                bot.SetStakedPurchaseCost(bot.GetStakedPurchaseCost() + gross + fee);
+                bot.StakedSymbol = receipt.Symbol;
+                // Guards the division when the staked quantity is zero or negative.
+                if (bot.GetStakedPurchaseQty() > 0)
+                    bot.StakedPrice = bot.GetStakedPurchaseCost() / bot.GetStakedPurchaseQty();
+            }
+            else
+            {
+                // Sell example: staked qty 2 at cost 200.2, and 0.5 fills for gross 60 at
+                // rate 0.001. Fee is 0.06, net 59.94, owned cost 200.2 × 0.25 = 50.05,
+                // realized 9.89. Staked becomes 1.5 at cost 150.15. With no staked qty the
+                // owned cost is 0 and the whole net counts as realized.
+                var gross = snap.NewlyExecutedQuote;
+                var fee = gross * feeRate;
+                var net = gross - fee;
+                var priorQty = bot.GetStakedPurchaseQty();
+                var ownedCost = priorQty > 0
+                    ? bot.GetStakedPurchaseCost() * (snap.NewlyExecutedQty / priorQty)
+                    : 0m;
+                var realized = net - ownedCost;
+                bot.SetStakedPurchaseQty(bot.GetStakedPurchaseQty() - snap.NewlyExecutedQty);
+                bot.SetStakedPurchaseCost(bot.GetStakedPurchaseCost() - ownedCost);
+                bot.SetCurrentQty(bot.GetCurrentQty() + net);
+                LiveFillEconomics.BookSellRealization(bot, receipt, snap, realized);
+                // Uses <= rather than == so a sell that overshoots the staked quantity
+                // still clears the position fields.
+                if (bot.GetStakedPurchaseQty() <= 0)
+                {
+                    bot.StakedSymbol = string.Empty;
+                    bot.StakedPrice = 0m;
+                }
+            }
         }
 
         /// <summary>
