@@ -104,7 +104,7 @@ namespace MelriVel
             if (!TryBeginRound()) return;
             try
             {
-                if (!run.Feed.TryNext(out var openTime, out _)) return;
+                if (!run.Feed.TryNext(out var openTime)) return;
                 iteration++;
                 run.CurrentOpenTime = openTime;
                 symbolCache.ClearCaches();

@@ -117,14 +117,12 @@ public sealed class BacktestFeed
 
     public long TradingStartOpenTime => TradingStartIndex < Timeline.Length ? Timeline[TradingStartIndex] : 0L;
 
-    /// <summary>The next round: its open time and every symbol's window up to it. False when the replay is done.</summary>
-    public bool TryNext(out long openTime, out List<SymbolHistory> window)
+    /// <summary>The next round's open time (the round reads its windows up to it). False when the replay is done.</summary>
+    public bool TryNext(out long openTime)
     {
-        window = new List<SymbolHistory>();
         openTime = 0L;
         if (IsComplete) return false;
         openTime = Timeline[CursorIndex++];
-        window = BacktestRunCandle.FindWindow(Symbols, openTime, WindowCandles, connection);
         return true;
     }
 
