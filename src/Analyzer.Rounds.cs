@@ -118,11 +118,11 @@ namespace MelriVel
             if ((action == TradeBotHistory.eAction.Sell || action == TradeBotHistory.eAction.Swap) && bot.GetStakedPurchaseQty() > 0m)
             {
                 var symbol = bot.StakedSymbol;
-                var buyRound = historySvc.GetAllForBot(bot.Id, dbSessionConnectionString)
-                    .Where(h => h.Action == (long)TradeBotHistory.eAction.Purchase).Select(h => h.Round).DefaultIfEmpty(iteration).Max();
                 if (live) await ExecuteSell(mrkt, symHistory, bot, historySvc, LiveOrderIntents.PredictionSell);
                 else
                 {
+                    var buyRound = historySvc.GetAllForBot(bot.Id, dbSessionConnectionString)
+                        .Where(h => h.Action == (long)TradeBotHistory.eAction.Purchase).Select(h => h.Round).DefaultIfEmpty(iteration).Max();
                     var sell = new TradeBotHistory
                     {
                         Round = iteration, OpenTime = ResolveMoveOpenTime(symHistory), Symbol = symbol,
@@ -261,14 +261,7 @@ namespace MelriVel
                 lock (liveOrderDbLock) LiveOrderIntentRepository.SaveReceiptAndUpdateClaim(dbConnectionString, receipt);
                 return new LiveOrderExecutionResult(receipt, 0m, 0m, false, receipt.Status);
             }
-            receipt.OrderId = placed.OrderId;
-            receipt.Status = placed.Status;
-            receipt.ExecutedQty = placed.ExecutedQty;
-            receipt.CummulativeQuoteQty = placed.CummulativeQuoteQty;
-            receipt.Price = placed.Price;
-            receipt.BrokerUpdatedUtcTicks = placed.BrokerUpdatedUtcTicks;
-            if (!string.IsNullOrEmpty(placed.ClientOrderId)) receipt.ClientOrderId = placed.ClientOrderId;
-            LiveOrderReconciliation.TryDeriveCumulativeQuoteFromExecutionPrice(receipt, mrkt.ReportsExecutionAveragePrice, logger);
+            AdoptVenueOrder(receipt, placed, mrkt);
             receipt.ReconciliationState = LiveOrderReconciliation.BuildSnapshot(receipt, logger).State.ToString();
             lock (liveOrderDbLock) LiveOrderIntentRepository.SaveReceiptAndUpdateClaim(dbConnectionString, receipt);
             var family = LiveOrderIntents.FamilyOf(intentKind);
@@ -435,13 +428,19 @@ namespace MelriVel
             history.TransactionAmount = result.ExecutedQty;
             history.FillPrice = result.AveragePrice;
             history.Profit = action == TradeBotHistory.eAction.Sell ? result.Receipt.AppliedRealizedPnl : 0m;
+            SaveFilledLevel(new TradeBotHistoryService(), history, fill);
+            return history;
+        }
+
+        /// <summary>A filled level's history row is saved and the level marked filled, together under the live-order lock.</summary>
+        private void SaveFilledLevel(ITradeBotHistory historySvc, TradeBotHistory history, LadderLevelFill fill)
+        {
             lock (liveOrderDbLock)
             {
-                TradeBotHistory.Save(history, dbSessionConnectionString);
+                historySvc.Save(history, dbSessionConnectionString);
                 fill.Level.State = TradeBotLadderLevel.STATE_FILLED;
                 activeLadderStore.Save(fill.Level, dbSessionConnectionString);
             }
-            return history;
         }
 
         /// <summary>
@@ -488,12 +487,12 @@ namespace MelriVel
             var entriesAllowed = allowsEntries && entryBlock == null && !RegimeBlocksNewEntries(bot);
             if (pending.Count == 0 && bot.GetStakedPurchaseQty() <= 0m && entriesAllowed)
             {
-                lock (liveOrderDbLock) activeLadderStore.InsertBulk(lines.Where(p => p < candle.lastPrice)
-                    .Select(p => NewGridLevel(bot, TradeBotLadderLevel.SIDE_BUY, p, perLine)).ToList(), dbSessionConnectionString);
+                lock (liveOrderDbLock) activeLadderStore.InsertBulk(ToPendingLevels(bot, lines.Where(p => p < candle.lastPrice)
+                    .Select(p => new LadderLevelSpec(TradeBotLadderLevel.SIDE_BUY, p, perLine))), dbSessionConnectionString);
                 botSvc.Save(bot, dbConnectionString);
                 return;
             }
-            var next = new List<TradeBotLadderLevel>();
+            var next = new List<LadderLevelSpec>();
             foreach (var fill in LadderEngine.CheckFills(candle, pending).OrderBy(f => f.Level.Side == TradeBotLadderLevel.SIDE_BUY))
             {
                 var isBuy = fill.Level.Side == TradeBotLadderLevel.SIDE_BUY;
@@ -504,30 +503,18 @@ namespace MelriVel
                 else
                 {
                     history = isBuy ? ApplySimulatedLadderBuyLevel(bot, symbol, candle, fill) : ApplySimulatedLadderSellLevel(bot, candle, fill);
-                    if (history != null)
-                        lock (liveOrderDbLock)
-                        {
-                            historySvc.Save(history, dbSessionConnectionString);
-                            fill.Level.State = TradeBotLadderLevel.STATE_FILLED;
-                            activeLadderStore.Save(fill.Level, dbSessionConnectionString);
-                        }
+                    if (history != null) SaveFilledLevel(historySvc, history, fill);
                 }
                 if (history == null) continue;
                 var index = lines.FindIndex(p => p >= fill.Level.LevelPrice);
                 if (isBuy && index + 1 < lines.Count)
-                    next.Add(NewGridLevel(bot, TradeBotLadderLevel.SIDE_SELL, lines[index + 1], history.TransactionAmount));
+                    next.Add(new LadderLevelSpec(TradeBotLadderLevel.SIDE_SELL, lines[index + 1], history.TransactionAmount));
                 else if (!isBuy && index > 0)
-                    next.Add(NewGridLevel(bot, TradeBotLadderLevel.SIDE_BUY, lines[index - 1], perLine));
+                    next.Add(new LadderLevelSpec(TradeBotLadderLevel.SIDE_BUY, lines[index - 1], perLine));
             }
-            if (next.Count > 0) lock (liveOrderDbLock) activeLadderStore.InsertBulk(next, dbSessionConnectionString);
+            if (next.Count > 0) lock (liveOrderDbLock) activeLadderStore.InsertBulk(ToPendingLevels(bot, next), dbSessionConnectionString);
             lock (liveOrderDbLock) botSvc.Save(bot, dbConnectionString);
         }
-
-        private TradeBotLadderLevel NewGridLevel(TradeBot bot, string side, decimal price, decimal quantity) => new()
-        {
-            BotId = bot.Id, Side = side, LevelPrice = price, Quantity = quantity,
-            State = TradeBotLadderLevel.STATE_PENDING, CreatedRound = iteration
-        };
 
         // ---- Monitor rounds ----
 

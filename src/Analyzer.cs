@@ -519,18 +519,10 @@ namespace MelriVel
                 }
                 // Adopts the venue's view. From here the caller has an order id and polls status
                 // as for any acknowledged order.
-                candidate.OrderId = found.OrderId;
-                candidate.Status = found.Status;
-                candidate.ExecutedQty = found.ExecutedQty;
-                candidate.CummulativeQuoteQty = found.CummulativeQuoteQty;
-                candidate.Price = found.Price;
-                // OrigQty and ClientOrderId are only overwritten when the venue returns them, so a
-                // blank field does not erase the stored value.
+                // OrigQty is only overwritten when the venue returns it, so a blank field does not
+                // erase the stored value.
                 if (!string.IsNullOrEmpty(found.OrigQty)) candidate.OrigQty = found.OrigQty;
-                if (!string.IsNullOrEmpty(found.ClientOrderId)) candidate.ClientOrderId = found.ClientOrderId;
-                candidate.BrokerUpdatedUtcTicks = found.BrokerUpdatedUtcTicks;
-                LiveOrderReconciliation.TryDeriveCumulativeQuoteFromExecutionPrice(
-                    candidate, mrkt.ReportsExecutionAveragePrice, logger);
+                AdoptVenueOrder(candidate, found, mrkt);
                 // Proceed through the normal status / fill-booking path.
                 logger.LogWarning(
                     $"Reconcile: recovered unacknowledged intent {candidate.IntentId} as broker order {candidate.OrderId} ('{candidate.Status}'); no duplicate was submitted.");
@@ -545,6 +537,20 @@ namespace MelriVel
                     $"Reconcile: client-order lookup for intent {candidate.IntentId} failed ({ex.Message}); leaving it blocking.");
                 return false;
             }
+        }
+
+        /// <summary>Takes the venue's view of an order (id, status, fill and price) onto the stored receipt;
+        /// a blank ClientOrderId from the venue keeps the stored one.</summary>
+        private void AdoptVenueOrder(OrderReceipt receipt, OrderReceipt venue, MarketConnection mrkt)
+        {
+            receipt.OrderId = venue.OrderId;
+            receipt.Status = venue.Status;
+            receipt.ExecutedQty = venue.ExecutedQty;
+            receipt.CummulativeQuoteQty = venue.CummulativeQuoteQty;
+            receipt.Price = venue.Price;
+            if (!string.IsNullOrEmpty(venue.ClientOrderId)) receipt.ClientOrderId = venue.ClientOrderId;
+            receipt.BrokerUpdatedUtcTicks = venue.BrokerUpdatedUtcTicks;
+            LiveOrderReconciliation.TryDeriveCumulativeQuoteFromExecutionPrice(receipt, mrkt.ReportsExecutionAveragePrice, logger);
         }
 
         /// <summary>

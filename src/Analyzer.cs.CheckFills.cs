@@ -480,15 +480,7 @@ namespace MelriVel
                         {
                             // Only simulated fills are saved and marked Filled here. Live fills
                             // are left to the live fill path.
-                            if (!isLiveFill)
-                            {
-                                lock (liveOrderDbLock)
-                                {
-                                    historySvc.Save(history, dbSessionConnectionString);
-                                    fill.Level.State = TradeBotLadderLevel.STATE_FILLED;
-                                    activeLadderStore.Save(fill.Level, dbSessionConnectionString);
-                                }
-                            }
+                            if (!isLiveFill) SaveFilledLevel(historySvc, history, fill);
                             buyFilled = true;
                         }
                     }
@@ -509,15 +501,7 @@ namespace MelriVel
 
                         if (history != null)
                         {
-                            lock (liveOrderDbLock)
-                            {
-                                if (!isLiveFill)
-                                {
-                                    historySvc.Save(history, dbSessionConnectionString);
-                                    fill.Level.State = TradeBotLadderLevel.STATE_FILLED;
-                                    activeLadderStore.Save(fill.Level, dbSessionConnectionString);
-                                }
-                            }
+                            if (!isLiveFill) SaveFilledLevel(historySvc, history, fill);
                             predictionWorkCounters.RecordExecutedLadderSell();
                         }
                     }
