@@ -112,7 +112,12 @@ namespace MelriVel.Services
         /// <param name="amt">Amount being protected.</param>
         /// <param name="settings">Settings holding the take-profit configuration.</param>
         /// <returns>Raw venue response text.</returns>
-        public abstract Task<string> TakeProfit(string symbol, decimal amt, MelriVelSettings settings);
+        public virtual Task<string> TakeProfit(string symbol, decimal amt, MelriVelSettings settings)
+        {
+            // No order is placed. The returned string is only a status value.
+            logger.LogDebug("MelriVel doesn't want to take a cut, enjoy!");
+            return Task.FromResult("Free!");
+        }
 
         /// <summary>
         /// Loads the latest market data for each watched symbol (live only).
@@ -124,7 +129,17 @@ namespace MelriVel.Services
         public abstract Task<List<SymbolHistory>> GetLatestMarketData(int intervalMinutes, List<WatchedSymbol> symbols, bool bMaxPeriod);
 
         /// <summary>Loads the market data of a named scenario.</summary>
-        public abstract List<SymbolHistory> GetMarketScenarioData(string scenarioName);
+        public virtual List<SymbolHistory> GetMarketScenarioData(string scenarioName)
+        {
+            // Scenarios reuse the fixed crypto history sets: 120 days of lead-in before
+            // 2018-02-01, running to 2019-05-01. Any name other than "btc" gets the ETH set.
+            var startDate = new DateTime(2018, 2, 1);
+            var historyStart = startDate.AddDays(-120);
+            var historyEnd = new DateTime(2019, 5, 1);
+            return scenarioName == "btc"
+                ? Data.Binance.HistoricalDataSetFactory.GetBitcoinHist(historyStart, historyEnd, null)
+                : Data.Binance.HistoricalDataSetFactory.GetEthHist(historyStart, historyEnd, null);
+        }
 
         /// <summary>Resolves the rolling candle window size for a given session frequency,
         /// capped at <see cref="MAX_LIVE_WARMUP_NATIVE_CANDLES"/> native candles.</summary>

@@ -787,19 +787,5 @@ namespace MelriVel.Services
             logger.LogDebug("MelriVel doesn't want to take a cut, enjoy!");
             return Task.FromResult("Free!");
         }
-
-        /// <summary>
-        /// Scenario data: the 2018-2019 bitcoin/ethereum history set.
-        /// </summary>
-        public override List<SymbolHistory> GetMarketScenarioData(string scenarioName)
-        {
-            DateTime startTime;
-            DateTime endTime;
-            startTime = new DateTime(2018, 2, 1).AddDays(-120);
-            endTime = new DateTime(2019, 5, 1);
-            return scenarioName == "btc"
-                ? HistoricalDataSetFactory.GetBitcoinHist(startTime, endTime)
-                : HistoricalDataSetFactory.GetEthHist(startTime, endTime);
-        }
     }
 }

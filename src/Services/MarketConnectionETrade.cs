@@ -714,18 +714,6 @@ namespace MelriVel.Services
             return Task.FromResult("Free!");
         }
 
-        public override List<SymbolHistory> GetMarketScenarioData(string scenarioName)
-        {
-            // Scenarios reuse the fixed crypto history sets: 120 days of lead-in before
-            // 2018-02-01, running to 2019-05-01. Any name other than "btc" gets the ETH set.
-            var startDate = new DateTime(2018, 2, 1);
-            var historyStart = startDate.AddDays(-120);
-            var historyEnd = new DateTime(2019, 5, 1);
-            return scenarioName == "btc"
-                ? Data.Binance.HistoricalDataSetFactory.GetBitcoinHist(historyStart, historyEnd, null)
-                : Data.Binance.HistoricalDataSetFactory.GetEthHist(historyStart, historyEnd, null);
-        }
-
         /// <summary>Normalized latest price observation for one symbol.</summary>
         public sealed class ETradeQuote
         {

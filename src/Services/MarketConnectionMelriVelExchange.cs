@@ -185,15 +185,6 @@ namespace MelriVel.Services
             return all;
         }
 
-        public override List<SymbolHistory> GetMarketScenarioData(string scenarioName)
-        {
-            var startTime = new DateTime(2018, 2, 1).AddDays(-120);
-            var endTime = new DateTime(2019, 5, 1);
-            return scenarioName == "btc"
-                ? HistoricalDataSetFactory.GetBitcoinHist(startTime, endTime)
-                : HistoricalDataSetFactory.GetEthHist(startTime, endTime);
-        }
-
         // ----- Orders and account ------------------------------------------------
 
         /// <summary>
@@ -274,12 +265,6 @@ namespace MelriVel.Services
             using var doc = JsonDocument.Parse(await SendAsync(HttpMethod.Get, "/api/v3/account", "", settings));
             decimal taker = Dec(doc.RootElement.GetProperty("commissionRates").GetProperty("taker"));
             return (await GetMarketTradingSymbols()).ToDictionary(s => s.Symbol, _ => taker);
-        }
-
-        public override Task<string> TakeProfit(string symbol, decimal amt, MelriVelSettings settings)
-        {
-            logger.LogDebug("MelriVel doesn't want to take a cut, enjoy!");
-            return Task.FromResult("Free!");
         }
     }
 }
