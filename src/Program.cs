@@ -71,13 +71,13 @@ public class MelriVelHost
     /// <summary>The key that signs and checks bearer tokens: made on first start and kept in the main DB.</summary>
     public byte[] GetOrCreateJwtSigningKey()
     {
-        var stored = MelriVelJwtSigningKey.Get(DbConnection);
-        if (stored == null || string.IsNullOrWhiteSpace(stored.KeyMaterial))
+        var keyMaterial = MelriVelJwtSigningKey.Get(DbConnection)?.KeyMaterial;
+        if (string.IsNullOrWhiteSpace(keyMaterial))
         {
-            MelriVelJwtSigningKey.Save(Convert.ToBase64String(RandomNumberGenerator.GetBytes(64)), DbConnection);
-            stored = MelriVelJwtSigningKey.Get(DbConnection)!;
+            keyMaterial = Convert.ToBase64String(RandomNumberGenerator.GetBytes(64));
+            MelriVelJwtSigningKey.Save(keyMaterial, DbConnection);
         }
-        return Convert.FromBase64String(stored.KeyMaterial);
+        return Convert.FromBase64String(keyMaterial);
     }
 }
 

@@ -31,22 +31,30 @@ namespace MelriVel.Data
         public string StartedAtUtc { get; set; } = string.Empty;
         public string CompletedAtUtc { get; set; } = string.Empty;
 
+        /// <summary>The table, with one row at most per session.</summary>
+        private static void EnsureTable(SqliteCollection<SimulationRunRecord> col)
+        {
+            col.Init();
+            col.EnsureIndex("CREATE UNIQUE INDEX IF NOT EXISTS idx_SimulationRunRecord_SessionId ON SimulationRunRecord( SessionId )");
+        }
+
         private static List<SimulationRunRecord> FindBySessionId(string sessionId, string connectionString) =>
             MelriVelage.EnityStoreCallBackListResult<SimulationRunRecord>(TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), (col) =>
             {
-                col.Init();
-                col.EnsureIndex("CREATE UNIQUE INDEX IF NOT EXISTS idx_SimulationRunRecord_SessionId ON SimulationRunRecord( SessionId )");
+                EnsureTable(col);
                 return col.Query("WHERE SessionId = @SessionId", new Dictionary<string, object> { { "SessionId", sessionId } });
             });
 
         public static bool ExistsForSession(string sessionId, string connectionString) =>
             FindBySessionId(sessionId, connectionString).Count > 0;
 
-        public static void InsertPending(SimulationRunRecord record, string connectionString)
-        {
-            FindBySessionId(record.SessionId, connectionString);
-            MelriVelage.EnityInsert(record, TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), true);
-        }
+        public static void InsertPending(SimulationRunRecord record, string connectionString) =>
+            MelriVelage.EnityStoreCallBackResult<SimulationRunRecord>(TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), (col) =>
+            {
+                EnsureTable(col);
+                col.Insert(record, keepId: false);
+                return record;
+            });
 
         /// <summary>Overwrites the session's row with the record; false when the session has none.</summary>
         public static bool FinalizeBySessionId(SimulationRunRecord record, string connectionString)

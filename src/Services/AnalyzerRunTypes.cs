@@ -75,10 +75,13 @@ public static class AnalyzerWarmupRequirementResolver
         foreach (var bot in bots)
         {
             var breakdown = (indicatorsByBot.TryGetValue(bot.Id, out var list) ? list : new List<TradeBotIndicator>())
-                .Select(i => new WarmupRequirement(
-                    IndicatorWarmupRequirements.Find((int)i.IndicatorId)?.Name ?? $"Indicator {i.IndicatorId}",
-                    IndicatorWarmupRequirements.Find((int)i.IndicatorId)?.BoundKind.ToString() ?? "Hard",
-                    IndicatorWarmupRequirements.RequiredCandlesFor((int)i.IndicatorId, bot.MinDecisionRounds, bot.FrequencyRounds)))
+                .Select(i =>
+                {
+                    // Throws first for an indicator with no declared rule, so the rule below exists.
+                    var candles = IndicatorWarmupRequirements.RequiredCandlesFor((int)i.IndicatorId, bot.MinDecisionRounds, bot.FrequencyRounds);
+                    var rule = IndicatorWarmupRequirements.Find((int)i.IndicatorId)!;
+                    return new WarmupRequirement(rule.Name, rule.BoundKind.ToString(), candles);
+                })
                 .ToList();
             if (minimumCandlesByBot != null && minimumCandlesByBot.TryGetValue(bot.Id, out var floor))
                 breakdown.Add(new WarmupRequirement("configured floor", "Hard", floor));

@@ -50,16 +50,10 @@ namespace MelriVel.Services
                 .GroupBy(p => p.Symbol).ToDictionary(g => g.Key, g => g.ToList());
     }
 
-    /// <summary>Bot saves kept in memory (copies by Id) for a one-off analysis.</summary>
+    /// <summary>Bot saves of a one-off analysis: nothing reads them back, so none is stored.</summary>
     public class TradeBotServiceMemoryOnly : ITradeBot
     {
-        private readonly Dictionary<long, TradeBot> bots = new();
-
-        public bool Save(TradeBot bot, string connectionName)
-        {
-            bots[bot.Id] = InMemoryServiceEntityClone.Clone(bot);
-            return true;
-        }
+        public bool Save(TradeBot bot, string connectionName) => true;
     }
 
     /// <summary>
