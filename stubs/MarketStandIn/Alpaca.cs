@@ -112,10 +112,11 @@ static class Alpaca
         var tf = Regex.Match(timeframe ?? "", "^([0-9]+)(Min|T|Hour|H|Day|D|Week|W)$");
         int n = tf.Success ? int.Parse(tf.Groups[1].Value) : 0;
         if (n <= 0) return Err(422, 42210000, "invalid timeframe");
-        int minutes = n * tf.Groups[2].Value[0] switch { 'M' or 'T' => 1, 'H' => 60, 'D' => 1440, _ => 10080 };
+        int minutes = n * Market.UnitMinutes(tf.Groups[2].Value[0]);
         long now = Market.NowMs();
-        if ((start != null && Time(start) == null) || (end != null && Time(end) == null)) return Err(422, 42210000, "invalid start or end");
-        long from = Time(start) ?? now - now % 86400000, to = Time(end) ?? now;
+        long? startMs = Time(start), endMs = Time(end);
+        if ((start != null && startMs == null) || (end != null && endMs == null)) return Err(422, 42210000, "invalid start or end");
+        long from = startMs ?? now - now % 86400000, to = endMs ?? now;
         var syms = (symbols ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (syms.Length == 0) return Err(422, 42210000, "symbols is required");
         int index = 0, left = Math.Clamp(limit ?? 1000, 1, 10000);

@@ -169,8 +169,8 @@ static class ETrade
     /// <summary>Volume of the current (or last) session up to now.</summary>
     static decimal DayVolume(Sym s, long now)
     {
-        for (var d = Market.EtDate(now); ; d = d.AddDays(-1))
-            if (Market.Session(d) is { } w && w.Open <= now) return Market.Candles(s, w.Open, w.Open, 1440, w.Open).Sum(c => c.V);
+        var w = Market.LastSession(now);
+        return Market.Candles(s, w.Open, w.Open, 1440, w.Open).Sum(c => c.V);
     }
 
     /// <summary>Reads a one-leg MARKET equity order from the body's root object, whatever its name.</summary>

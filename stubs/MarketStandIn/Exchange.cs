@@ -56,7 +56,7 @@ static class Exchange
             var m = Regex.Match(interval ?? "", "^([0-9]+)([mhdw])$");
             int n = m.Success ? int.Parse(m.Groups[1].Value) : 0;
             if (n <= 0) return Err(-1120, "Invalid interval.");
-            int minutes = n * m.Groups[2].Value[0] switch { 'm' => 1, 'h' => 60, 'd' => 1440, _ => 10080 };
+            int minutes = n * Market.UnitMinutes(m.Groups[2].Value[0]);
             int take = Math.Clamp(limit ?? 500, 1, 1000);
             long iv = minutes * 60000L, end = endTime ?? Market.NowMs();
             // Without startTime, start far enough back for `take` bars and keep the last ones.
@@ -121,13 +121,13 @@ static class Exchange
         });
     }
 
-    /// <summary>Query plus form parameters of a signed call, or the error when the key header, timestamp or signature is missing.</summary>
-    static async Task<(Dictionary<string, Microsoft.Extensions.Primitives.StringValues> P, IResult? Bad)> Signed(HttpRequest r)
+    /// <summary>Query plus form parameters of a signed call (a missing one reads empty), or the error when the key header,
+    /// timestamp or signature is missing.</summary>
+    static async Task<(IQueryCollection P, IResult? Bad)> Signed(HttpRequest r)
     {
-        var p = r.Query.ToDictionary(q => q.Key, q => q.Value);
-        if (r.HasFormContentType) foreach (var f in await r.ReadFormAsync()) p[f.Key] = f.Value;
-        foreach (var k in new[] { "symbol", "side", "type", "quantity", "quoteOrderQty", "newClientOrderId", "orderId", "origClientOrderId" })
-            p.TryAdd(k, default);
+        var all = r.Query.ToDictionary(q => q.Key, q => q.Value);
+        if (r.HasFormContentType) foreach (var f in await r.ReadFormAsync()) all[f.Key] = f.Value;
+        var p = new Microsoft.AspNetCore.Http.QueryCollection(all);
         if (string.IsNullOrEmpty(r.Headers["X-MBX-APIKEY"])) return (p, Err(-2014, "API-key format invalid.", 401));
         foreach (var k in new[] { "timestamp", "signature" })
             if (!p.TryGetValue(k, out var v) || string.IsNullOrEmpty(v))

@@ -179,9 +179,18 @@ static class Market
     {
         long now = NowMs();
         if (!s.Stock) return Round(s, Walk(s, now / 60000.0));
-        for (var d = EtDate(now); ; d = d.AddDays(-1))
-            if (Session(d) is { } w && w.Open <= now) return Round(s, Walk(s, Math.Min(now, w.Close) / 60000.0));
+        return Round(s, Walk(s, Math.Min(now, LastSession(now).Close) / 60000.0));
     }
+
+    /// <summary>The US equity session under way at <paramref name="now"/>, or else the last one before it.</summary>
+    public static (long Open, long Close) LastSession(long now)
+    {
+        for (var d = EtDate(now); ; d = d.AddDays(-1))
+            if (Session(d) is { } w && w.Open <= now) return w;
+    }
+
+    /// <summary>Minutes in one interval unit: m/t (minute), h, d, else a week.</summary>
+    public static int UnitMinutes(char unit) => char.ToLowerInvariant(unit) switch { 'm' or 't' => 1, 'h' => 60, 'd' => 1440, _ => 10080 };
 
     static long FloorDiv(long a, long b) => a / b - (a % b != 0 && a < 0 ? 1 : 0);
 

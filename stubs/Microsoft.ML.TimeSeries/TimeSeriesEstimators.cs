@@ -65,11 +65,7 @@ namespace Microsoft.ML.Transforms.TimeSeries
 
         private static void Set(object target, string? name, float[] value)
         {
-            if (name == null) return;
-            var type = target.GetType();
-            var property = type.GetProperty(name);
-            if (property != null) property.SetValue(target, value);
-            else type.GetField(name)?.SetValue(target, value);
+            if (name != null) target.GetType().GetProperty(name)?.SetValue(target, value);
         }
 
         public void Dispose()

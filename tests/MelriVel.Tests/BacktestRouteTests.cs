@@ -43,6 +43,19 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
             return (response.StatusCode, await response.Content.ReadFromJsonAsync<JsonElement>());
         }
 
+        public async Task<(HttpStatusCode Status, JsonElement Body)> GetAsync(string route)
+        {
+            using var response = await Http.GetAsync(route);
+            return (response.StatusCode, await response.Content.ReadFromJsonAsync<JsonElement>());
+        }
+
+        /// <summary>Polls <paramref name="done"/> every 200 ms; fails with <paramref name="message"/> once <paramref name="limit"/> has passed.</summary>
+        public static async Task UntilAsync(Func<bool> done, TimeSpan limit, string message)
+        {
+            for (var t = DateTime.UtcNow; !done(); await Task.Delay(200))
+                Assert.True(DateTime.UtcNow - t < limit, message);
+        }
+
         public async ValueTask DisposeAsync()
         {
             Http.Dispose();
@@ -128,10 +141,9 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
     /// <summary>Waits for the round loop to archive the session (mode back to Stopped).</summary>
     static async Task<string> ArchiveAsync(string main)
     {
-        for (var t = DateTime.UtcNow; DateTime.UtcNow - t < TimeSpan.FromMinutes(3); await Task.Delay(200))
-            if (MelriVelSettings.Get(main).CurrentTradingMode == "Stopped" && Program.melriVel!.AnalyzerEngine!.LastArchivedSessionFile is { Length: > 0 } file)
-                return file;
-        throw new TimeoutException("The backtest did not reach its archive.");
+        await RunningApp.UntilAsync(() => MelriVelSettings.Get(main).CurrentTradingMode == "Stopped"
+            && Program.melriVel!.AnalyzerEngine!.LastArchivedSessionFile is { Length: > 0 }, TimeSpan.FromMinutes(3), "The backtest did not reach its archive.");
+        return Program.melriVel!.AnalyzerEngine!.LastArchivedSessionFile;
     }
 
     [Fact]
@@ -177,8 +189,7 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
             TradeBotIndicator.Save(new TradeBotIndicator { BotId = bot.Id, IndicatorId = 5, IndicatorFactor = "1000" }, main);
             botId = bot.Id;
         });
-        for (var t = DateTime.UtcNow; TradeBotHistory.GetAllForBot(botId, run.Db.Connection("session")).Count == 0; await Task.Delay(200))
-            Assert.True(DateTime.UtcNow - t < TimeSpan.FromMinutes(1), "no decision recorded");
+        await RunningApp.UntilAsync(() => TradeBotHistory.GetAllForBot(botId, run.Db.Connection("session")).Count > 0, TimeSpan.FromMinutes(1), "no decision recorded");
         Assert.True(SymbolHistory.FindLatestByCode("BTCUSDT", 1000, run.Db.Connection("main")).Count > 100);
     }
     [Fact]
@@ -211,8 +222,8 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
                 Market = "binance", IntentId = "rebalance-buy:lost", IntentKind = "rebalance-buy", OrderId = lost.OrderId, Status = "NEW" });
         });
         string main = run.Db.Connection("main");
-        for (var t = DateTime.UtcNow; OrderReceipt.GetAll(main).Count(r => r.BotId == cloneId && r.ReconciliationComplete) < 2; await Task.Delay(200))
-            Assert.True(DateTime.UtcNow - t < TimeSpan.FromMinutes(1), "the lost buy and the round's buy were not both booked");
+        await RunningApp.UntilAsync(() => OrderReceipt.GetAll(main).Count(r => r.BotId == cloneId && r.ReconciliationComplete) >= 2, TimeSpan.FromMinutes(1),
+            "the lost buy and the round's buy were not both booked");
         foreach (var receipt in OrderReceipt.GetAll(main).Where(r => r.BotId == cloneId))
         {
             Assert.Equal(("FILLED", true), (receipt.Status, receipt.AppliedToBot));

@@ -12,12 +12,6 @@ public class SimulationRouteTests : IClassFixture<MarketStandInFixture>
 {
     public SimulationRouteTests(MarketStandInFixture _) { }
 
-    static async Task<(HttpStatusCode Status, JsonElement Body)> GetAsync(HttpClient http, string route)
-    {
-        using var response = await http.GetAsync(route);
-        return (response.StatusCode, await response.Content.ReadFromJsonAsync<JsonElement>());
-    }
-
     /// <summary>Saves an SMA bot and runs the BTC sample for it; returns the bot and the session.</summary>
     static async Task<(TradeBot Bot, string SessionId)> SimulateSavedBotAsync(RunningApp run)
     {
@@ -35,10 +29,10 @@ public class SimulationRouteTests : IClassFixture<MarketStandInFixture>
     public async Task ValidateDataPassesForAShippedSymbolAndFailsForAnUnknownOne()
     {
         await using var run = await RunningApp.StartAsync();
-        var (status, body) = await GetAsync(run.Http, "/api/v1/simulate/validate-data?symbol=SOLUSDT&durationCandles=60");
+        var (status, body) = await run.GetAsync("/api/v1/simulate/validate-data?symbol=SOLUSDT&durationCandles=60");
         Assert.Equal((HttpStatusCode.OK, "PASS"), (status, body.GetProperty("status").GetString()));
 
-        (status, body) = await GetAsync(run.Http, "/api/v1/simulate/validate-data?symbol=FOOUSDT&durationCandles=60");
+        (status, body) = await run.GetAsync("/api/v1/simulate/validate-data?symbol=FOOUSDT&durationCandles=60");
         Assert.Equal((HttpStatusCode.BadRequest, "FAIL"), (status, body.GetProperty("status").GetString()));
         Assert.Equal("INSUFFICIENT_DATA_LOOKBACK", body.GetProperty("failureCode").GetString());
     }
@@ -80,7 +74,7 @@ public class SimulationRouteTests : IClassFixture<MarketStandInFixture>
     {
         await using var run = await RunningApp.StartAsync();
         var (bot, sessionId) = await SimulateSavedBotAsync(run);
-        var (status, body) = await GetAsync(run.Http, $"/api/v1/simulation/signal-breakdown/{sessionId}?botId={bot.Id}&durationCandles=12");
+        var (status, body) = await run.GetAsync($"/api/v1/simulation/signal-breakdown/{sessionId}?botId={bot.Id}&durationCandles=12");
         Assert.Equal(HttpStatusCode.OK, status);
         var logs = SimulatedTradesLog.GetAllForSession(sessionId, run.Db.Connection("session"));
         Assert.Equal(logs.Where(l => l.Action == (long)SimulatedTradesLog.eAction.Sell).Sum(l => l.PnlAmount),
@@ -89,7 +83,7 @@ public class SimulationRouteTests : IClassFixture<MarketStandInFixture>
         Assert.True(recommended.Count is >= 1 and <= 3, body.ToString());
         Assert.DoesNotContain(TradeBotIndicatorType.InTy_SimpleMovingAverage, recommended);
 
-        (status, body) = await GetAsync(run.Http, "/api/v1/simulation/signal-breakdown/no-such-session");
+        (status, body) = await run.GetAsync("/api/v1/simulation/signal-breakdown/no-such-session");
         Assert.Equal((HttpStatusCode.NotFound, "SESSION_NOT_FOUND"), (status, body.GetProperty("code").GetString()));
     }
 
@@ -98,12 +92,12 @@ public class SimulationRouteTests : IClassFixture<MarketStandInFixture>
     {
         await using var run = await RunningApp.StartAsync();
         var (_, sessionId) = await SimulateSavedBotAsync(run);
-        var (status, body) = await GetAsync(run.Http, $"/api/v1/simulation/signal-contribution-detail/{sessionId}");
+        var (status, body) = await run.GetAsync($"/api/v1/simulation/signal-contribution-detail/{sessionId}");
         Assert.Equal(HttpStatusCode.OK, status);
         var logs = SimulatedTradesLog.GetAllForSession(sessionId, run.Db.Connection("session"));
         Assert.Equal(logs.Count(l => l.Action != (long)SimulatedTradesLog.eAction.Hold), body.GetProperty("trades").GetArrayLength());
 
-        (status, body) = await GetAsync(run.Http, "/api/v1/simulation/signal-contribution-detail/no-such-session");
+        (status, body) = await run.GetAsync("/api/v1/simulation/signal-contribution-detail/no-such-session");
         Assert.Equal((HttpStatusCode.NotFound, "SESSION_NOT_FOUND"), (status, body.GetProperty("code").GetString()));
     }
 
@@ -112,10 +106,10 @@ public class SimulationRouteTests : IClassFixture<MarketStandInFixture>
     {
         await using var run = await RunningApp.StartAsync();
         var (bot, sessionId) = await SimulateSavedBotAsync(run);
-        var (status, body) = await GetAsync(run.Http, $"/api/v1/deployment/beta-check/{sessionId}");
+        var (status, body) = await run.GetAsync($"/api/v1/deployment/beta-check/{sessionId}");
         Assert.True(status == HttpStatusCode.OK && body.GetProperty("isBetaEligible").GetBoolean(), body.ToString());
 
-        (status, body) = await GetAsync(run.Http, "/api/v1/deployment/beta-check/no-such-session");
+        (status, body) = await run.GetAsync("/api/v1/deployment/beta-check/no-such-session");
         Assert.Equal((HttpStatusCode.NotFound, false), (status, body.GetProperty("isBetaEligible").GetBoolean()));
     }
 
