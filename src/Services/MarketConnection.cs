@@ -381,6 +381,19 @@ namespace MelriVel.Services
         /// <param name="candle"></param>
         /// <param name="frequencyMinutes"></param>
         /// <returns></returns>
+        private static SymbolHistory ToLiveTimeConvention(SymbolHistory candle, int frequencyMinutes)
+        {
+            // This assumes the aggregated candle's openTime is in Unix milliseconds. The candle is
+            // changed in place and also returned.
+            DateTime openUtc =
+                DateTimeOffset.FromUnixTimeMilliseconds(candle.openTime).UtcDateTime;
+            candle.openTime = openUtc.Ticks;
+            // The close time is the exact end of the bucket, with no minus-one-tick adjustment.
+            // For example, an open at 10:00 with 15 minutes closes at 10:15.
+            candle.closeTime = openUtc.AddMinutes(frequencyMinutes).Ticks;
+            return candle;
+        }
+
         /// <summary>One symbol's candles from startUtc to endUtc at intervalMinutes, in the time convention of
         /// GetLatestMarketData.</summary>
         protected async Task<List<SymbolHistory>> GetLatestCandlesInTicks(string symbol, DateTime startUtc, DateTime endUtc,
@@ -404,19 +417,6 @@ namespace MelriVel.Services
                 c.closeTime = DateTimeOffset.FromUnixTimeMilliseconds(c.closeTime).UtcDateTime.Ticks;
             }
             return rows;
-        }
-
-        private static SymbolHistory ToLiveTimeConvention(SymbolHistory candle, int frequencyMinutes)
-        {
-            // This assumes the aggregated candle's openTime is in Unix milliseconds. The candle is
-            // changed in place and also returned.
-            DateTime openUtc =
-                DateTimeOffset.FromUnixTimeMilliseconds(candle.openTime).UtcDateTime;
-            candle.openTime = openUtc.Ticks;
-            // The close time is the exact end of the bucket, with no minus-one-tick adjustment.
-            // For example, an open at 10:00 with 15 minutes closes at 10:15.
-            candle.closeTime = openUtc.AddMinutes(frequencyMinutes).Ticks;
-            return candle;
         }
 
         internal static DateTime FloorToFrequency(

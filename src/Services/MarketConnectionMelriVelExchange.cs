@@ -188,13 +188,15 @@ namespace MelriVel.Services
         // ----- Orders and account ------------------------------------------------
 
         /// <summary>
-        /// Places a market order for orderQty base units. A venue refusal gives a "Rejected:" receipt;
-        /// a transport failure is rethrown, because the outcome is unknown.
+        /// Places a market order for orderQty base units, cut toward zero to the pair's base precision. A venue
+        /// refusal gives a "Rejected:" receipt; a transport failure is rethrown, because the outcome is unknown.
         /// </summary>
         public override async Task<OrderReceipt> CreateOrder(OrderSide orderSide, string symbol, decimal orderQty, decimal price, float percentDiff, MelriVelSettings settings)
         {
             try
             {
+                int decimals = (await GetMarketTradingSymbols()).FirstOrDefault(s => s.Symbol == symbol)?.BaseAssetPrecision ?? 8;
+                orderQty = Math.Round(orderQty, decimals, MidpointRounding.ToZero);
                 string query = $"symbol={Uri.EscapeDataString(symbol)}&side={(orderSide == OrderSide.Buy ? "BUY" : "SELL")}" +
                                $"&type=MARKET&quantity={orderQty.ToString(CultureInfo.InvariantCulture)}";
                 using var doc = JsonDocument.Parse(await SendAsync(HttpMethod.Post, "/api/v3/order", query, settings));

@@ -21,7 +21,8 @@
 //   POST /api/v3/order  symbol, side=BUY|SELL, type=MARKET, quantity | quoteOrderQty, [newClientOrderId], timestamp, signature
 //        Fills at once at the current price -> {symbol, orderId, orderListId:-1, clientOrderId, transactTime, updateTime,
 //        price (average fill price), origQty, executedQty, cummulativeQuoteQty, status:"FILLED", timeInForce:"GTC",
-//        type:"MARKET", side}. Refused: -2010 (insufficient balance, duplicate newClientOrderId), -1121 (symbol), -1116 (type).
+//        type:"MARKET", side}. Refused: -2010 (insufficient balance, duplicate newClientOrderId), -1121 (symbol), -1116 (type),
+//        -1111 (quantity with more than 8 decimals).
 //   GET  /api/v3/order  symbol, orderId | origClientOrderId, timestamp, signature -> the same order object; -2013 when unknown.
 //   GET  /api/v3/account  timestamp, signature -> {canTrade:true, accountType:"SPOT", commissionRates:{maker:"0", taker:"0"},
 //        balances:[{asset, free, locked:"0.00000000"}]}  (fees are zero)
@@ -93,6 +94,7 @@ static class Exchange
             decimal.TryParse(p["quantity"], NumberStyles.Float, CultureInfo.InvariantCulture, out var qty);
             decimal.TryParse(p["quoteOrderQty"], NumberStyles.Float, CultureInfo.InvariantCulture, out var quoteQty);
             if (qty <= 0 && quoteQty <= 0) return Err(-1102, "Mandatory parameter 'quantity' or 'quoteOrderQty' was not sent, was empty/null, or malformed.");
+            if (qty != Math.Round(qty, 8)) return Err(-1111, "Precision is over the maximum defined for this asset.");
             var (o, err) = Account.Fill(s, side == "BUY", qty, p["newClientOrderId"], quoteQty);
             if (o is null)
                 return Err(-2010, err == "duplicate client order id" ? "Duplicate order sent." : "Account has insufficient balance for requested action.");

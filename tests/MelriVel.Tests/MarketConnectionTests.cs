@@ -70,6 +70,18 @@ public class MarketConnectionTests : IClassFixture<MarketStandInFixture>
     }
 
     [Fact]
+    public async Task CryptoVenueFillsABuyCutToItsPrecisionAndASellOfWhatItBooked()
+    {
+        var conn = new MarketConnectionBinance(NullLogger.Instance);
+        decimal held = (await conn.GetAvailableBalancesAsync(Keys))["ADA"];
+        var buy = await conn.CreateOrder(MarketConnection.OrderSide.Buy, "ADAUSDT", 12.345678909876m, 0m, 0f, Keys);
+        Assert.Equal("12.34567890", buy.ExecutedQty);
+        var sell = await conn.CreateOrder(MarketConnection.OrderSide.Sell, "ADAUSDT", decimal.Parse(buy.ExecutedQty, System.Globalization.CultureInfo.InvariantCulture), 0m, 0f, Keys);
+        Assert.Equal("FILLED", sell.Status);
+        Assert.Equal(held, (await conn.GetAvailableBalancesAsync(Keys))["ADA"]);
+    }
+
+    [Fact]
     public async Task AlpacaPaperReturnsSymbolsBarsAndAFilledOrder()
     {
         var conn = new MarketConnectionAlpaca(NullLogger.Instance, true, Keys);
