@@ -192,6 +192,7 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
         await RunningApp.UntilAsync(() => TradeBotHistory.GetAllForBot(botId, run.Db.Connection("session")).Count > 0, TimeSpan.FromMinutes(1), "no decision recorded");
         Assert.True(SymbolHistory.FindLatestByCode("BTCUSDT", 1000, run.Db.Connection("main")).Count > 100);
     }
+
     [Fact]
     public async Task TradingRoundsWithLiveOrdersBookARebalanceBuyAndReleaseItsSlot()
     {
