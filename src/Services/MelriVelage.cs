@@ -79,7 +79,8 @@ public static class MelriVelage
         var col = new SqliteCollection<T>(conn, tableName, tx);
         foreach (var item in items)
         {
-            col.Insert(item, keepId: preserveIds);
+            // Kept Ids restore a copy: a row with the same Id is written over, as Save does.
+            if (preserveIds) col.Save(item); else col.Insert(item, keepId: false);
         }
         tx.Commit();
         return true;

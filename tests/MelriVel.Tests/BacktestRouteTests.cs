@@ -174,6 +174,31 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
     }
 
     [Fact]
+    public async Task TwoBacktestsArchivedInOneMinuteBothEndStoppedInOneFile()
+    {
+        await using var run = await RunningApp.StartAsync();
+        string main = run.Db.Connection("main");
+        MelriVelSettings.Save(new MelriVelSettings { Market = "binance", CurrentTradingMode = "Stopped" }, main);
+        WatchedSymbol.Save(new WatchedSymbol { Symbol = "BTCUSDT", Factor = "1", Market = "binance" }, main);
+        var walker = new TradeBot { Name = "walker", InitialQty = 1000m, InitialSymbol = "USDT", MinDecisionRounds = 3, FrequencyRounds = 1 };
+        TradeBot.Save(walker, main);
+        TradeBotIndicator.Save(new TradeBotIndicator { BotId = walker.Id, IndicatorId = 5, IndicatorFactor = "1000" }, main);
+        var end = new DateTime(2025, 3, 2, 0, 0, 0, DateTimeKind.Utc);
+        var request = new { frequencyMinutes = 60, startTimeUtc = end.AddDays(-1), endTimeUtc = end, botIds = new[] { (int)walker.Id } };
+        // Archives are named by the local minute: both runs start early in one.
+        await RunningApp.UntilAsync(() => DateTime.Now.Second < 30, TimeSpan.FromMinutes(1), "No minute began.");
+
+        var files = new List<string>();
+        for (var i = 0; i < 2; i++)
+        {
+            Assert.Equal(HttpStatusCode.OK, (await run.PostAsync("/api/v1/backtest/start", request)).Status);
+            files.Add(await ArchiveAsync(main));
+        }
+        Assert.Equal(files[0], files[1]);
+        Assert.Equal(2, Program.melriVel!.AnalyzerEngine!.GetSessionData(files[0]).sessionInfo.Count(s => s.BotId == walker.Id));
+    }
+
+    [Fact]
     public async Task AProgramStartedInTradingSimulatedRunsARoundAgainstTheStandIn()
     {
         long botId = 0;
