@@ -16,9 +16,9 @@ namespace BelriTix.Coinbase
             {
                 string nonce = CryptoUtility.ToStringInvariant(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 string form = CryptoUtility.GetJsonForPayload(payload);
-                // URLs under BaseUrlV2 sign the path with its query string, and all other URLs
-                // sign the local path only, so the signed text matches what this API expects.
-                string pathToSign = (request.RequestUri.AbsoluteUri.StartsWith(BaseUrlV2) ? request.RequestUri.PathAndQuery : request.RequestUri.LocalPath);
+                // Every URL signs the path with its query string, so the signed text matches what
+                // this API expects.
+                string pathToSign = request.RequestUri.PathAndQuery;
 #pragma warning disable CA5350 // Do Not Use Weak Cryptographic Algorithms
                 // The signed text is timestamp + upper-case method + path + JSON body, in that
                 // order. The same nonce goes in CB-ACCESS-TIMESTAMP, so both must come from one
