@@ -374,9 +374,11 @@ namespace MelriVel.Bots
                     throw new Exception($"Bot not implemented yet: {indicatorId}");
             }
 
-            // Copies the device buffer back to host memory. calcBuffer itself is not disposed
-            // here.
-            return calcBuffer.GetAsArray1D();
+            // Copies the device buffer back to host memory, then releases calcBuffer.
+            using (calcBuffer)
+            {
+                return calcBuffer.GetAsArray1D();
+            }
         }
 
 
