@@ -99,6 +99,24 @@ namespace MelriVel.Data
                     {
                         if (!existingByReceipt.Active)
                         {
+                            var activeInSlot = tx.Query<LiveOrderIntentClaim>(
+                                    TableName,
+                                    "WHERE BotId = @BotId AND NormalizedSymbol = @Symbol AND Family = @Family AND Active = 1 LIMIT 1",
+                                    new Dictionary<string, object>
+                                    {
+                                        { "BotId", existingByReceipt.BotId },
+                                        { "Symbol", existingByReceipt.NormalizedSymbol },
+                                        { "Family", existingByReceipt.Family }
+                                    })
+                                .FirstOrDefault();
+                            if (activeInSlot != null)
+                            {
+                                if (MarkLegacyConflict(tx, legacy)) conflicts++;
+                                var slotReceipt = tx.GetById<OrderReceipt>(activeInSlot.ReceiptId, OrderReceipt.TableName);
+                                if (slotReceipt != null && MarkLegacyConflict(tx, slotReceipt)) conflicts++;
+                                continue;
+                            }
+
                             existingByReceipt.Active = true;
                             existingByReceipt.ReleasedUtcTicks = 0;
                             tx.Upsert(existingByReceipt, TableName);
@@ -110,7 +128,7 @@ namespace MelriVel.Data
                     var existingByIntent = tx.Query<LiveOrderIntentClaim>(
                             TableName,
                             "WHERE IntentId = @IntentId LIMIT 1",
-                            new Dictionary<string, object> { { "IntentId", legacy.IntentId } })
+                            new Dictionary<string, object> { { "IntentId", legacy.IntentId.Trim() } })
                         .FirstOrDefault();
                     var existingByFamily = tx.Query<LiveOrderIntentClaim>(
                             TableName,

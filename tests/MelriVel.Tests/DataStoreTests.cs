@@ -82,6 +82,34 @@ public class DataStoreTests
     }
 
     [Fact]
+    public void StartUpMarksAReopenedReceiptAsConflictedWhenItsSlotIsHeldByAnotherClaim()
+    {
+        using var db = new TestDatabase();
+        var conn = db.Connection();
+        OrderReceipt.Init(conn);
+        LiveOrderIntentClaim.Init(conn);
+        OrderReceipt Buy(string intent) => new() { BotId = 1, Symbol = "BTCUSDT", IntentId = intent, IntentKind = LiveOrderIntents.PredictionBuy };
+
+        var reopened = Buy("intent-1");
+        Assert.True(LiveOrderIntentRepository.ReserveIntent(conn, reopened));
+        reopened.ReconciliationComplete = true;
+        LiveOrderIntentRepository.SaveReceiptAndUpdateClaim(conn, reopened);
+        reopened.ReconciliationComplete = false;
+        OrderReceipt.Save(reopened, conn);
+        // The next buy's receipt is saved complete without releasing its claim.
+        var holder = Buy("intent-2");
+        Assert.True(LiveOrderIntentRepository.ReserveIntent(conn, holder));
+        holder.ReconciliationComplete = true;
+        OrderReceipt.Save(holder, conn);
+
+        LiveOrderIntentClaim.Init(conn);
+        Assert.Equal(new[] { false, true }, LiveOrderIntentClaim.GetAll(conn).Select(c => c.Active));
+        var marked = OrderReceipt.GetLiveOrderReconciliationCandidates(conn);
+        Assert.Equal(new[] { reopened.Id, holder.Id }, marked.Select(r => r.Id));
+        Assert.All(marked, r => Assert.StartsWith("LIVE_ORDER_LEGACY_FAMILY_CONFLICT", r.FailureReason));
+    }
+
+    [Fact]
     public void ColumnsAreAddedToAnExistingTableOnly()
     {
         using var db = new TestDatabase();
