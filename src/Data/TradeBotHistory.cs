@@ -152,11 +152,10 @@ public class TradeBotHistory
     {
       throw new Exception("Invalid replace info for Trade History for Bot");
     }
-    // Stores the row, then queries every row with the same TradeBotId and Round, but that list is
-    // discarded.
+    // Queries every row with the same TradeBotId and Round; when the Id is unset, the first match
+    // supplies it so the save below overwrites that row.
     MelriVelage.EnityStoreCallBackListResult<TradeBotHistory>(TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), (col) =>
     {
-      col.Save(bot);
       Dictionary<string, object> searchParams = new()
       {
         { "TradeBotId", bot.TradeBotId },
@@ -166,10 +165,13 @@ public class TradeBotHistory
       {
         return col.FromDataReader(rdr);
       });
+      if (bot.Id == 0 && results != null && results.Count > 0)
+      {
+        bot.Id = results[0].Id;
+      }
       return results;
     });
-    // The row is written a second time here, after the save inside the callback, and this result
-    // is the one returned.
+    // The row is written once here, and this result is the one returned.
     return MelriVelage.EnitySave<TradeBotHistory>(bot, TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy());
   }
   /// <summary>
