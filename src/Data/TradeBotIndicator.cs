@@ -87,8 +87,9 @@ public class TradeBotIndicator
     {
       throw new Exception("Invalid Bot, an Id is required.");
     }
-    // Delete and re-add run as separate calls, so a failure in between can leave the bot with no
-    // indicators.
+    // Delete and re-add run as separate calls, so the previous rows are kept and put back if the
+    // re-add throws.
+    List<TradeBotIndicator> previous = GetAllForBot(BotId, connectionName);
     MelriVelage.EnityStoreCallBackResult<TradeBotIndicator>(TABLE_NAME, connectionName, MelriVelage.GetDefaultPolicy(), (col) =>
     {
       col.DeleteWhere("WHERE BotId = @BotId", new Microsoft.Data.Sqlite.SqliteParameter("@BotId", BotId));
@@ -96,7 +97,18 @@ public class TradeBotIndicator
     });
     // The BotId of each saved item is not checked against the BotId argument, so items carrying
     // another BotId still get saved, and the returned list leaves them out.
-    MelriVelage.EnitySaveAll(botIndicators, TABLE_NAME, connectionName, MelriVelage.GetDefaultPolicy());
+    try
+    {
+      MelriVelage.EnitySaveAll(botIndicators, TABLE_NAME, connectionName, MelriVelage.GetDefaultPolicy());
+    }
+    catch
+    {
+      if (previous.Count > 0)
+      {
+        InsertBulk(previous, connectionName);
+      }
+      throw;
+    }
     // The set is read back from the database, so callers see the stored rows and their Ids.
     return GetAllForBot(BotId, connectionName);
   }
