@@ -70,9 +70,10 @@ namespace MelriVel.Data
                 (col) =>
                 {
                     var param = new SqliteParameter("@symbol", sym.Symbol);
-                    // Every row with this symbol is deleted, whatever its Market, not just the row
-                    // matching sym.Id.
-                    var exe = col.DeleteWhere("WHERE Symbol = @symbol", new SqliteParameter[] { param });
+                    var marketParam = new SqliteParameter("@market", sym.Market ?? "");
+                    // Only rows with this symbol in the same Market as sym are deleted; an empty
+                    // Market also matches rows whose Market is null.
+                    var exe = col.DeleteWhere("WHERE Symbol = @symbol AND (Market = @market OR (@market = '' AND Market IS NULL))", new SqliteParameter[] { param, marketParam });
                     if (exe > 0)
                     {
                         // Returning null signals that at least one row was deleted; the method's
