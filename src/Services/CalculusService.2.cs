@@ -397,8 +397,8 @@ namespace MelriVel.Services
 
                 for (int j = winStart + 1; j < winStart + actualSignal; j++)
                 {
-                    p_f = ((prices[j] - p_f) * fastAlpha) + p_f;
-                    p_s = ((prices[j] - p_s) * slowAlpha) + p_s;
+                    p_f = ((prices[j] - p_f) * (j - winStart < fastPeriod ? 1.0f / (j - winStart + 1) : fastAlpha)) + p_f;
+                    p_s = ((prices[j] - p_s) * (j - winStart < slowPeriod ? 1.0f / (j - winStart + 1) : slowAlpha)) + p_s;
                     signalInitSumDiff += (p_f - p_s);
                 }
 
@@ -409,16 +409,16 @@ namespace MelriVel.Services
 
                 for (int j = winStart + actualSignal; j <= i; j++)
                 {
-                    p_f = ((prices[j] - p_f) * fastAlpha) + p_f;
-                    p_s = ((prices[j] - p_s) * slowAlpha) + p_s;
+                    p_f = ((prices[j] - p_f) * (j - winStart < fastPeriod ? 1.0f / (j - winStart + 1) : fastAlpha)) + p_f;
+                    p_s = ((prices[j] - p_s) * (j - winStart < slowPeriod ? 1.0f / (j - winStart + 1) : slowAlpha)) + p_s;
                     float currentMacd = p_f - p_s;
                     signalLineAtI = ((currentMacd - signalLineAtI) * signalAlpha) + signalLineAtI;
                 }
 
                 outSignalLine[i] = signalLineAtI;
-                // The histogram is the MACD line at i minus the signal line at i. The MACD line
-                // uses SMA-seeded EMAs while the signal path uses EMAs seeded from one price, so
-                // the two can differ at the same index.
+                // The histogram is the MACD line at i minus the signal line at i. The signal path
+                // uses running means up to each period and then EMAs, matching the SMA-seeded MACD
+                // line at the same index.
                 outHistogram[i] = macdAtI - signalLineAtI;
             }
         }
