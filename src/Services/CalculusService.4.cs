@@ -495,11 +495,11 @@ namespace MelriVel.Services
                 int range = c - ws;
                 float avgGain = range > 0 ? gain / range : 0;
                 float avgLoss = range > 0 ? -loss / range : 0; //...this is previously loss which is decreasing
-                // When there are no losses, rs falls back to the average gain instead of dividing
-                // by zero. The output therefore stays within 0 to below 100. For example, an
-                // average gain of 3 with no losses gives 100 - 100 / 4 = 75.
+                // When there are no losses, the division is skipped. Any gain then gives the
+                // top value of 100, and a window with neither gains nor losses gives 0. The
+                // output therefore stays within 0 to 100.
                 float rs = avgLoss == 0 ? avgGain : avgGain / avgLoss; // (zero div safe)
-                output[c] = 100 - (100 / (1 + rs));
+                output[c] = avgLoss == 0 ? (avgGain > 0 ? 100 : 0) : 100 - (100 / (1 + rs));
             }
         }
 

@@ -57,6 +57,21 @@ public class BotPredictionTests
     }
 
     [Fact]
+    public async Task AnAlwaysRisingSeriesReadsOverboughtOnTheRsi()
+    {
+        using var runtime = AnalyzerAcceleratorRuntime.Create("");
+        var candles = Walk("UP", 240, 0.002, 4, noise: 0);
+        var lookup = new SymbolHistoryCache(s => Task.FromResult(candles));
+        var bot = new TradeBotBase(Bot(14));
+
+        var ext = await bot.PerformPredictionsExtended(new MLContext(1), runtime.Accelerator, [new WatchedSymbol { Symbol = "UP" }],
+            Indicators(7), 1, lookup, "", () => false, NullLogger.Instance);
+
+        // RSI with gains and no losses is at its top: the price index calls it a sell.
+        Assert.Equal((int)BotTickerPredictionSignal.Sell, Assert.Single(Assert.Single(ext).PerIndicator).Signal);
+    }
+
+    [Fact]
     public async Task NextMoveBuysTheRisingSymbolOnceEnoughPredictionsAreSettled()
     {
         using var db = new TestDatabase();
