@@ -373,7 +373,7 @@ namespace MelriVel.Services
             using var output = accel.Allocate1D<long>(column1.Length);
             // Products are written at each element's own index, so the output is as long as the
             // input and the CPU sum adds every product.
-            kernel((int)Min(column1.Length, (long)accel.MaxNumThreadsPerGroup), column1.View, column2.View, output.View);
+            kernel((int)output.Length, column1.View, column2.View, output.View);
             accel.DefaultStream.Synchronize();
             return output.GetAsArray1D().Sum();
         }
@@ -418,14 +418,16 @@ namespace MelriVel.Services
             // threads gives split 3, padded to 4, so 250 threads cover all of it and the rest get
             // empty stripes.
             split += (split >> 2) + 1;
+            var sum = 0f;
             var idx = gpu_idx * split;
             var stop = gpu_idx * split + split;
             while (idx < column1.IntExtent.X && idx < stop)
             {
                 Index1D i = new Index1D(idx);
-                output[i] = column1[i] * column2[i];
+                sum += column1[i] * column2[i];
                 idx++;
             }
+            output[index] = sum;
         }
 
         protected static void gpuPara_Mult(Index1D index, ArrayView1D<long, Stride1D.Dense> column1, ArrayView1D<long, Stride1D.Dense> column2, ArrayView1D<long, Stride1D.Dense> output)
