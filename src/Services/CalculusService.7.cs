@@ -99,8 +99,8 @@ namespace MelriVel.Services
         public float Calc_StackingEnsemblePrediction(MLContext ml, int minDecisionRounds,
     List<SymbolHistory> history)
         {
-            // An empty symbol means every call through this overload shares a single cache entry
-            // in stackModelCache.
+            // An empty symbol means calls through this overload bypass stackModelCache and train
+            // on every call.
             return Calc_StackingEnsemblePrediction(ml, string.Empty, minDecisionRounds, history);
         }
 
@@ -125,10 +125,11 @@ namespace MelriVel.Services
                 return Calc_FastTreePrediction(ml, minDecisionRounds, history);
             }
 
-            // A retrain interval of 1 or less disables caching and trains on every call.
+            // A retrain interval of 1 or less, or an empty symbol, disables caching and trains on
+            // every call.
             var retrainEvery = Math.Max(1, StackingRetrainEvery);
             CachedStackModel? model;
-            if (retrainEvery <= 1)
+            if (retrainEvery <= 1 || string.IsNullOrEmpty(symbol))
             {
                 model = TrainStackModel(ml, allRows, history.Count);
             }
