@@ -154,7 +154,7 @@ namespace MelriVel.Services
             List<SymbolHistory> history)
         {
             // Unlike the other GetML wrappers, frequencyRounds is passed without a floor of 3, so
-            // the seasonality window here can be as small as the caller's value.
+            // the calculation applies its own floor to the seasonality window.
             float result = Calc_SSASpikeDetectionBuy(ml, frequencyRounds, history);
 
             var times = history.TakeLast(2).Select(d => d.openTime).ToList();
@@ -193,7 +193,7 @@ namespace MelriVel.Services
                  confidence: 93,
                  pvalueHistoryLength: histSizeSpike,
                  trainingWindowSize: windowSizeSpike,
-                 seasonalityWindowSize: minDecisionRounds,
+                 seasonalityWindowSize: Math.Max(minDecisionRounds, 3),
                  side: AnomalySide.Positive,
                  errorFunction: ErrorFunction.SignedDifference
             );
@@ -231,7 +231,8 @@ namespace MelriVel.Services
             int frequencyRounds,
             List<SymbolHistory> history)
         {
-            // Like the price BUY wrapper, this passes frequencyRounds with no minimum of 3.
+            // Like the price BUY wrapper, this passes frequencyRounds with no minimum of 3, and the
+            // calculation applies its own floor to the seasonality window.
             float result = Calc_SSASpikeDetectionVolumeBuy(ml, frequencyRounds, history);
 
             var times = history.TakeLast(2).Select(d => d.openTime).ToList();
@@ -270,7 +271,7 @@ namespace MelriVel.Services
                  confidence: 93,
                  pvalueHistoryLength: histSizeSpike,
                  trainingWindowSize: windowSizeSpike,
-                 seasonalityWindowSize: minDecisionRounds,
+                 seasonalityWindowSize: Math.Max(minDecisionRounds, 3),
                  side: AnomalySide.Positive,
                  errorFunction: ErrorFunction.SignedDifference
             );
