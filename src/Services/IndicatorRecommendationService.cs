@@ -213,8 +213,8 @@ namespace MelriVel.Services
             }
 
             // Signals are aligned to the tail of the window: with 10 candles and 7 signals, signal
-            // 0 pairs with candle 3 and is compared against candle 2's price. A capture as long as
-            // or longer than the window gives no prior price, so it scores zero.
+            // 0 pairs with candle 3 and is scored on the move from candle 3 to candle 4. A capture
+            // as long as or longer than the window cannot be aligned, so it scores zero.
             var comparableStartIndex = sessionWindow.Count - signalCapture.Count;
             if (comparableStartIndex < 1)
             {
@@ -251,9 +251,9 @@ namespace MelriVel.Services
                     continue;
                 }
 
-                // A zero or negative prior price would make the return division invalid, so such
-                // steps are skipped without counting as active.
-                var currentPrice = sessionWindow[priceIndex - 1].lastPrice;
+                // A zero or negative signal-candle price would make the return division invalid, so
+                // such steps are skipped without counting as active.
+                var currentPrice = sessionWindow[priceIndex].lastPrice;
                 if (currentPrice <= 0)
                 {
                     continue;
@@ -263,7 +263,7 @@ namespace MelriVel.Services
                 totalPredictedMagnitude += predictedMagnitude;
                 predictedMagnitudes.Add(predictedMagnitude);
 
-                var actualReturn = (sessionWindow[priceIndex].lastPrice - currentPrice) / currentPrice;
+                var actualReturn = (sessionWindow[priceIndex + 1].lastPrice - currentPrice) / currentPrice;
 
                 var isAligned =
                     (signal == (long)BotTickerPredictionSignal.Buy && actualReturn > 0) ||
