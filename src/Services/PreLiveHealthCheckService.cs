@@ -43,9 +43,9 @@ public class PreLiveHealthCheckService
       MelriVel.Data.MelriVelSettings? settings = null,
       string? dbConnectionString = null)
   {
-    // The key is only the market, so within the TTL a cached result is returned whatever settings
-    // or dbConnectionString are passed, including results where checks 3 and 4 were skipped.
-    var cacheKey = connection.Market.ToString();
+    // The key is the market plus whether settings and dbConnectionString are supplied, so a result
+    // where checks 3 and 4 were skipped is not returned to a call that needs them.
+    var cacheKey = $"{connection.Market}|{settings != null}|{dbConnectionString != null}";
     try
     {
       if (_cache.TryGetValue(cacheKey, out var cached) && DateTime.UtcNow < cached.ExpiresAtUtc)
