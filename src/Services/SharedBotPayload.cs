@@ -95,7 +95,10 @@ public sealed class SharedBotPayload
         var runContext = new SharedBotRunContext
         {
             market = FirstNonBlank(info.Market, settings.Market),
-            universe = ResolveUniverse(info, historyRows, sourceBot.watchingSymbols),
+            universe = isReconstructedParent
+                ? DistinctSymbols(definition.rebalanceWeights.Select(weight => weight.symbol)
+                    .Concat(selectedRows.SelectMany(row => ResolveUniverse(row, HistoryFor(historyByBot, row.BotId), sourceBot.watchingSymbols))))
+                : ResolveUniverse(info, historyRows, sourceBot.watchingSymbols),
             intervalMinutes = ResolveIntervalMinutes(info, settings, sourceBot),
             sessionLengthMinutes = ResolveSessionLengthMinutes(info, totalRounds, ResolveIntervalMinutes(info, settings, sourceBot)),
             totalRounds = totalRounds,
