@@ -142,7 +142,8 @@ public class BacktestRouteTests : IClassFixture<MarketStandInFixture>
     static async Task<string> ArchiveAsync(string main)
     {
         await RunningApp.UntilAsync(() => MelriVelSettings.Get(main).CurrentTradingMode == "Stopped"
-            && Program.melriVel!.AnalyzerEngine!.LastArchivedSessionFile is { Length: > 0 }, TimeSpan.FromMinutes(3), "The backtest did not reach its archive.");
+            && Program.melriVel!.AnalyzerEngine!.LastArchivedSessionFile is { Length: > 0 }
+            && Program.melriVel.SessionCoordinator!.Current?.State is not (LifecycleCommandState.Running or LifecycleCommandState.Committing), TimeSpan.FromMinutes(3), "The backtest did not reach its archive.");
         return Program.melriVel!.AnalyzerEngine!.LastArchivedSessionFile;
     }
 
