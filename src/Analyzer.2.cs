@@ -29,7 +29,7 @@ namespace MelriVel
         // DB lock so that two processes don't write to the DB at the same moment. Without this we'll get deadlock.
         internal readonly object liveOrderDbLock = new object();
 
-        // fix #569: serialises concurrent first-session backtest downloads so the per-symbol
+        // Serialises concurrent first-session backtest downloads so the per-symbol
         // HistoricalCandleCache miss becomes one paid request per symbol instead of one per
         // (symbol × requesting bot). Re-check inside the gate avoids re-fetching once a
         // sibling bot has finished populating the cache.
@@ -41,15 +41,15 @@ namespace MelriVel
         // Session archival
         protected string lastArchivedSessionFile = string.Empty;
 
-        // 4.27 W1 #1045: user-initiated stop can happen during a blocking startup
+        // A user-initiated stop can happen during a blocking startup
         // download. Keep the request owner when allocating the run id so the wind-down
         // faults become a stop terminal, not an unexplained restart loop.
         private volatile string stopRequestOwner = string.Empty;
-        // 4.27 W3 #1045 cap the symbol-level stop wind-down so one wedged download cannot block the
+        // Caps the symbol-level stop wind-down so one wedged download cannot block the
         // next monitor tick. Kept mutable because unit tests use the real orchestration path.
         protected TimeSpan stopSessionWindDownTimeout = TimeSpan.FromSeconds(60);
 
-        // 4.27 W5 #665 surface persistence faults through the session result consumed by the
+        // Surfaces persistence faults through the session result consumed by the
         // backtest UI. This is intentionally separate from CurrentStatus, which remains a broad
         // process status and carries no financial/run semantics.
         private volatile string lastPersistenceFault = string.Empty;
@@ -65,7 +65,7 @@ namespace MelriVel
 
         protected string currentMonitorAttemptDiscriminator = string.Empty;
 
-        // 4.27 W2-B12: symbols actually BUY/HOLD traded this monitor round
+        // Symbols actually BUY/HOLD traded this monitor round
         // (updated in MakeTradeDecision); input to the benchmark capture.
         // Plus the continuous benchmark's session basket (the candidates, in
         // startup order, and the fill-tradable subset) plan/contract
@@ -77,7 +77,7 @@ namespace MelriVel
         private string sessionBuyHoldBenchmarkMode = string.Empty;
         private long sessionBuyHoldBenchmarkCaptureEveryRounds = 1;
 
-        // 4.27 W4 #1045: the orchestrator publishes the single frozen classification its
+        // The orchestrator publishes the single frozen classification its
         // entry/exit gates used that round; consumers read it instead of re-classifying.
         protected MarketRegime currentRoundRegime = MarketRegime.Sideways;
 
@@ -86,11 +86,11 @@ namespace MelriVel
         /// tests and when the ranking feed is unavailable) means "no restriction — the legacy candidate list".</summary>
         protected volatile RegimeSymbolUniverse regimeUniverse = RegimeSymbolUniverse.Empty;
 
-        // 4.28 W1 H2 #1045: bounded per-session prediction work counters. They are atomic
+        // Bounded per-session prediction work counters. They are atomic
         // because reliability mirrors are now warmed and persisted across a bounded parallel
         // batch; the previous 24-slot/key-count cap and convert-all enumeration no longer apply.
         protected readonly PredictionWorkCounters predictionWorkCounters = new PredictionWorkCounters();
-        // 4.28 W1 H2 #1045: cross-round cache of GetPrediction's inputs — the memoized full set,
+        // Cross-round cache of GetPrediction's inputs — the memoized full set,
         // demand, and prediction-store BOUNDARY within a {symbols, interval, kind} fingerprint
         // (PredictionWarmupStore.TryAcquire). A warmup_not_needed terminal restores the persisted
         // load package as local state, lets the tick short-circuit before any
@@ -98,7 +98,7 @@ namespace MelriVel
         // since the stored captured end. Executing work attaches through a bounded wait.
         protected readonly PredictionWarmupStore predictionWarmupStore = new PredictionWarmupStore();
 
-        // 4.28 W1 #1045: bots are usually assigned one symbol, so the serialized one-symbol slice
+        // Bots are usually assigned one symbol, so the serialized one-symbol slice
         // is the expected shape rather than the previous pathological "defensive" case. Keep the
         // fallback factually labelled only until its one-time diagnostic has been emitted.
         private readonly ConcurrentDictionary<long, byte> historyWindowFallbackLogged =
@@ -121,14 +121,14 @@ namespace MelriVel
 
         private string backtestRunId = string.Empty;
 
-        // Per-session Alpaca market-clock cache (4.26 W2A -> #1021).
+        // Per-session Alpaca market-clock cache.
         // Refreshed lazily at most once per
         // PdtGuardService.MarketClockRefreshInterval (5 min by default).
         private DateTime marketClockFetchedAtUtc = DateTime.MinValue;
         private DateTime lastLoggedNextOpenUtc = DateTime.MinValue;
 
-        // Per-session PDT trailing-window count (4.26 W2A ->
-        // #1021). Refreshed every monitor round when the engine
+        // Per-session PDT trailing-window count.
+        // Refreshed every monitor round when the engine
         // is on Alpaca and the market is open.
         private readonly PdtGuardService pdtGuard = new PdtGuardService();
         private DateTime pdtSessionsFetchedAtUtc = DateTime.MinValue;
@@ -189,8 +189,8 @@ namespace MelriVel
             TradeBot.Init(this.dbConnectionString);
             TradeBotIndicator.Init(this.dbConnectionString);
             TickerSymbol.Init(this.dbConnectionString);
-            // 4.26 W1A #734: persisted-watchlist cache
-            // (#1021). Separate from TickerSymbol so the
+            // Persisted-watchlist cache.
+            // Separate from TickerSymbol so the
             // archived .lit DB still carries the
             // current-watchlist top-N rows unchanged.
             WatchedSymbol.Init(this.dbConnectionString);
@@ -200,7 +200,7 @@ namespace MelriVel
             MarketPurgeWork.Init(this.dbConnectionString);
             SymbolHistory.Init(this.dbConnectionString);
             HistoricalCandleCache.Init(this.dbConnectionString);
-            // 4.25 Wave 2 #391: bring up the per-session bot weight ledger so
+            // Brings up the per-session bot weight ledger so
             // round-deltas from the SignalR rebalance handler have somewhere to land.
             TradeBotWeight.Init(this.dbConnectionString);
             OptimizationRun.Init(this.dbConnectionString);
@@ -227,11 +227,11 @@ namespace MelriVel
             SimulatedTradesLog.Init(this.dbSessionConnectionString);
             SessionBuyHoldBenchmarkPoint.Init(this.dbSessionConnectionString);
             SessionBuyHoldBenchmarkMetadata.Init(this.dbSessionConnectionString);
-            // #903 EPIC PR5: per-run price-candle series captured at
+            // Per-run price-candle series captured at
             // backtest-write time so session stays replayable after the
             // downloaded base archive is purged.
             BacktestRunCandle.Init(this.dbSessionConnectionString);
-            // #903 EPIC PR7: durable per-(sim, symbol) historical-detail
+            // Durable per-(sim, symbol) historical-detail
             // payload — makes every resumed-backtest checkpoint restorable.
             BacktestRunCheckpoint.Init(this.dbSessionConnectionString);
             AnalyzerRunCheckpoint.Init(this.dbSessionConnectionString);
@@ -443,7 +443,7 @@ namespace MelriVel
             // New cache objects are assigned instead of clearing the existing ones, so anything
             // still holding the old instances keeps a consistent view.
             scenarioCache = new Dictionary<string, List<SymbolHistory>>();
-            // Issue #663: start over with a fresh SymbolHistoryCache.
+            // Start over with a fresh SymbolHistoryCache.
             symbolCache = new SymbolHistoryCache(RetrieveSymbolHistoryAsync);
         }
 
@@ -514,7 +514,7 @@ namespace MelriVel
                 return (SETTINGS_PURGE_INCOMPLETE_CODE,
                     "A previous market change is still clearing cached data. Retry after the purge completes.");
             }
-            // Fix #939: read the row before mutating its cached viewmodel. A MainController singleton is
+            // Read the row before mutating its cached viewmodel. A MainController singleton is
             // shared across HTTP requests; mutating before we knew whether the request was valid could
             // leak credentials from one user's settings submission into the next settings load.
             var previous = MelriVelSettings.Get(this.dbConnectionString) ?? new MelriVelSettings();
@@ -548,7 +548,7 @@ namespace MelriVel
                     return (LIFECYCLE_SESSION_ACTIVE_CODE,
                         "Stop the running session or backtest before changing market settings.");
                 }
-                // Fix #939: also refuse if any OrderReceipt is in a non-terminal state. Market
+                // Also refuse if any OrderReceipt is in a non-terminal state. Market
                 // switch wipes weights/settings the reconcile worker uses to map symbol-to-bot;
                 // a PENDING_SUBMIT or SUBMITTED receipt's bot would no longer be found and the
                 // receipt would leak as orphaned in the legacy market. SUBMITTED_UNKNOWN is the
@@ -589,7 +589,7 @@ namespace MelriVel
 
             // When the operator is leaving the market they're on AND the credentials stay
             // unchanged, refuse unless the clearing of those credentials was confirmed.
-            // 4.26 W3 #971: 'preserve' on either credential field counts as unchanged too.
+            // 'preserve' on either credential field counts as unchanged too.
             if (marketChanged
                 && marketWalletOp == "preserve"
                 && marketAPISecOp == "preserve"
@@ -600,13 +600,13 @@ namespace MelriVel
                     $"Switching to {request.market} discards the credentials saved for {previous.Market}. Confirm to continue.");
             }
 
-            // D4 (part 2, issue #990): switching markets invalidates the marketWallet/marketAPISec
+            // Switching markets invalidates the marketWallet/marketAPISec
             // values stored under the previous exchange, so unless new ones are supplied those two
             // fields are blanked. DataAPI/DataAPISec are NOT affected.
             if (!string.IsNullOrEmpty(request.market))
             {
                 previous.Market = request.market;
-                // 4.26 W3 #971: explicit per-field operations. 'preserve' keeps the stored value,
+                // Explicit per-field operations. 'preserve' keeps the stored value,
                 // 'clear' blanks it, 'replace' overwrites with the supplied value. Back-compat:
                 // empty op + non-empty value is treated as 'replace'.
                 if (marketWalletOp == "replace")
@@ -741,7 +741,7 @@ namespace MelriVel
         }
 
         /// <summary>
-        /// 4.26 W17 (#971): preserve=keep, clear=clear, replace=new value. Without an operation a
+        /// preserve=keep, clear=clear, replace=new value. Without an operation a
         /// non-empty value means replace and an empty one means preserve.
         /// </summary>
         private static (string resolvedOp, string validationError) ResolveSecretOp(string requestedOp, string value, string fieldName)

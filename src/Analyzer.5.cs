@@ -49,7 +49,7 @@ namespace MelriVel
             var stopCommandId = Guid.NewGuid().ToString("N").Substring(0, 12);
             RequestStop(stopCommandId);
 
-            // Window-stop-flow.md §2/§4: StopSession's one remaining unconditional duty is
+            // StopSession's one remaining unconditional duty is
             // waiting for the in-flight analyzeBot chip to clear AnalyizingConditions, so the
             // trading-mode write below cannot race a mid-flight chip's exit write (the chip's
             // own cancellation checks still abort it cleanly on a real Stop — the wait only
@@ -95,7 +95,7 @@ namespace MelriVel
             }
             // Capture the run context once so every seam (AppendHistory, PnL,
             // prediction capture, SaveAction, activityTsKeeper reset) hits the same
-            // store reference for this Stop's lifetime (decisions.md N5).
+            // store reference for this Stop's lifetime.
             var stoppingBacktest = backtestRunContext;
             // Live mode only: if pending fill effects cannot be drained, the stop is abandoned and
             // returns false, leaving the session active so the stop can be retried.
@@ -114,7 +114,7 @@ namespace MelriVel
             // Flush the deferred TradeBotHistory rows BEFORE the archive step below:
             // ArchiveSession moves rows from the session DB to the shared DB and deletes
             // them from the session, so any row still queued by the coalescing writer at
-            // that point would be silently dropped (the §2.3 ordering hazard). After this
+            // that point would be silently dropped. After this
             // flush the session store is empty, and every later Save still queued on the
             // writer (e.g. the CurrentState=0 bot save) writes directly — INSERT OR REPLACE
             // / UPDATE keyed on Id — so nothing is lost and nothing is written twice.
@@ -161,8 +161,8 @@ namespace MelriVel
                             : 0M;
 
                         // The matching action row's round -- the bot's last Buy/SellPartial in
-                        // this session, the move the hold count is measured from
-                        // (Settings-View.md §6.2.4). 0 when no such row exists (a bot with no
+                        // this session, the move the hold count is measured from.
+                        // 0 when no such row exists (a bot with no
                         // position carries no labelled move; the per-bot view bails on the
                         // stake first).
                         var stopBotHistory = stopHistorySvc.GetAllForBot(tradeBot.Id, this.dbSessionConnectionString);
@@ -228,8 +228,8 @@ namespace MelriVel
                                 PurchasePrice = purchasePrice,
                                 FeePaid = stopSellFill?.FeePaid ?? 0M,
                                 FillPrice = stopSellFill?.FillPrice ?? 0M,
-                                // Move measurements through the session end
-                                // (Settings-View.md §6.2.4): the sell reports its own
+                                // Move measurements through the session end:
+                                // the sell reports its own
                                 // value and round; the hold count is the round distance
                                 // from the bot's last Buy/SellPartial. No exit row →
                                 // every measurement stays 0 (the viewmodel's bail).
