@@ -226,18 +226,18 @@ namespace MelriVel.Services
                 lookbackPeriod = (int)prices.Length;
             }
 
-            float[] weightsS = new float[lookbackPeriod];
+            float[] hostWeights = new float[lookbackPeriod];
 
             // The newest point has weight 1 and each step back is multiplied by 0.98, so a point
             // 50 steps back weighs about 0.36 and one 150 back about 0.05.
-            weightsS[lookbackPeriod - 1] = 1.0f;
+            hostWeights[lookbackPeriod - 1] = 1.0f;
             for (int i = lookbackPeriod - 2; i >= 0; i--)
             {
-                weightsS[i] = weightsS[i + 1] * 0.98f;
+                hostWeights[i] = hostWeights[i + 1] * 0.98f;
             }
 
             using var weights = accel.Allocate1D<float>(lookbackPeriod);
-            weights.CopyFromCPU(weightsS);
+            weights.CopyFromCPU(hostWeights);
 
             // --- Step 3: allocate output buffer ---
             using var output = accel.Allocate1D<float>(prices.Length);
@@ -251,10 +251,10 @@ namespace MelriVel.Services
             // Band size is rounded up so threads times band size always covers every element.
             // Example: 1000 prices and 256 threads give bands of 4, covering 1024 positions; the
             // last bands are clamped or empty.
-            int idxxi = Math.Min(accel.MaxNumThreads, prices.IntExtent.X);
-            int bandSizei = (prices.IntExtent.X / idxxi) + 1;
+            int numThreads = Math.Min(accel.MaxNumThreads, prices.IntExtent.X);
+            int bandSize = (prices.IntExtent.X / numThreads) + 1;
 
-            htWeightedLinearKernal(idxxi, bandSizei, lookbackPeriod, weights.View, prices.View, output.View);
+            htWeightedLinearKernal(numThreads, bandSize, lookbackPeriod, weights.View, prices.View, output.View);
 
             // The output must be complete before it is copied back to the CPU.
             accel.DefaultStream.Synchronize();
@@ -278,13 +278,13 @@ namespace MelriVel.Services
             ArrayView1D<float, Stride1D.Dense> input,
             ArrayView1D<float, Stride1D.Dense> output)
         {
-            int stripedIndexS = (int)index.X * bandSize;
-            int endInclusive = stripedIndexS + bandSize;
+            int bandStart = (int)index.X * bandSize;
+            int endInclusive = bandStart + bandSize;
             if (endInclusive > input.IntExtent.X)
                 endInclusive = (int)input.IntExtent.X;
             // The last band is clamped to the input length above, so threads whose band starts
             // past the end do nothing.
-            for (int windowEnd = stripedIndexS; windowEnd < endInclusive; windowEnd++)
+            for (int windowEnd = bandStart; windowEnd < endInclusive; windowEnd++)
             {
                 int windowStart = windowEnd - windowSize + 1;
                 if (windowStart < 0) windowStart = 0;
