@@ -46,11 +46,11 @@ namespace MelriVel
             decimal fillPrice,
             decimal requestedQuantity)
         {
-            var currentQty = tradeBot.GetStakedPurchaseQty();
+            var stakedQty = tradeBot.GetStakedPurchaseQty();
             var stakedSymbol = tradeBot.StakedSymbol;
             var triggerPrice = tradeBot.StakedPrice;
             // A sell never takes more than the staked quantity, even if the level asks for more.
-            var sellQty = Math.Min(requestedQuantity, currentQty);
+            var sellQty = Math.Min(requestedQuantity, stakedQty);
             var (feeBps, slippageBps) = ResolveLadderCostBps();
             var fill = BacktestExecutionCostModel.ResolveSellFill(fillPrice, sellQty, feeBps, slippageBps);
             // Pnl is net proceeds minus the average cost of the units sold, not minus the trigger

@@ -75,14 +75,14 @@ namespace MelriVel
                 {
                     // Takes the two newest bars by open time; only the newest is used as the
                     // realised price. Throws if the symbol has no history rows at all.
-                    var lastPrice = symHistory
+                    var lastTwoCandles = symHistory
                         .Where(s => s.Symbol == sym.Symbol)
                         .OrderBy(f => f.openTime)
                         .ToList()
                         .TakeLast(2);
 
                     var prevMove = moves.Last();
-                    prevMove.FutureValue = lastPrice.Last().lastPrice;
+                    prevMove.FutureValue = lastTwoCandles.Last().lastPrice;
 
                     historyService.Save(prevMove, dbSessionConnection);
 
@@ -167,10 +167,10 @@ namespace MelriVel
             // HODL and the plan allows ranking.
             if (tradeBot.StakedQty > 0)
             {
-                var futureValues = await symbolService.LookupSymbolHistoryAsync(tradeBot.StakedSymbol, dbConnection);
+                var stakedSymbolHistory = await symbolService.LookupSymbolHistoryAsync(tradeBot.StakedSymbol, dbConnection);
                 var prevPredictions = predictionService.FindAllForBot(tradeBot.StakedSymbol, tradeBot.Id, dbSessionConnection);
                 // Pass the full signal universe so the holding is judged against it.
-                move = bot.ToJalmeVel(context, accelerator, symbols, moves, futureValues, prevPredictions, logService);
+                move = bot.ToJalmeVel(context, accelerator, symbols, moves, stakedSymbolHistory, prevPredictions, logService);
                 if (move.Action == (long)TradeBotHistory.eAction.Hodl && plan.RanksCandidates)
                 {
                     predictionWorkCounters.RecordCandidateRankingCall();

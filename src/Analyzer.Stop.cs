@@ -216,15 +216,15 @@ namespace MelriVel
                             // place, so it keeps the zeroed fee/price columns (runs-API's
                             // "live completion" case). A reconciliation close-out (dead
                             // position) keeps the fee fields but persists no row.
-                            decimal purchased = tradeBot.GetCurrentQty();
+                            decimal cashAfterSell = tradeBot.GetCurrentQty();
                             var historyVM = new TradeBotHistory()
                             {
                                 TradeBotId = tradeBot.Id,
                                 Action = 3L,
-                                AssetValue = purchased,
+                                AssetValue = cashAfterSell,
                                 Round = (int)iteration,
                                 Symbol = stakedSymbol,
-                                Profit = purchased - boughtFor,
+                                Profit = cashAfterSell - boughtFor,
                                 PurchasePrice = purchasePrice,
                                 FeePaid = stopSellFill?.FeePaid ?? 0M,
                                 FillPrice = stopSellFill?.FillPrice ?? 0M,

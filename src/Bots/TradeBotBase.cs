@@ -389,7 +389,7 @@ namespace MelriVel.Bots
         /// Compares the holding's value with its peak and its purchase price, and checks the
         /// latest prediction, the recent price movement and the configured exit rules.
         /// </summary>
-        public TradeBotHistory ToJalmeVel(MLContext ml, Accelerator accel, List<WatchedSymbol> watchList, List<TradeBotHistory> past, List<SymbolHistory> symbolPerformance, List<BotTickerPrediction> pastPredictions, Microsoft.Extensions.Logging.ILogger diagFunc)
+        public TradeBotHistory ToJalmeVel(MLContext ml, Accelerator accel, List<WatchedSymbol> watchList, List<TradeBotHistory> past, List<SymbolHistory> symbolPerformance, List<BotTickerPrediction> pastPredictions, Microsoft.Extensions.Logging.ILogger diagLogger)
         {
             // Throws on an empty history. The latest bar's price values the holding for every rule
             // below.
@@ -405,9 +405,9 @@ namespace MelriVel.Bots
             };
 
 
-            if (diagFunc.IsEnabled(LogLevel.Debug))
+            if (diagLogger.IsEnabled(LogLevel.Debug))
             {
-                diagFunc.LogDebug(this.Name + " is determining if HODL is the correct strategy on " + bot.StakedSymbol + ".");
+                diagLogger.LogDebug(this.Name + " is determining if HODL is the correct strategy on " + bot.StakedSymbol + ".");
             }
             // A symbol that is no longer watched is sold at once, before any prediction or
             // holding-time rule, because those rules need a current prediction for it.
@@ -418,9 +418,9 @@ namespace MelriVel.Bots
                 ret.Profit = (bot.GetStakedPurchaseQty() * lastPrice) - bot.GetStakedPurchaseCost();
                 ret.PurchasePrice = bot.StakedPrice;
                 ret.SellReason = (long)TradeBotHistory.eSellReason.Delisted;
-                if (diagFunc.IsEnabled(LogLevel.Debug))
+                if (diagLogger.IsEnabled(LogLevel.Debug))
                 {
-                    diagFunc.LogDebug(this.Name + " is selling " + bot.StakedSymbol + " because it's no longer on the watch list.");
+                    diagLogger.LogDebug(this.Name + " is selling " + bot.StakedSymbol + " because it's no longer on the watch list.");
                 }
                 return ret;
             }
@@ -435,9 +435,9 @@ namespace MelriVel.Bots
                 // The relative predicted move. Example: last 100 and prediction 97 give -0.03. A
                 // zero lastPrice gives infinity or NaN, which this float maths does not trap.
                 float predictionChange = ((float)nextTickerPrediction.Prediction - (float)lookupInfo.lastPrice) / (float)lookupInfo.lastPrice;
-                if (diagFunc.IsEnabled(LogLevel.Debug))
+                if (diagLogger.IsEnabled(LogLevel.Debug))
                 {
-                    diagFunc.LogDebug($"{Name} predicts {bot.StakedSymbol} will change from {(float)lookupInfo.lastPrice:F10} to {(float)nextTickerPrediction.Prediction:F10} a change of {predictionChange * 100:F6}%");
+                    diagLogger.LogDebug($"{Name} predicts {bot.StakedSymbol} will change from {(float)lookupInfo.lastPrice:F10} to {(float)nextTickerPrediction.Prediction:F10} a change of {predictionChange * 100:F6}%");
                 }
 
                 ret.PredictedValue = nextTickerPrediction.Prediction;
@@ -445,7 +445,7 @@ namespace MelriVel.Bots
 
                 // Check sell type
                 decimal toJalmeVelValue = lookupInfo.lastPrice * bot.GetStakedPurchaseQty();
-                decimal purchasePrice = bot.GetStakedPurchaseCost();
+                decimal purchaseCost = bot.GetStakedPurchaseCost();
                 decimal purchaseQty = bot.GetStakedPurchaseQty();
 
                 // Three windows share one history slice: 14+ bars for volatility, 2×
@@ -484,9 +484,9 @@ namespace MelriVel.Bots
                 decimal ath = hist.Max(f => f.ActualValue) * purchaseQty;
                 // The running peak for trailing stops must be at least the purchase price —
                 // a freshly opened position is by definition worth its entry cost.
-                if (purchasePrice > ath)
+                if (purchaseCost > ath)
                 {
-                    ath = purchasePrice;
+                    ath = purchaseCost;
                 }
                 // Zero at the peak and negative below it; this drives the catastrophic stop.
                 decimal drawDown = toJalmeVelValue - ath;
@@ -500,11 +500,11 @@ namespace MelriVel.Bots
                     recentHoldCount++;
                 }
 
-                decimal currentValue = toJalmeVelValue - purchasePrice;
+                decimal unrealizedProfit = toJalmeVelValue - purchaseCost;
                 decimal buyPrice = bot.StakedPrice;
                 // Returns 1 minus the predicted relative move, so a 3% predicted move gives 0.97.
                 // It is recorded as PredictionAccuracy on every sell.
-                decimal purchaseValueReference = lastPrice > 0 ? decimal.One -
+                decimal predictionAccuracy = lastPrice > 0 ? decimal.One -
                     Math.Abs((ret.PredictedValue - lastPrice) / lastPrice) : decimal.Zero;
 
                 float dynamicStopFraction = RiskMath.ComputeVolatilityStopFraction(recentIndicatorHistory);
@@ -514,18 +514,18 @@ namespace MelriVel.Bots
                 if (drawDown < -ath * (decimal)dynamicStopFraction)
                 {
                     // Sell it, its got too far away from the peak
-                    if (diagFunc.IsEnabled(LogLevel.Information))
+                    if (diagLogger.IsEnabled(LogLevel.Information))
                     {
-                        diagFunc.LogInformation($"{Name} is selling {bot.StakedSymbol} due to volatility-adjusted catastrophic stop. " +
+                        diagLogger.LogInformation($"{Name} is selling {bot.StakedSymbol} due to volatility-adjusted catastrophic stop. " +
                             $"Loss: {drawDown:F5}, dynamic stop: {dynamicStopFraction * 100:F1}%");
                     }
 
                     ret.Action = ACTION_SELL;
-                    ret.Profit = currentValue;
+                    ret.Profit = unrealizedProfit;
                     ret.PurchasePrice = buyPrice;
                     ret.HoldRounds = recentHoldCount;
                     ret.SellReason = (long)TradeBotHistory.eSellReason.CatastrophicStop;
-                    ret.PredictionAccuracy = purchaseValueReference;
+                    ret.PredictionAccuracy = predictionAccuracy;
                     return ret;
                 }
 
@@ -535,9 +535,9 @@ namespace MelriVel.Bots
                 if (recentHoldCount < bot.MinHoldingRounds)
                 {
                     // Prediction just started, let it ride for a while
-                    if (diagFunc.IsEnabled(LogLevel.Debug))
+                    if (diagLogger.IsEnabled(LogLevel.Debug))
                     {
-                        diagFunc.LogDebug($"{Name} holding {bot.StakedSymbol} for {recentHoldCount}/{bot.MinHoldingRounds} required rounds.");
+                        diagLogger.LogDebug($"{Name} holding {bot.StakedSymbol} for {recentHoldCount}/{bot.MinHoldingRounds} required rounds.");
                     }
                     return ret; // quick return
                 }
@@ -546,7 +546,7 @@ namespace MelriVel.Bots
                 // sell when the value drops back from the peak by the configured share of the gain.
                 if (bot.PreserveGainsEnabled > 0)
                 {
-                    decimal peakGain = ath - purchasePrice;
+                    decimal peakGain = ath - purchaseCost;
                     decimal currentGainFromPeak = toJalmeVelValue - ath;
                     // This only applies when the position has been above its entry and has since
                     // slipped off the peak.
@@ -557,17 +557,17 @@ namespace MelriVel.Bots
                         decimal preserveThreshold = peakGain * (bot.PreserveGainsFactor / 100.0m);
                         if (Math.Abs(currentGainFromPeak) >= preserveThreshold)
                         {
-                            if (diagFunc.IsEnabled(LogLevel.Information))
+                            if (diagLogger.IsEnabled(LogLevel.Information))
                             {
-                                diagFunc.LogInformation($"{Name} preserving gains on {bot.StakedSymbol}. " +
+                                diagLogger.LogInformation($"{Name} preserving gains on {bot.StakedSymbol}. " +
                                     $"Peak gain: {peakGain:F5}, lost from peak: {currentGainFromPeak:F5}, threshold: {preserveThreshold:F5}");
                             }
                             ret.Action = ACTION_SELL;
-                            ret.Profit = currentValue;
+                            ret.Profit = unrealizedProfit;
                             ret.PurchasePrice = buyPrice;
                             ret.HoldRounds = recentHoldCount;
                             ret.SellReason = (long)TradeBotHistory.eSellReason.PreserveGains;
-                            ret.PredictionAccuracy = purchaseValueReference;
+                            ret.PredictionAccuracy = predictionAccuracy;
                             return ret;
                         }
                     }
@@ -580,17 +580,17 @@ namespace MelriVel.Bots
                 if (predictedValue < toJalmeVelValue * 0.90m) // sell if we predict down 10% from ToJalmeVel value
                 {
                     // Whoa, we are predicting a big shift... SELL
-                    if (diagFunc.IsEnabled(LogLevel.Information))
+                    if (diagLogger.IsEnabled(LogLevel.Information))
                     {
-                        diagFunc.LogInformation($"{Name} is selling because projected value ({predictedValue:F10}) is a large down turn from {toJalmeVelValue:F10}");
+                        diagLogger.LogInformation($"{Name} is selling because projected value ({predictedValue:F10}) is a large down turn from {toJalmeVelValue:F10}");
                     }
 
                     ret.Action = ACTION_SELL;
-                    ret.Profit = currentValue;
+                    ret.Profit = unrealizedProfit;
                     ret.PurchasePrice = buyPrice;
                     ret.HoldRounds = recentHoldCount;
                     ret.SellReason = (long)TradeBotHistory.eSellReason.PredictionDrop;
-                    ret.PredictionAccuracy = purchaseValueReference;
+                    ret.PredictionAccuracy = predictionAccuracy;
                     return ret;
                 }
 
@@ -601,17 +601,17 @@ namespace MelriVel.Bots
                 // get out before losses compound.
                 if (fluctuationPercentage < 0.0001f)
                 {
-                    if (diagFunc.IsEnabled(LogLevel.Information))
+                    if (diagLogger.IsEnabled(LogLevel.Information))
                     {
-                        diagFunc.LogInformation($"{Name} is selling because asset appears stagnant past {bot.MinDecisionRounds * 2} rounds with a fluctuation percentage of {fluctuationPercentage:F5}%.");
+                        diagLogger.LogInformation($"{Name} is selling because asset appears stagnant past {bot.MinDecisionRounds * 2} rounds with a fluctuation percentage of {fluctuationPercentage:F5}%.");
                     }
 
                     ret.Action = ACTION_SELL;
-                    ret.Profit = currentValue;
+                    ret.Profit = unrealizedProfit;
                     ret.PurchasePrice = buyPrice;
                     ret.HoldRounds = recentHoldCount;
                     ret.SellReason = (long)TradeBotHistory.eSellReason.Stagnation;
-                    ret.PredictionAccuracy = purchaseValueReference;
+                    ret.PredictionAccuracy = predictionAccuracy;
                     return ret;
                 }
 
@@ -624,18 +624,18 @@ namespace MelriVel.Bots
                 //       confident of upside.
                 if (fluctuationPercentage < 0.01f && Math.Abs(predictionChange) < 0.001f && recentHoldCount >= bot.MinDecisionRounds)
                 {
-                    if (diagFunc.IsEnabled(LogLevel.Information))
+                    if (diagLogger.IsEnabled(LogLevel.Information))
                     {
-                        diagFunc.LogInformation($"{Name} is selling {bot.StakedSymbol} due to soft stagnation: " +
+                        diagLogger.LogInformation($"{Name} is selling {bot.StakedSymbol} due to soft stagnation: " +
                             $"{fluctuationPercentage:F5}% fluctuation, {predictionChange * 100:F4}% predicted change after {recentHoldCount} rounds.");
                     }
 
                     ret.Action = ACTION_SELL;
-                    ret.Profit = currentValue;
+                    ret.Profit = unrealizedProfit;
                     ret.PurchasePrice = buyPrice;
                     ret.HoldRounds = recentHoldCount;
                     ret.SellReason = (long)TradeBotHistory.eSellReason.Stagnation;
-                    ret.PredictionAccuracy = purchaseValueReference;
+                    ret.PredictionAccuracy = predictionAccuracy;
                     return ret;
                 }
 
@@ -655,25 +655,25 @@ namespace MelriVel.Bots
 
                     if (relativeDrop < stopThreshold)
                     {
-                        if (diagFunc.IsEnabled(LogLevel.Debug))
+                        if (diagLogger.IsEnabled(LogLevel.Debug))
                         {
-                            diagFunc.LogDebug($"{Name} trailing stop triggered on {bot.StakedSymbol}. " +
+                            diagLogger.LogDebug($"{Name} trailing stop triggered on {bot.StakedSymbol}. " +
                                 $"Drop of {relativeDrop * 100m:F4}% from recent peak {recentPeak:F5} (threshold: {stopThreshold * 100m:F4}%)");
                         }
 
                         ret.Action = ACTION_SELL;
-                        ret.Profit = currentValue;
+                        ret.Profit = unrealizedProfit;
                         ret.PurchasePrice = buyPrice;
                         ret.HoldRounds = recentHoldCount;
                         ret.SellReason = (long)TradeBotHistory.eSellReason.TrailingStop;
-                        ret.PredictionAccuracy = purchaseValueReference;
+                        ret.PredictionAccuracy = predictionAccuracy;
                         return ret;
                     }
 
                     // Trailing stop is still within tolerance — keep holding the position.
-                    if (diagFunc.IsEnabled(LogLevel.Debug))
+                    if (diagLogger.IsEnabled(LogLevel.Debug))
                     {
-                        diagFunc.LogDebug($"{Name} evaluated trailing stop on {lookupInfo.Symbol}: {relativeDrop * 100m:F7}% from recent peak {recentPeak:F9}");
+                        diagLogger.LogDebug($"{Name} evaluated trailing stop on {lookupInfo.Symbol}: {relativeDrop * 100m:F7}% from recent peak {recentPeak:F9}");
                     }
                 }
                 else
@@ -681,16 +681,16 @@ namespace MelriVel.Bots
                     // DropPercentage disabled: the catastrophic stop above already enforces the
                     // hard floor. Here we just log the all-time drawdown for diagnostics.
                     decimal totalLoss = drawDown / ath;
-                    if (diagFunc.IsEnabled(LogLevel.Debug))
+                    if (diagLogger.IsEnabled(LogLevel.Debug))
                     {
-                        diagFunc.LogDebug($"{Name} evaluated {lookupInfo.Symbol}: {totalLoss * 100m:F7}% from ATH {ath:F9}");
+                        diagLogger.LogDebug($"{Name} evaluated {lookupInfo.Symbol}: {totalLoss * 100m:F7}% from ATH {ath:F9}");
                     }
                 }
             }
             catch (Exception ex)
             {
                 // Any failure in the rules leaves ret as HODL, so errors never trigger a sell.
-                diagFunc.LogError("%%% Error: " + ex.Message);
+                diagLogger.LogError("%%% Error: " + ex.Message);
                 return ret;
             }
 
@@ -706,7 +706,7 @@ namespace MelriVel.Bots
         /// Ranks the watched symbols by how well their past predictions matched the actual
         /// prices and by their predicted change, then decides whether to buy the best one.
         /// </summary>
-        public async Task<TradeBotHistory> DetermineNextMove(List<WatchedSymbol> watchList, List<TradeBotHistory>? past, IBotTickerPrediction predictionService, ISymbolHistory symbolLookup, string dbConnection, string dbSessionConnection, Microsoft.Extensions.Logging.ILogger diagFunc)
+        public async Task<TradeBotHistory> DetermineNextMove(List<WatchedSymbol> watchList, List<TradeBotHistory>? past, IBotTickerPrediction predictionService, ISymbolHistory symbolLookup, string dbConnection, string dbSessionConnection, Microsoft.Extensions.Logging.ILogger diagLogger)
         {
             // We need to decide what action to take next round!!
 
@@ -718,7 +718,7 @@ namespace MelriVel.Bots
                 AssetValue = bot.GetCurrentQty()
             };
 
-            Microsoft.Extensions.Logging.ILogger? logger = diagFunc;
+            Microsoft.Extensions.Logging.ILogger? logger = diagLogger;
             logger.LogDebug($"Determining next move for " + Name + "...");
 
             // Cooldown check: after consecutive losing sells among the most recent history
@@ -727,13 +727,13 @@ namespace MelriVel.Bots
             {
                 // Only the last MinDecisionRounds / 2 entries are examined. With MinDecisionRounds
                 // of 1 or less this takes none, and the cooldown never triggers.
-                var recentLosses = past.TakeLast((int)bot.MinDecisionRounds / 2).Where(m => m.Action == ACTION_SELL).ToList();
+                var recentSells = past.TakeLast((int)bot.MinDecisionRounds / 2).Where(m => m.Action == ACTION_SELL).ToList();
                 int consecutiveLosses = 0;
-                for (int i = recentLosses.Count - 1; i >= 0; i--)
+                for (int i = recentSells.Count - 1; i >= 0; i--)
                 {
                     // A losing sell here means FutureValue < ActualValue. Counting stops at the
                     // first non-loss, newest first.
-                    if (recentLosses[i].FutureValue < recentLosses[i].ActualValue)
+                    if (recentSells[i].FutureValue < recentSells[i].ActualValue)
                         consecutiveLosses++;
                     else break;
                 }
@@ -791,12 +791,12 @@ namespace MelriVel.Bots
                             float directionalCorrect = (predictedUp == actualUp) ? 1.0f : 0.0f;
 
                             // Magnitude bonus: small reward for ALSO nailing the size of the move.
-                            float magnitudeError = current == 0 ? 0 : (float)((prediction - current) / current);
+                            float predictedChange = current == 0 ? 0 : (float)((prediction - current) / current);
                             float actualChange = current == 0 ? 0 : (float)((actual - current) / current);
                             // The bonus decays with the absolute error between predicted and
                             // actual relative moves. Example: a 1% miss gives exp(-0.2), about
                             // 0.82, and a 5% miss gives about 0.37.
-                            float magnitudeBonus = (float)Math.Exp(-Math.Abs(magnitudeError - actualChange) * 20);
+                            float magnitudeBonus = (float)Math.Exp(-Math.Abs(predictedChange - actualChange) * 20);
 
                             // Combined score: 60% direction + 40% magnitude.
                             float predictionScore = directionalCorrect * 0.6f + magnitudeBonus * 0.4f;
@@ -868,12 +868,12 @@ namespace MelriVel.Bots
                         // Check actual price movement over recent rounds to downgrade stagnant symbols
                         try
                         {
-                            List<SymbolHistory> diff = await symbolLookup.LookupSymbolHistoryAsync(ticker.Symbol, dbConnection);
+                            List<SymbolHistory> symbolHistory = await symbolLookup.LookupSymbolHistoryAsync(ticker.Symbol, dbConnection);
                             // The range check needs more than 2× MinDecisionRounds bars; shorter
                             // histories are not penalised.
-                            if (diff != null && diff.Count > (int)bot.MinDecisionRounds * 2)
+                            if (symbolHistory != null && symbolHistory.Count > (int)bot.MinDecisionRounds * 2)
                             {
-                                var recentActualHistory = diff.TakeLast((int)bot.MinDecisionRounds * 2).ToList();
+                                var recentActualHistory = symbolHistory.TakeLast((int)bot.MinDecisionRounds * 2).ToList();
                                 float minLow = recentActualHistory.Min(b => (float)b.lowPrice);
                                 float maxHigh = recentActualHistory.Max(b => (float)b.highPrice);
                                 // A relative range, not a percent: 0.0002 means 0.02% of price and
@@ -1022,7 +1022,7 @@ namespace MelriVel.Bots
                     .First();
 
                 // Only the top MinDecisionRounds symbols are considered as the group of bests
-                var rndRanks = ranks
+                var topRanks = ranks
                     .OrderByDescending(r => r.Value)
                     .Take(Math.Min((int)bot.MinDecisionRounds, ranks.Count))
                     .ToList();
@@ -1055,7 +1055,7 @@ namespace MelriVel.Bots
                 if (lastSymbol != rank.Prediction.Symbol)
                 {
                     // A definite change! But are they better than the last one in our group of bests?
-                    Score? checkTopSymbol = rndRanks.FirstOrDefault(s => s.Prediction.Symbol == lastSymbol);
+                    Score? checkTopSymbol = topRanks.FirstOrDefault(s => s.Prediction.Symbol == lastSymbol);
                     // A last-traded symbol still in the top group and above 0.3 is bought again in
                     // preference to the new leader.
                     if (checkTopSymbol != null && checkTopSymbol.Value > MIN_PURCHASE_SCORE)
@@ -1073,10 +1073,10 @@ namespace MelriVel.Bots
                     }
 
                     //check if it's up by 3% over the last MinDecisionRounds+ hrs
-                    List<SymbolHistory> diff = await symbolLookup.LookupSymbolHistoryAsync(rank.Prediction.Symbol, dbConnection);
+                    List<SymbolHistory> symbolHistory = await symbolLookup.LookupSymbolHistoryAsync(rank.Prediction.Symbol, dbConnection);
                     // Throws if the lookup returns null; that is not caught here. pctChange is a
                     // fraction, so .03 means 3%.
-                    float pctChange = getPercentChange(diff.TakeLast((int)bot.MinDecisionRounds).ToList());
+                    float pctChange = getPercentChange(symbolHistory.TakeLast((int)bot.MinDecisionRounds).ToList());
 
                     if (pctChange > .03 && rank.Value > MIN_PURCHASE_SCORE && rank.Accuracy > 0.4f)
                     {
@@ -1264,11 +1264,11 @@ namespace MelriVel.Bots
         /// Runs the bot's indicators for every watched symbol and returns one combined
         /// prediction per symbol.
         /// </summary>
-        public async Task<List<BotTickerPrediction>> PerformPredictions(MLContext ml, Accelerator accel, List<WatchedSymbol> watchList, List<TradeBotIndicator> indicators, long iteration, ISymbolHistory symbolLookup, string dbConnection, Func<bool> seekToStop, Microsoft.Extensions.Logging.ILogger diagFunc, Action<string, int, int>? symbolProgress = null)
+        public async Task<List<BotTickerPrediction>> PerformPredictions(MLContext ml, Accelerator accel, List<WatchedSymbol> watchList, List<TradeBotIndicator> indicators, long iteration, ISymbolHistory symbolLookup, string dbConnection, Func<bool> seekToStop, Microsoft.Extensions.Logging.ILogger diagLogger, Action<string, int, int>? symbolProgress = null)
         {
             // Returns one combined prediction per symbol that produced one. Failures are logged
             // and skipped, and a stop request returns what was gathered so far.
-            diagFunc.LogDebug($"Making predictions for " + Name + "...");
+            diagLogger.LogDebug($"Making predictions for " + Name + "...");
             CalculusService calculusService = EnsureCalculusService();
 
             List<BotTickerPrediction> predictions = new List<BotTickerPrediction>();
@@ -1297,16 +1297,16 @@ namespace MelriVel.Bots
                     var ticketPrediction = GetPrediction(ml, accel, ticker.Symbol, indicators, iteration, calculusService, symbolPerformance, prices, highPrices, lowPrices, quoteVolumes, openTimes, closeTimes, volume, openPrices, highLowDiffPrices);
                     if (ticketPrediction == null)
                     {
-                        if (diagFunc.IsEnabled(LogLevel.Warning))
+                        if (diagLogger.IsEnabled(LogLevel.Warning))
                         {
-                            diagFunc.LogWarning($"{Name} could not produce a prediction for {ticker.Symbol} this round — all indicators skipped.");
+                            diagLogger.LogWarning($"{Name} could not produce a prediction for {ticker.Symbol} this round — all indicators skipped.");
                         }
                         continue;
                     }
 
-                    if (diagFunc.IsEnabled(LogLevel.Debug))
+                    if (diagLogger.IsEnabled(LogLevel.Debug))
                     {
-                        diagFunc.LogDebug($"{Name} predicts {ticketPrediction.Symbol} will change by: {(float)ticketPrediction.Change * 100:F8}% to {ticketPrediction.Prediction:F12} from {(float)symbolPerformance.Last().lastPrice:F10}");
+                        diagLogger.LogDebug($"{Name} predicts {ticketPrediction.Symbol} will change by: {(float)ticketPrediction.Change * 100:F8}% to {ticketPrediction.Prediction:F12} from {(float)symbolPerformance.Last().lastPrice:F10}");
                     }
                     //
                     // Ensure we can link the prediction to the bot
@@ -1317,21 +1317,21 @@ namespace MelriVel.Bots
                 }
                 catch (Exception ex)
                 {
-                    diagFunc.LogWarning($"{Name} prediction failed for {ticker.Symbol} @ iter {iteration}: {ex.Message}");
+                    diagLogger.LogWarning($"{Name} prediction failed for {ticker.Symbol} @ iter {iteration}: {ex.Message}");
                 }
                 finally
                 {
                     // Progress counts failed symbols too, so the count reaches the total unless
                     // the loop returns early.
                     completedSymbols++;
-                    ReportSymbolProgress(symbolProgress, ticker.Symbol, completedSymbols, watchList.Count, diagFunc);
+                    ReportSymbolProgress(symbolProgress, ticker.Symbol, completedSymbols, watchList.Count, diagLogger);
                 }                
 
                 // The stop request is checked once per symbol. A symbol already in progress always
                 // finishes first.
                 if (seekToStop())
                 {
-                    diagFunc.LogInformation(">>> Aborting predictions");
+                    diagLogger.LogInformation(">>> Aborting predictions");
                     return predictions;
                 }
             }
@@ -1339,7 +1339,7 @@ namespace MelriVel.Bots
             return predictions;
         }
 
-        private static void ReportSymbolProgress(Action<string, int, int>? symbolProgress, string symbol, int completed, int total, ILogger diagFunc)
+        private static void ReportSymbolProgress(Action<string, int, int>? symbolProgress, string symbol, int completed, int total, ILogger diagLogger)
         {
             if (symbolProgress == null)
             {
@@ -1354,7 +1354,7 @@ namespace MelriVel.Bots
             }
             catch (Exception ex)
             {
-                diagFunc.LogDebug("Symbol progress callback ignored an error: " + ex.Message);
+                diagLogger.LogDebug("Symbol progress callback ignored an error: " + ex.Message);
             }
         }
 
@@ -1362,9 +1362,9 @@ namespace MelriVel.Bots
         /// Like PerformPredictions but returns per-indicator breakdowns suitable for the
         /// layman report's StepSignals payload.
         /// </summary>
-        public async Task<List<ExtendedPrediction>> PerformPredictionsExtended(MLContext ml, Accelerator accel, List<WatchedSymbol> watchList, List<TradeBotIndicator> indicators, long iteration, ISymbolHistory symbolLookup, string dbConnection, Func<bool> seekToStop, Microsoft.Extensions.Logging.ILogger diagFunc)
+        public async Task<List<ExtendedPrediction>> PerformPredictionsExtended(MLContext ml, Accelerator accel, List<WatchedSymbol> watchList, List<TradeBotIndicator> indicators, long iteration, ISymbolHistory symbolLookup, string dbConnection, Func<bool> seekToStop, Microsoft.Extensions.Logging.ILogger diagLogger)
         {
-            diagFunc.LogDebug($"Making extended predictions for " + Name + "...");
+            diagLogger.LogDebug($"Making extended predictions for " + Name + "...");
             CalculusService calculusService = EnsureCalculusService();
 
             List<ExtendedPrediction> extendedPredictions = new List<ExtendedPrediction>();
@@ -1391,13 +1391,13 @@ namespace MelriVel.Bots
                     ExtendedPrediction? extended = GetPredictionExtended(ml, accel, ticker.Symbol, indicators, iteration, calculusService, symbolPerformance, prices, highPrices, lowPrices, quoteVolumes, openTimes, closeTimes, volume, openPrices, highLowDiffPrices);
                     if (extended == null || extended.Combined == null)
                     {
-                        diagFunc.LogWarning($"{Name} could not produce an extended prediction for {ticker.Symbol} this round — all indicators skipped.");
+                        diagLogger.LogWarning($"{Name} could not produce an extended prediction for {ticker.Symbol} this round — all indicators skipped.");
                         continue;
                     }
 
-                    if (diagFunc.IsEnabled(LogLevel.Debug))
+                    if (diagLogger.IsEnabled(LogLevel.Debug))
                     {
-                        diagFunc.LogDebug($"{Name} predicts {extended.Combined.Symbol} will change by: {(float)extended.Combined.Change * 100:F8}% to {extended.Combined.Prediction:F12} from {(float)symbolPerformance.Last().lastPrice:F10}");
+                        diagLogger.LogDebug($"{Name} predicts {extended.Combined.Symbol} will change by: {(float)extended.Combined.Change * 100:F8}% to {extended.Combined.Prediction:F12} from {(float)symbolPerformance.Last().lastPrice:F10}");
                     }
                     extended.Combined.BotId = bot.Id;
 
@@ -1405,12 +1405,12 @@ namespace MelriVel.Bots
                 }
                 catch (Exception ex)
                 {
-                    diagFunc.LogWarning($"{Name} extended prediction failed for {ticker.Symbol} @ iter {iteration}: {ex.Message}");
+                    diagLogger.LogWarning($"{Name} extended prediction failed for {ticker.Symbol} @ iter {iteration}: {ex.Message}");
                 }
 
                 if (seekToStop())
                 {
-                    diagFunc.LogInformation(">>> Aborting predictions");
+                    diagLogger.LogInformation(">>> Aborting predictions");
                     return extendedPredictions;
                 }
             }

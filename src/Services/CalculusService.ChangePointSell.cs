@@ -26,7 +26,7 @@ namespace MelriVel.Services
         {
             // The projected price is the last close scaled by the change-point factor. It is not a
             // change-point score.
-            float q = Calc_SSAChangePointSell(ml, Math.Max(frequencyRounds, 3), history);
+            float projectedPrice = Calc_SSAChangePointSell(ml, Math.Max(frequencyRounds, 3), history);
             var arrDate = history.TakeLast(2).Select(d => d.openTime).ToList();
             float lastPrice = (float)history.Last().lastPrice;
             // This is the spacing between the last two bars. With one row both dates are the same
@@ -37,7 +37,7 @@ namespace MelriVel.Services
             // opens of 1000 and 1600 give OpenTimeTicks 2200.
             return new BotTickerPrediction()
             {
-                Prediction = (decimal)q,
+                Prediction = (decimal)projectedPrice,
                 Symbol = symbol,
                 OpenTimeTicks = arrDate.Last() + diff,
                 Current = (decimal)lastPrice,

@@ -231,7 +231,7 @@ namespace MelriVel.Services
             var lightGbmEngine = ml.Model.CreatePredictionEngine<FastTreeTrainingDataPoint, FastTreeRegressionPrediction>(lightGbm);
             var sdcaEngine = ml.Model.CreatePredictionEngine<FastTreeTrainingDataPoint, FastTreeRegressionPrediction>(sdca);
 
-            var metaRows2 = new List<StackingMetaDataPoint>(metaRows.Count);
+            var metaTrainingRows = new List<StackingMetaDataPoint>(metaRows.Count);
             foreach (var row in metaRows)
             {
                 var fastTreePrice = fastTreeEngine.Predict(row).Score;
@@ -246,7 +246,7 @@ namespace MelriVel.Services
                     continue;
                 }
 
-                metaRows2.Add(new StackingMetaDataPoint
+                metaTrainingRows.Add(new StackingMetaDataPoint
                 {
                     Label = row.Label,
                     Features = new[] { fastTreePrice, lightGbmPrice, sdcaPrice }
@@ -255,19 +255,19 @@ namespace MelriVel.Services
 
             // Too few usable meta rows yields null, which sends callers to the cache or to the
             // fallback.
-            if (metaRows2.Count < 4)
+            if (metaTrainingRows.Count < 4)
             {
                 return null;
             }
 
-            var metaData = ml.Data.LoadFromEnumerable(metaRows2);
+            var metaData = ml.Data.LoadFromEnumerable(metaTrainingRows);
             var metaPipe = ml.Transforms.NormalizeMinMax("Features")
                 .Append(ml.Regression.Trainers.FastTree(
                     labelColumnName: "Label",
                     featureColumnName: "Features",
                     numberOfLeaves: 12,
                     numberOfTrees: HT_TRENDLINE_LOOKBACK_TOTAL,
-                    minimumExampleCountPerLeaf: Math.Max(1, metaRows2.Count / 20),
+                    minimumExampleCountPerLeaf: Math.Max(1, metaTrainingRows.Count / 20),
                     learningRate: 0.2));
 
             var meta = metaPipe.Fit(metaData);

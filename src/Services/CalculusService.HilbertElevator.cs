@@ -74,8 +74,8 @@ namespace MelriVel.Services
 
             // The next open time assumes the spacing of the last two bars repeats. With one bar
             // the spacing is 0, and an empty array throws in Last.
-            var lastThree = openTimesArray.TakeLast(2);
-            var diffTick = (lastThree.Last() - lastThree.First());
+            var lastTwo = openTimesArray.TakeLast(2);
+            var diffTick = (lastTwo.Last() - lastTwo.First());
 
             return new BotTickerPrediction
             {
@@ -118,8 +118,8 @@ namespace MelriVel.Services
             if (maxTrend == 0)
                 maxTrend = 0.0001f;
 
-            var lastThree = openTimesArray.TakeLast(2);
-            var diffTick = (lastThree.Last() - lastThree.First());
+            var lastTwo = openTimesArray.TakeLast(2);
+            var diffTick = (lastTwo.Last() - lastTwo.First());
 
 
             var slopeValue = currentTrend / maxTrend;
@@ -178,8 +178,8 @@ namespace MelriVel.Services
             if (maxTrend == 0)
                 maxTrend = 0.0001f;
 
-            var lastThree = openTimesArray.TakeLast(2);
-            var diffTick = (lastThree.Last() - lastThree.First());
+            var lastTwo = openTimesArray.TakeLast(2);
+            var diffTick = (lastTwo.Last() - lastTwo.First());
 
             var slopeValue = currentTrend / maxTrend;
             var price = currentPrice;

@@ -120,13 +120,13 @@ namespace MelriVel.Services
                 IEnumerable<long> lasttimes = openTimesArray.TakeLast(2);
                 // The candle interval is inferred from the last two open times; with a single
                 // candle it is 0, and the projected open time equals the last open time.
-                long closeTime = lasttimes.Last() - lasttimes.First();
+                long candleInterval = lasttimes.Last() - lasttimes.First();
 
                 return new BotTickerPrediction()
                 {
                     Prediction = (decimal)(currentPriceUsePredictionIndex),
                     Symbol = symbol,
-                    OpenTimeTicks = (long)((lasttimes.Last() + closeTime)),
+                    OpenTimeTicks = (long)((lasttimes.Last() + candleInterval)),
                     Current = (decimal)(currentPriceNormal),
                     Id = 0,
                     Signal = (int)(signal)
@@ -218,14 +218,14 @@ namespace MelriVel.Services
             // The smoothing reads all of the true range and DM buffers, so the first kernel has to
             // finish before it starts.
             accel.DefaultStream.Synchronize();
-            MemoryBuffer1D<float, Stride1D.Dense> dmptr = accel.Allocate1D<float>(prices.Length);
-            MemoryBuffer1D<float, Stride1D.Dense> pdmptr = accel.Allocate1D<float>(prices.Length);
-            MemoryBuffer1D<float, Stride1D.Dense> ndmptr = accel.Allocate1D<float>(prices.Length);
+            MemoryBuffer1D<float, Stride1D.Dense> smoothedTrueRange = accel.Allocate1D<float>(prices.Length);
+            MemoryBuffer1D<float, Stride1D.Dense> smoothedPlusDm = accel.Allocate1D<float>(prices.Length);
+            MemoryBuffer1D<float, Stride1D.Dense> smoothedMinusDm = accel.Allocate1D<float>(prices.Length);
             // True range, +DM and -DM are smoothed with the same window so their ratios below
             // compare like with like.
-            WilderSmoothParallel(accel, _trueRange, dmptr, DMI_WINDOW_SIZE, 1f);
-            WilderSmoothParallel(accel, _pdm, pdmptr, DMI_WINDOW_SIZE, 1f);
-            WilderSmoothParallel(accel, _ndm, ndmptr, DMI_WINDOW_SIZE, 1f);
+            WilderSmoothParallel(accel, _trueRange, smoothedTrueRange, DMI_WINDOW_SIZE, 1f);
+            WilderSmoothParallel(accel, _pdm, smoothedPlusDm, DMI_WINDOW_SIZE, 1f);
+            WilderSmoothParallel(accel, _ndm, smoothedMinusDm, DMI_WINDOW_SIZE, 1f);
             // 2) final DIs + DX
             if (htFinalDMI == null)
             {
@@ -235,16 +235,16 @@ namespace MelriVel.Services
 
 
             htFinalDMI(index, stripeSize,
-             (dmptr.View), (pdmptr.View), (ndmptr.View), (_dmi.View));
+             (smoothedTrueRange.View), (smoothedPlusDm.View), (smoothedMinusDm.View), (_dmi.View));
             // The inputs to the final pass are disposed right after this, so the kernel must
             // complete first.
             accel.DefaultStream.Synchronize();
             _trueRange.Dispose();
             _pdm.Dispose();
             _ndm.Dispose();
-            dmptr.Dispose();
-            pdmptr.Dispose();
-            ndmptr.Dispose();
+            smoothedTrueRange.Dispose();
+            smoothedPlusDm.Dispose();
+            smoothedMinusDm.Dispose();
             // Ownership of the returned buffer passes to the caller, which must dispose it; every
             // intermediate buffer has already been freed.
             return _dmi;
@@ -430,13 +430,13 @@ namespace MelriVel.Services
                 }
 
                 IEnumerable<long> lasttimes = openTimesArray.TakeLast(2);
-                long closeTime = lasttimes.Last() - lasttimes.First();
+                long candleInterval = lasttimes.Last() - lasttimes.First();
 
                 return new BotTickerPrediction()
                 {
                     Prediction = (decimal)currentPriceUsePredictionIndex,
                     Symbol = symbol,
-                    OpenTimeTicks = (long)(openTimesArray.Last() + closeTime),
+                    OpenTimeTicks = (long)(openTimesArray.Last() + candleInterval),
                     Current = (decimal)currentPrice,
                     Id = 0,
                     Signal = (int)(signal)
