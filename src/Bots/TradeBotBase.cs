@@ -750,7 +750,7 @@ namespace MelriVel.Bots
             long currentRound = past != null && past.Count > 0 ? past.Last().Round + 1 : 1;
 
             // Pre-load predictions grouped by symbol — single DB query per round.
-            Dictionary<string, List<BotTickerPrediction>> allBotPredictions = predictionService.FindAllForBotGrouped((long)bot.Id, dbSessionConnection);
+            Dictionary<string, List<BotTickerPrediction>> allBotPredictions = predictionService.FindAllForBotGrouped(bot.Id, dbSessionConnection);
 
             foreach (WatchedSymbol ticker in watchList)
             {

@@ -278,7 +278,7 @@ namespace MelriVel.Services
 
             // The single active thread walks the whole series in order, because each EMA value
             // depends on the one before it; with several threads only index 0 does any work.
-            int n = (int)prices.IntExtent.X;
+            int n = prices.IntExtent.X;
 
             // With fewer prices than windowSize the output is left as the zeros set by the caller,
             // and no seed value is written.

@@ -502,7 +502,7 @@ namespace MelriVel.Services
 
 
 
-            var prediction = (float)(maximum * elevatorLast);
+            var prediction = maximum * elevatorLast;
 
 
             return new BotTickerPrediction
@@ -552,7 +552,7 @@ namespace MelriVel.Services
             var lastPriceValue = prices.GetAsArray1D().Last();
 
 
-            var prediction = (float)(maximum * elevatorLast);
+            var prediction = maximum * elevatorLast;
 
 
             return new BotTickerPrediction

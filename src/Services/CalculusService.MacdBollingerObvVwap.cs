@@ -21,13 +21,13 @@ namespace MelriVel.Services
             var histogram_data = histogram.GetAsArray1D();
 
             var lastPrice = prices.GetAsArray1D().Last();
-            var currPrice = (float)lastPrice;
+            var currPrice = lastPrice;
             var currhistogram = histogram_data.Last();
 
             // The histogram is scaled by price and clamped to ±SIGNAL_SIZE. For example, histogram
             // 50 at price 25000 gives 0.002, which is above the 0.001 threshold. A price of zero
             // or below gives 0, so the signal stays Neutral.
-            var estSignalSize = Math.Clamp(((lastPrice > 0f) ? ((float)(currhistogram / lastPrice)) : 0f), -SIGNAL_SIZE, SIGNAL_SIZE);
+            var estSignalSize = Math.Clamp(((lastPrice > 0f) ? (currhistogram / lastPrice) : 0f), -SIGNAL_SIZE, SIGNAL_SIZE);
             var threshold = 0.001F;
 
             // Needs at least two histogram values. With one value, lastHistogram has length 1 and
@@ -308,7 +308,7 @@ namespace MelriVel.Services
 
         static protected void gpu_CalcVWAP(Index1D index, int bandSize, int windowSize, ArrayView1D<float, Stride1D.Dense> prices, ArrayView1D<float, Stride1D.Dense> highPrices, ArrayView1D<float, Stride1D.Dense> lowPrices, ArrayView1D<float, Stride1D.Dense> vol, ArrayView1D<float, Stride1D.Dense> output)
         {
-            var i = (int)index.X * bandSize;
+            var i = index.X * bandSize;
             var endi = i + bandSize;
 
             if (endi > prices.IntExtent.X)

@@ -45,11 +45,11 @@ namespace MelriVel.Services
             while (idx < stop && idx < elevatorIndices.IntExtent.X)
             {
                 // Window range
-                int minus = (int)(idx - windowSize);
+                int minus = idx - windowSize;
                 if (minus < 0)
                     minus = 0;
 
-                int plus = (int)idx;
+                int plus = idx;
 
                 // State starts at the first window point, so that point is compared with itself
                 // and adds nothing but still counts towards the maximum.
@@ -278,10 +278,10 @@ namespace MelriVel.Services
             ArrayView1D<float, Stride1D.Dense> input,
             ArrayView1D<float, Stride1D.Dense> output)
         {
-            int bandStart = (int)index.X * bandSize;
+            int bandStart = index.X * bandSize;
             int endInclusive = bandStart + bandSize;
             if (endInclusive > input.IntExtent.X)
-                endInclusive = (int)input.IntExtent.X;
+                endInclusive = input.IntExtent.X;
             // The last band is clamped to the input length above, so threads whose band starts
             // past the end do nothing.
             for (int windowEnd = bandStart; windowEnd < endInclusive; windowEnd++)
@@ -498,7 +498,7 @@ namespace MelriVel.Services
                     float result = (float)pair.history.priceChangePercent;
                     // The largest weight needs the spike among the first two pairs and both the
                     // spike's and the first pair's price change to be positive.
-                    if (index < 2 && (float)result > 0 && (float)(both.First().history.priceChangePercent) > 0)
+                    if (index < 2 && result > 0 && (float)(both.First().history.priceChangePercent) > 0)
                         metric = 1.7f;
                     else if (index <= minDecisionRounds / 2)
                         metric = 1.1f;
@@ -533,7 +533,7 @@ namespace MelriVel.Services
                 if (pair.spike.Spike != null && pair.spike.Spike.Length > 0 && pair.spike.Spike[0] > 0)
                 {
                     float result = (float)pair.history.priceChangePercent;
-                    if (index < 2 && (float)result > 0 && (float)(both.First().history.priceChangePercent) > 0)
+                    if (index < 2 && result > 0 && (float)(both.First().history.priceChangePercent) > 0)
                         metric = 0.5f;
                     else if (index <= minDecisionRounds / 2)
                         metric = 0.6f;

@@ -86,10 +86,10 @@ namespace MelriVel.Services
 
             return new BotTickerPrediction
             {
-                Prediction = (decimal)(float)result,
+                Prediction = (decimal)result,
                 Symbol = symbol,
                 OpenTimeTicks = times.Last() + tickDelta,
-                Current = (decimal)(float)lastPrice,
+                Current = (decimal)lastPrice,
                 Id = 0
             };
         }
@@ -163,10 +163,10 @@ namespace MelriVel.Services
 
             return new BotTickerPrediction
             {
-                Prediction = (decimal)(float)result,
+                Prediction = (decimal)result,
                 Symbol = symbol,
                 OpenTimeTicks = times.Last() + tickDelta,
-                Current = (decimal)(float)lastPrice,
+                Current = (decimal)lastPrice,
                 Id = 0
             };
         }
@@ -243,7 +243,7 @@ namespace MelriVel.Services
             // the other wrappers use.
             return new BotTickerPrediction
             {
-                Prediction = (decimal)(float)result,
+                Prediction = (decimal)result,
                 Symbol = symbol,
                 OpenTimeTicks = times.Last() + tickDelta,
                 Current = history.Last().lastPrice,
@@ -320,10 +320,10 @@ namespace MelriVel.Services
 
             return new BotTickerPrediction
             {
-                Prediction = (decimal)(float)result,
+                Prediction = (decimal)result,
                 Symbol = symbol,
                 OpenTimeTicks = times.Last() + tickDelta,
-                Current = (decimal)(float)lastPrice,
+                Current = (decimal)lastPrice,
                 Id = 0
             };
         }
@@ -388,10 +388,10 @@ namespace MelriVel.Services
 
             return new BotTickerPrediction
             {
-                Prediction = (decimal)(float)result,
+                Prediction = (decimal)result,
                 Symbol = symbol,
                 OpenTimeTicks = times.Last() + tickDelta,
-                Current = (decimal)(float)lastPrice,
+                Current = (decimal)lastPrice,
                 Id = 0
             };
         }
@@ -458,10 +458,10 @@ namespace MelriVel.Services
 
             return new BotTickerPrediction
             {
-                Prediction = (decimal)(float)result,
+                Prediction = (decimal)result,
                 Symbol = symbol,
                 OpenTimeTicks = times.Last() + tickDelta,
-                Current = (decimal)(float)lastPrice,
+                Current = (decimal)lastPrice,
                 Id = 0
             };
         }

@@ -348,14 +348,14 @@ namespace MelriVel.Services
                 if (rsi > 70)
                 {
                     signal = BotTickerPredictionSignal.Sell;
-                    priceGuess = (float)(latestPrice * (1 - rsi * SIGNAL_SIZE / 100));
+                    priceGuess = latestPrice * (1 - rsi * SIGNAL_SIZE / 100);
                 }
                 else if (rsi < 30)
                 {
                     signal = BotTickerPredictionSignal.Buy;
                     // The upward move grows as the index falls. At 20 the guess is latestPrice *
                     // (1 + 0.8 * SIGNAL_SIZE).
-                    priceGuess = (float)(latestPrice * (1 + (100 - rsi) * SIGNAL_SIZE / 100));
+                    priceGuess = latestPrice * (1 + (100 - rsi) * SIGNAL_SIZE / 100);
                 }
 
                 return new BotTickerPrediction()
@@ -391,14 +391,14 @@ namespace MelriVel.Services
                 if (rsi > 70)
                 {
                     signal = BotTickerPredictionSignal.Buy;
-                    priceGuess = (float)(latestPrice * (1 + rsi / 100 * SIGNAL_SIZE));
+                    priceGuess = latestPrice * (1 + rsi / 100 * SIGNAL_SIZE);
                 }
                 else if (rsi < 30)
                 {
                     signal = BotTickerPredictionSignal.Sell;
                     // The downward move shrinks as the index falls. At 10 the guess is latestPrice
                     // * (1 - 0.1 * SIGNAL_SIZE).
-                    priceGuess = (float)(latestPrice * (1 - rsi / 100 * SIGNAL_SIZE));
+                    priceGuess = latestPrice * (1 - rsi / 100 * SIGNAL_SIZE);
                 }
 
                 return new BotTickerPrediction()

@@ -126,7 +126,7 @@ namespace MelriVel.Services
                 {
                     Prediction = (decimal)(currentPriceUsePredictionIndex),
                     Symbol = symbol,
-                    OpenTimeTicks = (long)((lasttimes.Last() + candleInterval)),
+                    OpenTimeTicks = lasttimes.Last() + candleInterval,
                     Current = (decimal)(currentPriceNormal),
                     Id = 0,
                     Signal = (int)(signal)
@@ -140,7 +140,7 @@ namespace MelriVel.Services
         #region Helpers
         private void WilderSmoothParallel(Accelerator accel, MemoryBuffer1D<float, Stride1D.Dense> raw, MemoryBuffer1D<float, Stride1D.Dense> outv, int N, float bScale)
         {
-            int len = (int)raw.IntExtent.X;
+            int len = raw.IntExtent.X;
             int w = Math.Max(1, N);
             // window cap (long enough to anchor Wilder seed)
             int W = Math.Min(len, 17 * w);
@@ -256,10 +256,10 @@ namespace MelriVel.Services
           ArrayView1D<float, Stride1D.Dense> ndm,
           ArrayView1D<float, Stride1D.Dense> dmi)
         {
-            int startRow = (int)index.X * stripeSize;
+            int startRow = index.X * stripeSize;
             int endRow = startRow + stripeSize;
             if (endRow > tr.IntExtent.X)
-                endRow = (int)tr.IntExtent.X;
+                endRow = tr.IntExtent.X;
 
             for (int row = startRow; row < endRow; row++)
             {
@@ -298,7 +298,7 @@ namespace MelriVel.Services
             int len = (int)raw.Extent.X;
 
             // How big is my slice?
-            int startIdx = (int)index.X * bandSize;   // inclusive
+            int startIdx = index.X * bandSize;   // inclusive
             int endIdx = startIdx + bandSize;      // exclusive
             if (endIdx > len) endIdx = len;
             if (startIdx >= len) return;               // nothing to do
@@ -357,7 +357,7 @@ namespace MelriVel.Services
             ArrayView1D<float, Stride1D.Dense> pdm,
             ArrayView1D<float, Stride1D.Dense> ndm)
         {
-            int startRow = (int)index.X * stripeSize;
+            int startRow = index.X * stripeSize;
             int endRow = startRow + stripeSize;
 
             for (int row = startRow; row < endRow && row < prices.Extent.X; row++)
@@ -436,7 +436,7 @@ namespace MelriVel.Services
                 {
                     Prediction = (decimal)currentPriceUsePredictionIndex,
                     Symbol = symbol,
-                    OpenTimeTicks = (long)(openTimesArray.Last() + candleInterval),
+                    OpenTimeTicks = openTimesArray.Last() + candleInterval,
                     Current = (decimal)currentPrice,
                     Id = 0,
                     Signal = (int)(signal)
