@@ -72,8 +72,7 @@ namespace MelriVel.Data
 
 		public bool ComparePasswords(string passWord)
 		{
-			SecurityHashing x = new();
-			return x.ComparePasswords(this, passWord);
+			return new SecurityHashing().ComparePasswords(this, passWord);
 		}
 
 		public static bool Register(MelriVelSettings settings, string connectionName)

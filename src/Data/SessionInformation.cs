@@ -128,40 +128,35 @@ namespace MelriVel.Data
         {
             // Returns the store's success flag; the default policy from MelriVelage is passed on
             // every call in this class.
-            var result = MelriVelage.EnitySave<SessionInformation>(info, TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy());
-            return result;
+            return MelriVelage.EnitySave<SessionInformation>(info, TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy());
         }
 
         public static List<SessionInformation> GetAll(string connectionString)
         {
-            var result = MelriVelage.EnityStoreCallBackListResult<SessionInformation>(TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), (col) =>
+            return MelriVelage.EnityStoreCallBackListResult<SessionInformation>(TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), (col) =>
             {
                 // Rows come back sorted by BotName only, so the order of sessions within one bot
                 // is left to the database.
-                var list = col.Query("ORDER BY BotName");
-                return list;
+                return col.Query("ORDER BY BotName");
             });
-            return result;
         }
 
         public static bool InsertBulk(List<SessionInformation> records, string connectionString)
         {
             // The final false is passed through to the bulk insert unchanged; an empty list is
             // handed over as is.
-            var result = MelriVelage.EnityInsertBulk<SessionInformation>(records, TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), false);
-            return result;
+            return MelriVelage.EnityInsertBulk<SessionInformation>(records, TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), false);
         }
 
         public static void Clear(string connectionString)
         {
             // The list callback is reused only to get a delete inside the store's connection
             // handling; the empty list it returns is never used.
-            var result = MelriVelage.EnityStoreCallBackListResult<SessionInformation>(TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), (col) =>
+            MelriVelage.EnityStoreCallBackListResult<SessionInformation>(TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), (col) =>
             {
                 // Removes every session for every bot; the table and its columns remain.
                 col.DeleteAll();
-                var list = new List<SessionInformation>();
-                return list;
+                return new List<SessionInformation>();
             });
         }
     }

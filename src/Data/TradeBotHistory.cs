@@ -183,19 +183,17 @@ public class TradeBotHistory
   {
     // Sorted by bot and round so each bot's history comes out as one contiguous, chronological
     // block; the whole table is loaded in one call.
-    List<TradeBotHistory>? OutList = MelriVelage.EnityStoreCallBackListResult<TradeBotHistory>(TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), (col) =>
+    return MelriVelage.EnityStoreCallBackListResult<TradeBotHistory>(TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), (col) =>
     {
-      List<TradeBotHistory> results = col.Query("ORDER BY TradeBotId, round");
-      return results;
+      return col.Query("ORDER BY TradeBotId, round");
     });
-    return OutList;
   }
   /// <summary>
   /// Get trades for a specific bot
   /// </summary>
   public static List<TradeBotHistory> GetAllForBot(long tradeBotId, string connectionString)
   {
-    List<TradeBotHistory>? OutList = MelriVelage.EnityStoreCallBackListResult<TradeBotHistory>(TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), (col) =>
+    return MelriVelage.EnityStoreCallBackListResult<TradeBotHistory>(TABLE_NAME, connectionString, MelriVelage.GetDefaultPolicy(), (col) =>
     {
       Dictionary<string, object> searchParams = new()
       {
@@ -203,7 +201,6 @@ public class TradeBotHistory
       };
       return col.Query("WHERE TradeBotId = @TradeBotId ORDER BY Round", searchParams);
     });
-    return OutList;
   }
 
   /// <summary>
@@ -244,8 +241,7 @@ public class TradeBotHistory
       col.DeleteAll();
       // The callback helper needs a list result, so an empty one is returned after every row is
       // deleted.
-      List<TradeBotHistory> results = new();  //This is a surrogate for void return type
-      return results;
+      return new List<TradeBotHistory>();  //This is a surrogate for void return type
     });
   }
 

@@ -81,7 +81,7 @@ namespace MelriVel.Services
             var times = history.TakeLast(2).Select(d => d.openTime).ToList();
             var lastPrice = (float)history.Last().lastPrice;
 
-            var record = new BotTickerPrediction()
+            return new BotTickerPrediction()
             {
                 Prediction = (decimal)predPrice,
                 Symbol = symbol,
@@ -89,8 +89,6 @@ namespace MelriVel.Services
                 Current = (decimal)lastPrice,
                 Id = 0
             };
-
-            return record;
         }
 
         /// <summary>
@@ -322,18 +320,14 @@ namespace MelriVel.Services
             var times = history.TakeLast(2).Select(d => d.openTime).ToList();
             var lastPrice = (float)history.Last().lastPrice;
 
-            var predicted = predPrice;
-
-            var record = new BotTickerPrediction()
+            return new BotTickerPrediction()
             {
-                Prediction = (decimal)predicted,
+                Prediction = (decimal)predPrice,
                 Symbol = symbol,
                 OpenTimeTicks = times.Last() + (times.Last() - times.First()),
                 Current = (decimal)lastPrice,
                 Id = 0
             };
-
-            return record;
         }
         public float Calc_SSAPrediction(MLContext ml, int minDecisionRounds, List<SymbolHistory> history)
         {
@@ -402,18 +396,14 @@ namespace MelriVel.Services
             var times = history.TakeLast(2).Select(d => d.openTime).ToList();
             var lastPrice = (float)history.Last().lastPrice;
 
-            var predicted = predPrice;
-
-            var record = new BotTickerPrediction()
+            return new BotTickerPrediction()
             {
-                Prediction = (decimal)predicted,
+                Prediction = (decimal)predPrice,
                 Symbol = symbol,
                 OpenTimeTicks = times.Last() + (times.Last() - times.First()),
                 Current = (decimal)lastPrice,
                 Id = 0
             };
-
-            return record;
         }
         public float Calc_SSABandForecast(MLContext ml, int minDecisionRounds, List<SymbolHistory> history)
         {
@@ -534,18 +524,14 @@ namespace MelriVel.Services
             var lastPrice = (float)history.Last().lastPrice;
 
 
-            var predicted = predPrice;
-
-            var record = new BotTickerPrediction()
+            return new BotTickerPrediction()
             {
-                Prediction = (decimal)predicted,
+                Prediction = (decimal)predPrice,
                 Symbol = symbol,
                 OpenTimeTicks = times.Last() + (times.Last() - times.First()),
                 Current = (decimal)lastPrice,
                 Id = 0
             };
-
-            return record;
         }
     }
 }

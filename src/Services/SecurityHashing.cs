@@ -52,8 +52,7 @@ namespace MelriVel.Services
             using var rng = RandomNumberGenerator.Create();
             var randomNumber = new byte[16];
             rng.GetBytes(randomNumber);
-            var salt = Convert.ToBase64String(randomNumber);
-            return salt;
+            return Convert.ToBase64String(randomNumber);
         }
     }
 }
