@@ -137,8 +137,8 @@ namespace MelriVel
         /// </summary>
         internal AnalyzerRoundOutcome currentRoundOutcome = AnalyzerRoundOutcome.Completed;
 
-        // Buy-and-hold benchmark safety caps (MaxReturnPct concern #3: replay
-        // ranges must be bounded, not merely the last-100-trades curve window).
+        // Buy-and-hold benchmark safety caps (replay ranges must be bounded, not merely the
+        // last-100-trades curve window).
         private const int MAX_BUY_HOLD_BENCHMARK_SYMBOLS = 8;
         private const int MAX_BUY_HOLD_BENCHMARK_POINTS_PER_SYMBOL = 5000;
         private bool sessionBuyHoldBenchmarkCapped;
