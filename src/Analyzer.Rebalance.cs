@@ -46,10 +46,10 @@ namespace MelriVel
                 if (candidates.Count == 0)
                     return;
                 sessionBuyHoldBenchmarkCandidates = candidates;
-                sessionBuyHoldBenchmarkCapped = candidates.Count > 8;
+                sessionBuyHoldBenchmarkCapped = candidates.Count > MAX_BUY_HOLD_BENCHMARK_SYMBOLS;
             }
 
-            sessionBuyHoldBenchmarkSymbols = candidates.Take(8).ToList();
+            sessionBuyHoldBenchmarkSymbols = candidates.Take(MAX_BUY_HOLD_BENCHMARK_SYMBOLS).ToList();
             // Once finalized, the symbol set stays fixed for the session, even if later history
             // holds other symbols.
             sessionBuyHoldBenchmarkFinalized = true;

@@ -315,7 +315,7 @@ namespace MelriVel
                     rebalanceTargetWeightBpsBySymbol[w.Symbol] = w.WeightBps;
                 rebalanceTargetWeightsLoaded = true;
             }
-            return rebalanceTargetWeightBpsBySymbol.TryGetValue(symbol, out var bps) ? bps : 10000L / Math.Max(1, cloneCount);
+            return rebalanceTargetWeightBpsBySymbol.TryGetValue(symbol, out var bps) ? bps : TradeBotWeight.TOTAL_BPS / Math.Max(1, cloneCount);
         }
 
         /// <summary>Records an idle clone's equity when it changed or at most every IDLE_EQUITY_SNAPSHOT_MAX_ROUNDS rounds.</summary>

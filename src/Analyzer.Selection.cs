@@ -120,7 +120,7 @@ namespace MelriVel
             predictionWorkCounters.RecordPredictionEvaluations(plan, predictionSymbols.Count);
 
             //Now perform the current round, predictions, best result on decision etc...
-            bot.MlModelCacheRetrainEvery = GetActiveBacktestRunContext() != null ? 8 : 1;
+            bot.MlModelCacheRetrainEvery = GetActiveBacktestRunContext() != null ? CalculusService.DefaultStackingRetrainEvery : 1;
 
             List<BotTickerPrediction>? currentRoundPrediction = null;
             if (predictionSymbols.Count > 0)
@@ -393,7 +393,7 @@ namespace MelriVel
             // bps sleeve then gets 45, which must reach 0.01.
             var investable = parent.InitialQty * (1m - (decimal)parent.RebalanceCashReservePercent / 100m);
             var smallestSleeve = effectiveWeights.Min(w => w.WeightBps);
-            var smallestQty = investable * smallestSleeve / 10000m;
+            var smallestQty = investable * smallestSleeve / TradeBotWeight.TOTAL_BPS;
             if (smallestQty < 0.01m)
             {
                 return $"{parent.Name}: the smallest sleeve ({smallestQty:F4}) is below the {0.01m} dust floor. Increase the initial amount or rebalance weights.";
@@ -497,7 +497,7 @@ namespace MelriVel
                 clone.Name = $"{parent.Name} · {w.Symbol}";
                 // Weights are basis points of the investable amount, e.g. 2500 bps of 900 gives
                 // 225.
-                clone.InitialQty = investable * w.WeightBps / 10000m;
+                clone.InitialQty = investable * w.WeightBps / TradeBotWeight.TOTAL_BPS;
                 clone.CurrentState = mode;
                 clone.IsExclusive = 0;
                 clone.StrategyMode = (long)StrategyMode.Rebalance;
@@ -532,8 +532,8 @@ namespace MelriVel
             // Equal split over at most the first 8 watched symbols; integer division drops the
             // remainder, e.g. 3 symbols get 3333 bps each, 9999 in total. No watched symbols gives
             // an empty list.
-            var count = (int)Math.Min(8L, watchedSymbols.Count);
-            var bpsPerSymbol = count > 0 ? 10000L / count : 0L;
+            var count = (int)Math.Min(TradeBotWeight.MAX_WEIGHTS, watchedSymbols.Count);
+            var bpsPerSymbol = count > 0 ? TradeBotWeight.TOTAL_BPS / count : 0L;
             var synthesised = new List<TradeBotWeight>(count);
             for (var i = 0; i < count; i++)
             {
@@ -728,10 +728,10 @@ namespace MelriVel
                 : hasGrid ? "Grid" : "Prediction";
             // The benchmark keeps the first 8 distinct candidates; Capped records that more
             // existed. With no candidates it stays unfinalised.
-            sessionBuyHoldBenchmarkCapped = orderedCandidates.Count > 8;
+            sessionBuyHoldBenchmarkCapped = orderedCandidates.Count > MAX_BUY_HOLD_BENCHMARK_SYMBOLS;
             if (orderedCandidates.Count > 0)
             {
-                sessionBuyHoldBenchmarkSymbols = orderedCandidates.Take(8).ToList();
+                sessionBuyHoldBenchmarkSymbols = orderedCandidates.Take(MAX_BUY_HOLD_BENCHMARK_SYMBOLS).ToList();
                 sessionBuyHoldBenchmarkFinalized = true;
             }
         }

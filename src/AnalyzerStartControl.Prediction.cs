@@ -109,14 +109,14 @@ public partial class Analyzer
         {
             return FormatBacktestError(
                 BACKTEST_REQUEST_INVALID_CODE,
-                $"Backtest feeBps must be between 0 and {BACKTEST_HISTORY_TRAILING_REFRESH_PAGE_CANDLES}.");
+                $"Backtest feeBps must be between 0 and {BacktestExecutionCostModel.MaxBps}.");
         }
 
         if (!BacktestExecutionCostModel.IsValidBps(slippageBps))
         {
             return FormatBacktestError(
                 BACKTEST_REQUEST_INVALID_CODE,
-                $"Backtest slippageBps must be between 0 and {BACKTEST_HISTORY_TRAILING_REFRESH_PAGE_CANDLES}.");
+                $"Backtest slippageBps must be between 0 and {BacktestExecutionCostModel.MaxBps}.");
         }
 
         // The mode is read again just before the range and history work begins. The earlier check
@@ -139,7 +139,7 @@ public partial class Analyzer
             {
                 return FormatBacktestError(
                     BACKTEST_RANGE_EXCEEDS_CAP_CODE,
-                    $"Backtest range exceeds the {1000000:N0}-candle cap for a {req.frequencyMinutes}-minute interval.");
+                    $"Backtest range exceeds the {BacktestGranularity.MaxDataPoints:N0}-candle cap for a {req.frequencyMinutes}-minute interval.");
             }
 
             MarketConnection rangeMarket = GetMarketConnection();
@@ -246,11 +246,11 @@ public partial class Analyzer
         // The window must hold the full desired history plus the current candle, and never fewer
         // than 50 candles. Example: a desired count of 200 gives a floor of 201, and any request
         // is clamped to between 201 and 1,000,000.
-        int minimumWindowCandles = Math.Max(desiredCandles + 1, 50);
+        int minimumWindowCandles = Math.Max(desiredCandles + 1, BacktestGranularity.MinWindowCandles);
         int windowCandles = Math.Clamp(
             req.windowCandles ?? BACKTEST_HISTORY_TRAILING_REFRESH_PAGE_CANDLES,
             minimumWindowCandles,
-            1000000);
+            BacktestGranularity.MaxWindowCandles);
 
         // The market name is taken before settings is replaced, and the stored row wins over the
         // in-memory copy.

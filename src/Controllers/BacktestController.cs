@@ -246,7 +246,7 @@ public class BacktestController : Controller
                 FrequencyMinutes = frequencyMinutes,
                 Label = CandleFrequencyLadder.Label(frequencyMinutes),
                 MaxLookbackMinutes = maxLookbackMinutes,
-                MaxLookbackDays = maxLookbackMinutes / 1440,
+                MaxLookbackDays = maxLookbackMinutes / MINUTES_PER_DAY,
                 MaxDataPoints = BacktestGranularity.MaxDataPoints,
                 // Without interval data every frequency counts as native.
                 IsNativeInterval = nativeIntervals.Count == 0 || nativeIntervals.Contains(frequencyMinutes)

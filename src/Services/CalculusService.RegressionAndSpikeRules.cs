@@ -136,7 +136,7 @@ namespace MelriVel.Services
             BotTickerPredictionSignal prediction = BotTickerPredictionSignal.Neutral;
 
             // Translate to linear time and forecast
-            var predictions = Calc_PolynomialForecast(accel, prices, Max(minDecisionRounds, 120));
+            var predictions = Calc_PolynomialForecast(accel, prices, Max(minDecisionRounds, IndicatorWarmupRequirements.POLYNOMIAL_MIN_LOOKBACK));
 
             float currentPrice = prices.GetAsArray1D().Last();
             // A forecast equal to the current price yields Sell; Neutral is only the initial value
@@ -185,7 +185,7 @@ namespace MelriVel.Services
             BotTickerPredictionSignal prediction = BotTickerPredictionSignal.Neutral;
 
             // Translate to linear time and forecast
-            var predictions = Calc_PolynomialForecast(accel, volume, Max(minDecisionRounds, 120));
+            var predictions = Calc_PolynomialForecast(accel, volume, Max(minDecisionRounds, IndicatorWarmupRequirements.POLYNOMIAL_MIN_LOOKBACK));
 
             float currentVol = volume.GetAsArray1D().Last();
             if (predictions > currentVol)

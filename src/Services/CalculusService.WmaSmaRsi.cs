@@ -425,9 +425,9 @@ namespace MelriVel.Services
         public MemoryBuffer1D<float, Stride1D.Dense> Calc_RSIndex(Accelerator accel, int windowSize, MemoryBuffer1D<float, Stride1D.Dense> prices)
         {
             // The series must hold at least 14 points.
-            if (prices.Length < 14)
+            if (prices.Length < RSI_WINDOW_SIZE)
             {
-                throw new Exception($"RSI: Too small of a window, size needs to be greater than {14}, size given was {prices.Length}");
+                throw new Exception($"RSI: Too small of a window, size needs to be greater than {RSI_WINDOW_SIZE}, size given was {prices.Length}");
             }
             var outputResults = accel.Allocate1D<float>(prices.Length);
             if (htRSIKernal == null)

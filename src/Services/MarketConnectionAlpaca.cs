@@ -420,7 +420,7 @@ namespace MelriVel.Services
         {
             try
             {
-                int mult = bMaxPeriod ? LIVE_WINDOW_CANDLES : 4;
+                int mult = bMaxPeriod ? LIVE_WINDOW_CANDLES : LIVE_TAIL_CANDLES;
                 int fetchMinutes = CandleAggregation.ResolveFetchIntervalMinutes(intervalMinutes, GetSupportedCandleIntervalsMinutes());
                 var endUtc = DateTime.UtcNow;
                 // The look-back uses the requested interval, not the fetch interval. With

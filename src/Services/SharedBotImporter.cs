@@ -244,7 +244,7 @@ public static class SharedBotImporter
 			{
 				throw new InvalidOperationException("A rebalance weight requires a symbol.");
 			}
-			RequireRange(weight.weightBps, 0, 10000, "rebalance weightBps");
+			RequireRange(weight.weightBps, 0, TradeBotWeight.TOTAL_BPS, "rebalance weightBps");
 		}
 		if (weights.Select(weight => weight.symbol.Trim().ToUpperInvariant()).Distinct().Count() != weights.Count)
 		{

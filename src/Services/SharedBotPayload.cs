@@ -293,14 +293,14 @@ public sealed class SharedBotPayload
             {
                 symbol = allocation.symbol,
                 weightBps = investableTotal > 0
-                    ? (long)Math.Round(allocation.amount / investableTotal * 10000m, MidpointRounding.AwayFromZero)
-                    : 10000 / allocations.Count
+                    ? (long)Math.Round(allocation.amount / investableTotal * TradeBotWeight.TOTAL_BPS, MidpointRounding.AwayFromZero)
+                    : TradeBotWeight.TOTAL_BPS / allocations.Count
             })
             .ToList();
         // Rounding each weight separately can leave the sum off 10000 by a few basis points, as
         // with three equal sleeves at 3333 each (remainder 1). The remainder goes to the largest
         // weight, ties going to the earliest sleeve, so the weights always total exactly 10000.
-        var remainder = 10000L - weights.Sum(weight => weight.weightBps);
+        var remainder = TradeBotWeight.TOTAL_BPS - weights.Sum(weight => weight.weightBps);
         weights
             .Select((weight, index) => (weight, index))
             .OrderByDescending(item => item.weight.weightBps)
