@@ -87,28 +87,18 @@ public class TradeBotIndicator
     {
       throw new Exception("Invalid Bot, an Id is required.");
     }
-    // Delete and re-add run as separate calls, so the previous rows are kept and put back if the
-    // re-add throws.
-    List<TradeBotIndicator> previous = GetAllForBot(BotId, connectionName);
-    MelriVelage.EnityStoreCallBackResult<TradeBotIndicator>(TABLE_NAME, connectionName, MelriVelage.GetDefaultPolicy(), (col) =>
+    // Delete and re-add run in one transaction, so a re-add that throws leaves the previous rows
+    // in place.
+    MelriVelage.RunInTransaction(connectionName, tx =>
     {
-      col.DeleteWhere("WHERE BotId = @BotId", new Microsoft.Data.Sqlite.SqliteParameter("@BotId", BotId));
-      return null;
-    });
-    // The BotId of each saved item is not checked against the BotId argument, so items carrying
-    // another BotId still get saved, and the returned list leaves them out.
-    try
-    {
-      MelriVelage.EnitySaveAll(botIndicators, TABLE_NAME, connectionName, MelriVelage.GetDefaultPolicy());
-    }
-    catch
-    {
-      if (previous.Count > 0)
+      tx.Delete(TABLE_NAME, "WHERE BotId = @BotId", new Dictionary<string, object> { { "BotId", BotId } });
+      // The BotId of each saved item is not checked against the BotId argument, so items carrying
+      // another BotId still get saved, and the returned list leaves them out.
+      foreach (var indicator in botIndicators)
       {
-        InsertBulk(previous, connectionName);
+        tx.Upsert(indicator, TABLE_NAME);
       }
-      throw;
-    }
+    });
     // The set is read back from the database, so callers see the stored rows and their Ids.
     return GetAllForBot(BotId, connectionName);
   }
