@@ -99,16 +99,7 @@ namespace MelriVel.Data
                     {
                         if (!existingByReceipt.Active)
                         {
-                            var activeInSlot = tx.Query<LiveOrderIntentClaim>(
-                                    TableName,
-                                    "WHERE BotId = @BotId AND NormalizedSymbol = @Symbol AND Family = @Family AND Active = 1 LIMIT 1",
-                                    new Dictionary<string, object>
-                                    {
-                                        { "BotId", existingByReceipt.BotId },
-                                        { "Symbol", existingByReceipt.NormalizedSymbol },
-                                        { "Family", existingByReceipt.Family }
-                                    })
-                                .FirstOrDefault();
+                            var activeInSlot = FindActiveInSlot(tx, existingByReceipt.BotId, existingByReceipt.NormalizedSymbol, existingByReceipt.Family);
                             if (activeInSlot != null)
                             {
                                 if (MarkLegacyConflict(tx, legacy)) conflicts++;
@@ -130,16 +121,7 @@ namespace MelriVel.Data
                             "WHERE IntentId = @IntentId LIMIT 1",
                             new Dictionary<string, object> { { "IntentId", legacy.IntentId.Trim() } })
                         .FirstOrDefault();
-                    var existingByFamily = tx.Query<LiveOrderIntentClaim>(
-                            TableName,
-                            "WHERE BotId = @BotId AND NormalizedSymbol = @Symbol AND Family = @Family AND Active = 1 LIMIT 1",
-                            new Dictionary<string, object>
-                            {
-                                { "BotId", legacy.BotId },
-                                { "Symbol", group.Key.Symbol },
-                                { "Family", group.Key.Family }
-                            })
-                        .FirstOrDefault();
+                    var existingByFamily = FindActiveInSlot(tx, legacy.BotId, group.Key.Symbol, group.Key.Family);
 
                     // The intent id is taken or the slot is held by another claim; the legacy
                     // receipt and, if found, the receipt behind the active claim are both marked
@@ -179,6 +161,18 @@ namespace MelriVel.Data
                 System.Console.WriteLine(
                     $"[MelriVel] live-order claim audit: {backfilled} backfilled, {conflicts} conflicted receipt(s) retained and blocked.");
         }
+
+        private static LiveOrderIntentClaim? FindActiveInSlot(MelriVelage.MelriVelageTransaction tx, long botId, string symbol, string family) =>
+            tx.Query<LiveOrderIntentClaim>(
+                    TableName,
+                    "WHERE BotId = @BotId AND NormalizedSymbol = @Symbol AND Family = @Family AND Active = 1 LIMIT 1",
+                    new Dictionary<string, object>
+                    {
+                        { "BotId", botId },
+                        { "Symbol", symbol },
+                        { "Family", family }
+                    })
+                .FirstOrDefault();
 
         /// <summary>
         /// The family comes from the intent kind first and falls back to the order side only when
