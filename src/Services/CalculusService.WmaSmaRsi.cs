@@ -498,8 +498,7 @@ namespace MelriVel.Services
                 // When there are no losses, the division is skipped. Any gain then gives the
                 // top value of 100, and a window with neither gains nor losses gives 0. The
                 // output therefore stays within 0 to 100.
-                float rs = avgLoss == 0 ? avgGain : avgGain / avgLoss; // (zero div safe)
-                output[c] = avgLoss == 0 ? (avgGain > 0 ? 100 : 0) : 100 - (100 / (1 + rs));
+                output[c] = avgLoss == 0 ? (avgGain > 0 ? 100 : 0) : 100 - (100 / (1 + avgGain / avgLoss));
             }
         }
 
