@@ -28,10 +28,11 @@ namespace MelriVel.Services
         public const string DATA_BASE_URL = "https://data.alpaca.markets";
 
         /// <summary>
-        /// Latest account-level PDT telemetry captured by the most recent
+        /// Latest account-level PDT telemetry captured by this connection's most recent
         /// <see cref="GetAvailableBalancesAsync(MelriVelSettings, CancellationToken)"/> poll.
+        /// Per instance, so a paper and a live connection never read each other's account.
         /// </summary>
-        private static PdtAccountSnapshot pdtSnapshot;
+        private PdtAccountSnapshot pdtSnapshot;
 
         /// <summary>
         /// One client for all instances avoids socket exhaustion. A 30-second timeout surfaces as

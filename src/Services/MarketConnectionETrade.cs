@@ -38,10 +38,10 @@ namespace MelriVel.Services
         /// </summary>
         private static readonly QuoteCandleBuilder SharedQuoteCandles = new QuoteCandleBuilder();
         /// <summary>
-        /// Static, so the last balance parse from any instance replaces it for all instances.
-        /// Readers get whichever account was fetched most recently.
+        /// Per instance, so a connection reads only the account its own last balance parse
+        /// fetched.
         /// </summary>
-        private static PdtAccountSnapshot? pdtSnapshot;
+        private PdtAccountSnapshot? pdtSnapshot;
 
         /// <summary>E*TRADE quote API cap: 25 comma-separated symbols per request.</summary>
         public const int QUOTE_CHUNK_SIZE = 25;
@@ -665,7 +665,7 @@ namespace MelriVel.Services
         }
 
         /// <summary>Parse accountListBalance JSON (internal + tested).</summary>
-        internal static Dictionary<string, decimal> ParseBalances(string body)
+        internal Dictionary<string, decimal> ParseBalances(string body)
         {
             var result = new Dictionary<string, decimal>();
             using var doc = JsonDocument.Parse(body);

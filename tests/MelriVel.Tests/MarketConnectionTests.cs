@@ -95,6 +95,11 @@ public class MarketConnectionTests : IClassFixture<MarketStandInFixture>
         var found = await conn.FindOrderByClientOrderIdAsync("intent-alpaca-1", "AAPL", Keys, CancellationToken.None);
         Assert.Equal(receipt.OrderId, found.OrderId);
         Assert.Equal(LiveOrderTerminalState.Filled, LiveOrderStatus.FromReceipt(await conn.GetOrderStatusAsync(found, Keys)));
+
+        // The PDT snapshot is the polled account's own: a live connection that has polled nothing has none.
+        await conn.GetAvailableBalancesAsync(Keys);
+        Assert.NotNull(conn.GetPdtSnapshot());
+        Assert.Null(new MarketConnectionAlpaca(NullLogger.Instance, false, Keys).GetPdtSnapshot());
     }
 
     [Fact]
@@ -119,5 +124,8 @@ public class MarketConnectionTests : IClassFixture<MarketStandInFixture>
         receipt = await etrade.GetOrderStatusAsync(receipt, Keys);
         Assert.Equal(LiveOrderTerminalState.Filled, LiveOrderStatus.FromReceipt(receipt));
         Assert.Equal("3", receipt.ExecutedQty);
+        await etrade.GetAvailableBalancesAsync(Keys);
+        Assert.NotNull(etrade.GetPdtSnapshot());
+        Assert.Null(new MarketConnectionETrade(NullLogger.Instance, Keys, conn).GetPdtSnapshot());
     }
 }
