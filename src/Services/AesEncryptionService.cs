@@ -9,7 +9,11 @@ namespace MelriVel.Services;
 /// </summary>
 public static class AesEncryptionService
 {
-    private const string SHARED_SECRET = "SHARED_SECRET_PLACEHOLDER";
+    // The shared secret is the MELRIVEL_SHARED_SECRET setting, not part of the program, so the key
+    // cannot be worked out from the binary and a user's identifier and email.
+    private static string SharedSecret => Environment.GetEnvironmentVariable("MELRIVEL_SHARED_SECRET") is { Length: > 0 } secret
+        ? secret
+        : throw new InvalidOperationException("MELRIVEL_SHARED_SECRET is not set.");
     private const int KEY_ITERATIONS = 577;
     private const int KEY_SIZE_BYTES = 32; // 256 bits
     private const int IV_SIZE_BYTES = 16;
@@ -23,7 +27,7 @@ public static class AesEncryptionService
         }
 
         using var derived = new Rfc2898DeriveBytes(
-            userUID + SHARED_SECRET,
+            userUID + SharedSecret,
             salt,
             KEY_ITERATIONS,
             HashAlgorithmName.SHA256);
