@@ -27,10 +27,12 @@ namespace MelriVel.Services
 
         public bool ComparePasswords(MelriVelSettings settings, string passwordCheck)
         {
-            var storedBytes = Encoding.UTF8.GetBytes(settings.UserPassword ?? string.Empty);
-            var computedBytes = Encoding.UTF8.GetBytes((settings.UserPassword ?? string.Empty).StartsWith(KdfPrefix, StringComparison.Ordinal)
+            var stored = settings.UserPassword ?? string.Empty;
+            var computed = stored.StartsWith(KdfPrefix, StringComparison.Ordinal)
                 ? KdfPrefix + DeriveHash(passwordCheck, settings.UserPasswordSalt, _pepper, KdfIterations)
-                : ComputeHash(passwordCheck, settings.UserPasswordSalt, _pepper, _iteration));
+                : ComputeHash(passwordCheck, settings.UserPasswordSalt, _pepper, _iteration);
+            var storedBytes = Encoding.UTF8.GetBytes(stored);
+            var computedBytes = Encoding.UTF8.GetBytes(computed);
             if (!CryptographicOperations.FixedTimeEquals(storedBytes, computedBytes))
             {
                 return false;
